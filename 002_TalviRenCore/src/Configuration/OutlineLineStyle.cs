@@ -1,0 +1,10 @@
+/*
+ * Line styles for a printed label outline: solid or dashed.
+ */
+namespace TalviRen.Core.Configuration;
+
+public enum OutlineLineStyle
+{
+    Solid,
+    Dash
+}

@@ -1,0 +1,9 @@
+/*
+ * Counter advance modes; advancing once per physical label is the only one.
+ */
+namespace TalviRen.Core.Data;
+
+public enum CounterAdvanceMode
+{
+    PerPhysicalLabel
+}

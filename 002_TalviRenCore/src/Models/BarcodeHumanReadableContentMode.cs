@@ -1,0 +1,10 @@
+/*
+ * Human-readable barcode text shows either the encoded data or custom text.
+ */
+namespace TalviRen.Core.Models;
+
+public enum BarcodeHumanReadableContentMode
+{
+    EncodedData,
+    CustomText
+}

@@ -1,0 +1,46 @@
+/*
+ * Defines the encoder contract and shared GS1 separators, input syntaxes, component character sets
+ * and print-quality grades.
+ */
+namespace TalviRen.Barcode;
+
+public interface IBarcodeEncoder
+{
+    BarcodeEncodingResult Encode(BarcodeEncodingRequest request);
+}
+
+public static class Gs1ElementStringSyntax
+{
+    /// <summary>
+    /// ASCII group separator (0x1D), which ends variable-length fields in GS1 element strings.
+    /// </summary>
+    public const char GroupSeparator = '\u001d';
+
+    public const char DebugSeparator = '^';
+}
+
+/// <summary>
+/// Values run 0 to 3 in declared order, so Good compares highest.
+/// </summary>
+public enum BarcodePrintQualityLevel
+{
+    Invalid,
+    Warning,
+    Acceptable,
+    Good,
+}
+
+public enum Gs1ComponentCharacterSet
+{
+    Numeric,
+    CharacterSet82,
+    CharacterSet39,
+    Base64Url,
+}
+
+public enum Gs1InputSyntax
+{
+    Auto,
+    Bracketed,
+    EncoderData,
+}
