@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace TalviRen.App;
+
+public partial class App : Application
+{
+}
