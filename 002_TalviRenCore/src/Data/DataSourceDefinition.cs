@@ -33,10 +33,10 @@ public sealed class DataSourceDefinition
     /// </summary>
     [JsonIgnore]
     public bool IsFileBased =>
-        Kind is DataSourceKind.Csv or
-            DataSourceKind.DelimitedText or
-            DataSourceKind.SqlQuery or
-            DataSourceKind.MySql;
+        Kind is DataSourceKind.Excel or
+            DataSourceKind.Csv or
+            DataSourceKind.Text or
+            DataSourceKind.Access;
 
     public string SourcePath { get; set; } = string.Empty;
     public DataSourcePathMode PathMode { get; set; } = DataSourcePathMode.RelativeToDocument;

@@ -2,7 +2,7 @@
  * Turns raw text field values into display strings for a culture. Format chooses a path by format
  * kind. Each path tries to read the text as a decimal or a DateTime, first with the given culture
  * and then with the invariant culture. Text that parses under neither is returned unchanged, and
- * so are empty input and the None kind.
+ * so are empty input and the General kind.
  */
 using System.Globalization;
 
@@ -19,7 +19,7 @@ public static class DataValueFormatter
     {
         var value = rawValue ?? string.Empty;
 
-        if (string.IsNullOrEmpty(value) || formatKind == DataValueFormatKind.None)
+        if (string.IsNullOrEmpty(value) || formatKind == DataValueFormatKind.General)
             return value;
 
         // A null culture falls back to the calling thread's current culture.

@@ -33,7 +33,7 @@ public sealed class BarcodeObject : LabelObject
         BarcodeSymbology.Ean13;
 
     private BarcodeSizingMode _sizingMode =
-        BarcodeSizingMode.ContentDriven;
+        BarcodeSizingMode.AutoFit;
 
     /// <summary>
     /// Module width is kept both in millimetres and as a whole number of printer dots, each with
@@ -43,7 +43,7 @@ public sealed class BarcodeObject : LabelObject
     private int _printerModuleDots = 2;
 
     private BarcodeQuietZoneMode _quietZoneMode =
-        BarcodeQuietZoneMode.Standard;
+        BarcodeQuietZoneMode.Automatic;
 
     private int _quietZoneModules = 4;
 
@@ -58,10 +58,10 @@ public sealed class BarcodeObject : LabelObject
         BarcodeHumanReadablePosition.Below;
 
     private BarcodeHumanReadableContentMode _humanReadableContentMode =
-        BarcodeHumanReadableContentMode.Data;
+        BarcodeHumanReadableContentMode.EncodedData;
 
     private BarcodeHumanReadableFitMode _humanReadableFitMode =
-        BarcodeHumanReadableFitMode.ShrinkMinimum;
+        BarcodeHumanReadableFitMode.AutoFit;
 
     private double _humanReadableGapMm;
 
