@@ -5,7 +5,6 @@
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using TalviRen.App.Models.Licensing;
 
 namespace TalviRen.App.Services.Licensing;
 

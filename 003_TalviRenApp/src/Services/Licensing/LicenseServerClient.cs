@@ -6,10 +6,10 @@
  * method parses the body whatever the HTTP status and treats a reply as successful only when both
  * the status code and the envelope's Success flag agree.
  */
+using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using TalviRen.App.Models.Licensing;
 
 namespace TalviRen.App.Services.Licensing;
 

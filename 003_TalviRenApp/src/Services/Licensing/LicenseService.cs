@@ -128,9 +128,10 @@ public sealed class LicenseService : ILicenseService
         if (!Configuration.BuildFlags.LicenseEnforcementEnabled)
         {
             return LicensePrintAccess.Allowed(
-                isWatermarked: false,
-                printerOverrideName: null,
-                note: "License enforcement is disabled in this build.");
+                requiresWatermark: false,
+                watermarkText: null,
+                remainingInitialPrints: null,
+                message: "License enforcement is disabled in this build.");
         }
 
         // These statuses block printing whatever the license type; the state's own message is
@@ -138,31 +139,36 @@ public sealed class LicenseService : ILicenseService
         if (state.Status is LicenseStatus.Expired or LicenseStatus.Revoked or LicenseStatus.Suspended or LicenseStatus.Transferred or LicenseStatus.MachineMismatch or LicenseStatus.OfflineVerificationRequired)
         {
             return LicensePrintAccess.Blocked(
-                note: state.Message ?? "Printing is unavailable because the TalviRen license is not valid.");
+                remainingInitialPrints: null,
+                message: state.Message ?? "Printing is unavailable because the TalviRen license is not valid.");
         }
 
         // GracePeriod prints like an active license; only the license type decides the watermark
-        // and the printer override.
+        // and its text.
         if (state.Status is LicenseStatus.Active or LicenseStatus.ExpiringSoon or LicenseStatus.GracePeriod)
         {
-            // Tester and trial licenses print with a watermark and a substitute printer name; the
+            // Tester and trial licenses print with a watermark and its text; the
             // paid, perpetual and internal types print without one; any other type is blocked.
             return state.LicenseType switch
             {
                 LicenseType.Tester => LicensePrintAccess.Allowed(
-                    isWatermarked: true,
-                    printerOverrideName: "Contoso Print - Test Only",
-                    note: "Tester license: printing is enabled with a watermark."),
+                    requiresWatermark: true,
+                    watermarkText: "Contoso Print - Test Only",
+                    remainingInitialPrints: null,
+                    message: "Tester license: printing is enabled with a watermark."),
                 LicenseType.Trial30Days => LicensePrintAccess.Allowed(
-                    isWatermarked: true,
-                    printerOverrideName: "TalviRen - Trial Version",
-                    note: "30-day trial: printing is enabled with a watermark."),
+                    requiresWatermark: true,
+                    watermarkText: "TalviRen - Trial Version",
+                    remainingInitialPrints: null,
+                    message: "30-day trial: printing is enabled with a watermark."),
                 LicenseType.Annual1Year or LicenseType.Annual2Years or LicenseType.Annual3Years or LicenseType.Perpetual or LicenseType.Internal => LicensePrintAccess.Allowed(
-                    isWatermarked: false,
-                    printerOverrideName: null,
-                    note: "Licensed printing is enabled."),
+                    requiresWatermark: false,
+                    watermarkText: null,
+                    remainingInitialPrints: null,
+                    message: "Licensed printing is enabled."),
                 _ => LicensePrintAccess.Blocked(
-                    note: "The active license type is not eligible for printing.")
+                    remainingInitialPrints: null,
+                    message: "The active license type is not eligible for printing.")
             };
         }
 
@@ -174,7 +180,8 @@ public sealed class LicenseService : ILicenseService
             if (usage.HasEverActivatedLicense)
             {
                 return LicensePrintAccess.Blocked(
-                    note: "This computer has previously used an activated TalviRen license. Activate a valid license to continue printing.");
+                    remainingInitialPrints: null,
+                    message: "This computer has previously used an activated TalviRen license. Activate a valid license to continue printing.");
             }
 
             var remainingPrints = usage.RemainingInitialPrints;
@@ -182,7 +189,7 @@ public sealed class LicenseService : ILicenseService
             {
                 return LicensePrintAccess.Blocked(
                     remainingInitialPrints: 0,
-                    note: "The initial 10-print allowance has been used. Activate a TalviRen license to continue printing.");
+                    message: "The initial 10-print allowance has been used. Activate a TalviRen license to continue printing.");
             }
 
             // The whole job must fit: with 3 prints left, a 5-copy job is blocked rather than
@@ -191,22 +198,23 @@ public sealed class LicenseService : ILicenseService
             {
                 return LicensePrintAccess.Blocked(
                     remainingInitialPrints: remainingPrints,
-                    note: $"Only {remainingPrints} initial print(s) remain. " +
+                    message: $"Only {remainingPrints} initial print(s) remain. " +
                           $"Reduce Copies to {remainingPrints} or fewer, or activate a license.");
             }
 
             // The count reported is the one before this job; RecordSuccessfulPrint takes the
             // copies off afterwards.
             return LicensePrintAccess.Allowed(
-                isWatermarked: false,
-                printerOverrideName: null,
+                requiresWatermark: false,
+                watermarkText: null,
                 remainingInitialPrints: remainingPrints,
-                note: $"Initial evaluation: {remainingPrints} print(s) remain before this job.");
+                message: $"Initial evaluation: {remainingPrints} print(s) remain before this job.");
         }
 
         // Any status not listed above blocks printing.
         return LicensePrintAccess.Blocked(
-            note: "Printing is unavailable for the current TalviRen license state.");
+            remainingInitialPrints: null,
+            message: "Printing is unavailable for the current TalviRen license state.");
     }
 
     /// <summary>
@@ -303,10 +311,10 @@ public sealed class LicenseService : ILicenseService
         {
             var response = await _serverClient.RefreshAsync(
                 new RefreshLicensePayload(
-                    LicenseId: localState.ActivationId, 
+                    ActivationId: localState.ActivationId, 
                     ActivationToken: localState.ActivationToken, 
                     MachineCode: _machineCode, 
-                    MachineFingerprintHash: _machineHash, 
+                    MachineHash: _machineHash, 
                     AppVersion: GetApplicationVersion()),
                 cancellationToken);
 
@@ -380,10 +388,10 @@ public sealed class LicenseService : ILicenseService
             var response = await _serverClient.RequestLicenseAsync(
                 new LicenseRequestPayload(
                     MachineCode: _machineCode,
-                    MachineFingerprintHash: _machineHash,
+                    MachineHash: _machineHash,
                     DealerPhone: NormalizeDealerPhone(dealerPhone),
-                    RequestNote: null,
-                    MachineName: Environment.MachineName,
+                    RequestedLicenseType: null!,
+                    DeviceName: Environment.MachineName,
                     OsVersion: Environment.OSVersion.VersionString,
                     AppVersion: GetApplicationVersion()),
                 cancellationToken);
@@ -435,8 +443,8 @@ public sealed class LicenseService : ILicenseService
                 new ActivateLicensePayload(
                     LicenseKey: licenseKey.Trim(),
                     MachineCode: _machineCode,
-                    MachineFingerprintHash: _machineHash,
-                    MachineName: Environment.MachineName,
+                    MachineHash: _machineHash,
+                    DeviceName: Environment.MachineName,
                     OsVersion: Environment.OSVersion.VersionString,
                     AppVersion: GetApplicationVersion()),
                 cancellationToken);
@@ -489,10 +497,10 @@ public sealed class LicenseService : ILicenseService
         {
             var response = await _serverClient.DeactivateAsync(
                 new DeactivateLicensePayload(
-                    LicenseId: CurrentState.ActivationId,
+                    ActivationId: CurrentState.ActivationId,
                     ActivationToken: CurrentState.ActivationToken,
                     MachineCode: _machineCode,
-                    MachineFingerprintHash: _machineHash,
+                    MachineHash: _machineHash,
                     Reason: "Deactivated from the TalviRen About window."),
                 cancellationToken);
 
