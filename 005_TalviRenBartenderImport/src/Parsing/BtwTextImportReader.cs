@@ -1554,7 +1554,7 @@ public sealed partial class BtwTextImportReader
     {
         if (moduleWidthMm is > 0)
         {
-            int moduleCount = symbology switch
+            int retailModuleCount = symbology switch
             {
                 BtwBarcodeSymbology.UpcA => 113,
                 BtwBarcodeSymbology.Ean13 => 115,
@@ -1562,11 +1562,11 @@ public sealed partial class BtwTextImportReader
                 BtwBarcodeSymbology.UpcE => 69,
                 _ => 0
             };
-            if (moduleCount > 0)
+            if (retailModuleCount > 0)
             {
                 // For example, an EAN-13 module of 0.3302 mm gives 115 × 0.3302 + 1.5, about 39.47
                 // mm. The result is never below 10 mm.
-                return Math.Max(10, moduleCount * moduleWidthMm.Value + 1.5);
+                return Math.Max(10, retailModuleCount * moduleWidthMm.Value + 1.5);
             }
         }
 
