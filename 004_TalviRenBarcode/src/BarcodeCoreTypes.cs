@@ -19,6 +19,23 @@ public static class Gs1ElementStringSyntax
     public const char DebugSeparator = '^';
 }
 
+public static class Gs1Characters
+{
+    public const char Fnc1Separator = Gs1ElementStringSyntax.GroupSeparator;
+}
+
+public static class Gs1ValidationCodes
+{
+    public const string DataLength = "GS1_DATA_LENGTH";
+    public const string EmbeddedSeparator = "GS1_EMBEDDED_SEPARATOR";
+    public const string ComponentLength = "GS1_COMPONENT_LENGTH";
+    public const string CharacterSet = "GS1_CHARACTER_SET";
+    public const string ContentRule = "GS1_CONTENT_RULE";
+    public const string ComponentOverflow = "GS1_COMPONENT_OVERFLOW";
+    public const string ExcludedAssociation = "GS1_EXCLUDED_ASSOCIATION";
+    public const string RequiredAssociation = "GS1_REQUIRED_ASSOCIATION";
+}
+
 /// <summary>
 /// Values run 0 to 3 in declared order, so Good compares highest.
 /// </summary>

@@ -75,7 +75,7 @@ public static class BarcodeDataValidator
                 if (data.Length == 8 && !HasValidUpcECheckDigit(data))
                     return "The UPC-E check digit is incorrect.";
                 break;
-            case BarcodeSymbology.ItfI2Of5:
+            case BarcodeSymbology.Itf:
                 if (!numeric || data.Length % 2 != 0) return "ITF requires an even number of numeric digits.";
                 break;
             case BarcodeSymbology.Msi:

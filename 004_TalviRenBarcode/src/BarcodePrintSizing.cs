@@ -30,7 +30,7 @@ public sealed record BarcodePrintSizingResult(
     double NextValidWidthMm)
 {
     /// <summary>
-    /// Always reports TooSmall. A moduleDots of 0 (the default) means no usable size. Negative
+    /// Always reports Invalid. A moduleDots of 0 (the default) means no usable size. Negative
     /// values are clamped to 0 for the widths but still feed the previous/next suggestions.
     /// </summary>
     public static BarcodePrintSizingResult Invalid(
@@ -51,7 +51,7 @@ public sealed record BarcodePrintSizingResult(
         return new BarcodePrintSizingResult(
             IsValid: false,
             ErrorMessage: errorMessage,
-            Quality: BarcodePrintQualityLevel.TooSmall,
+            Quality: BarcodePrintQualityLevel.Invalid,
             TargetDpi: targetDpi,
             DotSizeMm: dotSizeMm,
             TotalWidthModules: totalWidthModules,
@@ -119,13 +119,13 @@ public static class BarcodePrintSizingCalculator
 
         var maximumModuleDots = Math.Min(maximumByWidth, maximumByHeight);
 
-        // ModuleWidth rounds the requested millimetres to the nearest dot count, e.g. 0.33 /
+        // FixedModule rounds the requested millimetres to the nearest dot count, e.g. 0.33 /
         // 0.1251 = 2.64 becomes 3. Both explicit modes give at least 1. Any other mode takes the
         // largest fitting count, which is 0 when even one dot per module is too wide.
         var resolvedModuleDots = barcodeObject.SizingMode switch
         {
-            BarcodeSizingMode.ModuleWidth => Math.Max(1, (int)Math.Round(barcodeObject.ModuleWidthMm / dotSizeMm, MidpointRounding.AwayFromZero)),
-            BarcodeSizingMode.PrinterDots => Math.Max(1, barcodeObject.PrinterModuleDots),
+            BarcodeSizingMode.FixedModule => Math.Max(1, (int)Math.Round(barcodeObject.ModuleWidthMm / dotSizeMm, MidpointRounding.AwayFromZero)),
+            BarcodeSizingMode.FixedPrinterDots => Math.Max(1, barcodeObject.PrinterModuleDots),
             _ => maximumModuleDots
         };
 
@@ -168,12 +168,12 @@ public static class BarcodePrintSizingCalculator
                 resolvedModuleDots);
         }
 
-        // A quiet zone below the recommended width or a single dot per module rates Low. Two dots
-        // rate Medium, and three or more rate Good.
+        // A quiet zone below the recommended width or a single dot per module rates Warning. Two
+        // dots rate Acceptable, and three or more rate Good.
         var quality = !quietZoneIsRecommended || resolvedModuleDots == 1
-            ? BarcodePrintQualityLevel.Low
+            ? BarcodePrintQualityLevel.Warning
             : resolvedModuleDots == 2
-                ? BarcodePrintQualityLevel.Medium
+                ? BarcodePrintQualityLevel.Acceptable
                 : BarcodePrintQualityLevel.Good;
 
         // Both neighbours are widths only and are not checked against the available space. There
@@ -206,11 +206,11 @@ public static class BarcodePrintSizingCalculator
     }
 
     /// <summary>
-    /// Manual counts below zero become 0; otherwise the symbology's automatic count applies.
+    /// Custom counts below zero become 0; otherwise the symbology's automatic count applies.
     /// </summary>
     public static int GetQuietZoneModules(BarcodeObject barcodeObject, BarcodeCapabilities capabilities)
     {
-        return barcodeObject.QuietZoneMode == BarcodeQuietZoneMode.Manual
+        return barcodeObject.QuietZoneMode == BarcodeQuietZoneMode.Custom
             ? Math.Max(0, barcodeObject.QuietZoneModules)
             : capabilities.AutomaticQuietZoneModules;
     }

@@ -49,9 +49,10 @@ public sealed class ZxingBarcodeEncoder : IBarcodeEncoder
             {
                 [EncodeHintType.MARGIN] = 0
             };
-            if (capabilities.SupportsCharacterSet)
+            if (capabilities.SupportsCharacterSet && !request.IsGs1)
             {
-                // A blank character set falls back to UTF-8.
+                // A blank character set falls back to UTF-8. GS1 data gets no character-set hint:
+                // the ECI it adds would stop readers from seeing the symbol as GS1.
                 hints[EncodeHintType.CHARACTER_SET] = string.IsNullOrWhiteSpace(request.CharacterSet)
                     ? "UTF-8"
                     : request.CharacterSet;
@@ -60,7 +61,7 @@ public sealed class ZxingBarcodeEncoder : IBarcodeEncoder
             // Error correction is passed only for QR, even if other symbologies report support for
             // it.
             if (capabilities.SupportsErrorCorrection &&
-                request.Symbology == BarcodeSymbology.Qr)
+                request.Symbology == BarcodeSymbology.QrCode)
             {
                 hints[EncodeHintType.ERROR_CORRECTION] = MapErrorCorrectionLevel(request.ErrorCorrectionLevel);
             }
@@ -68,6 +69,11 @@ public sealed class ZxingBarcodeEncoder : IBarcodeEncoder
             if (request.IsGs1 && capabilities.SupportsGs1)
             {
                 hints[EncodeHintType.GS1_FORMAT] = true;
+                if (ZxingGs1PayloadAdapter.RequiresDataMatrixCompactEncoding(request.Symbology))
+                {
+                    // ZXing writes the leading FNC1 of a GS1 Data Matrix only in compact mode.
+                    hints[EncodeHintType.DATA_MATRIX_COMPACT] = true;
+                }
             }
 
             var writer = new MultiFormatWriter();
@@ -107,14 +113,14 @@ public sealed class ZxingBarcodeEncoder : IBarcodeEncoder
             BarcodeSymbology.Code93 => BarcodeFormat.CODE_93,
             BarcodeSymbology.Ean13 => BarcodeFormat.EAN_13,
             BarcodeSymbology.Ean8 => BarcodeFormat.EAN_8,
-            BarcodeSymbology.Upca => BarcodeFormat.UPC_A,
-            BarcodeSymbology.Upce => BarcodeFormat.UPC_E,
-            BarcodeSymbology.Matrix2Of5 => BarcodeFormat.ITF,
+            BarcodeSymbology.UpcA => BarcodeFormat.UPC_A,
+            BarcodeSymbology.UpcE => BarcodeFormat.UPC_E,
+            BarcodeSymbology.Itf => BarcodeFormat.ITF,
             BarcodeSymbology.Codabar => BarcodeFormat.CODABAR,
             BarcodeSymbology.Msi => BarcodeFormat.MSI,
             BarcodeSymbology.Plessey => BarcodeFormat.PLESSEY,
-            BarcodeSymbology.Qr => BarcodeFormat.QR_CODE,
-            BarcodeSymbology.Datamatrix => BarcodeFormat.DATA_MATRIX,
+            BarcodeSymbology.QrCode => BarcodeFormat.QR_CODE,
+            BarcodeSymbology.DataMatrix => BarcodeFormat.DATA_MATRIX,
             BarcodeSymbology.Pdf417 => BarcodeFormat.PDF_417,
             BarcodeSymbology.Aztec => BarcodeFormat.AZTEC,
             _ => throw new NotSupportedException($"Barcode type '{symbology}' is not supported.")

@@ -23,10 +23,10 @@ internal static class ZxingGs1PayloadAdapter
             BarcodeSymbology.Code128 => canonicalData.Replace(Gs1Characters.Fnc1Separator, Code128Fnc1Escape),
 
             // In alphanumeric mode '%' stands for FNC1 and '%%' for a literal percent sign.
-            BarcodeSymbology.Qr => PrepareQrData(canonicalData),
+            BarcodeSymbology.QrCode => PrepareQrData(canonicalData),
 
             // DataMatrix keeps the GS separator unchanged.
-            BarcodeSymbology.Datamatrix => canonicalData,
+            BarcodeSymbology.DataMatrix => canonicalData,
             _ => throw new NotSupportedException(
                 $"GS1 execution is not supported for barcode type '{symbology}'.")
         };
@@ -36,7 +36,7 @@ internal static class ZxingGs1PayloadAdapter
     /// Returns true only for DataMatrix.
     /// </summary>
     public static bool RequiresDataMatrixCompactEncoding(BarcodeSymbology symbology) =>
-        symbology == BarcodeSymbology.Datamatrix;
+        symbology == BarcodeSymbology.DataMatrix;
 
     private static string PrepareQrData(string canonicalData)
     {
