@@ -5,7 +5,6 @@
  * with any element. Line and ellipse snapshots carry only stroke, fill and line-style values.
  */
 using TalviRen.Core.Models;
-using TalviRen.Core.Templates;
 
 namespace TalviRen.App.Editing;
 

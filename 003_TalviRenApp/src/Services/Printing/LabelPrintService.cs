@@ -57,7 +57,7 @@ public sealed class LabelPrintService : ILabelPrintService
         }
 
         var targetDpi = ResolveTargetDpi(document, printerName);
-        var logicalSheet = _visualFactory.CreateSheet(document, targetDpi, diagnosticsEnabled: true, recordContext);
+        var logicalSheet = _visualFactory.CreateSheet(document, targetDpi, showPaperEdge: true, recordContext);
         var printAccess = _licenseService.GetPrintAccess(1);
         if (printAccess.RequiresWatermark)
         {
@@ -79,7 +79,7 @@ public sealed class LabelPrintService : ILabelPrintService
         }
 
         var targetDpi = ResolveTargetDpi(document, printerName);
-        var logicalSheet = _visualFactory.CreateSheet(document, targetDpi, diagnosticsEnabled: true, recordContext, maximumLabelSlots);
+        var logicalSheet = _visualFactory.CreateSheet(document, targetDpi, showPaperEdge: true, recordContext, maximumLabelSlots);
         var printAccess = _licenseService.GetPrintAccess(1);
         if (printAccess.RequiresWatermark)
         {
@@ -209,7 +209,7 @@ public sealed class LabelPrintService : ILabelPrintService
                 pageSize,
                 labelSlots =>
                 {
-                    var logicalSheet = _visualFactory.CreateSheet(document, targetDpi, diagnosticsEnabled: false, recordContext: null, labelSlots);
+                    var logicalSheet = _visualFactory.CreateSheet(document, targetDpi, showPaperEdge: false, recordContext: null, labelSlots);
                     if (printAccess.RequiresWatermark)
                     {
                         TesterPrintWatermarkRenderer.Apply(logicalSheet, document, printAccess.WatermarkText);
@@ -309,7 +309,7 @@ public sealed class LabelPrintService : ILabelPrintService
                 document.RegionalFormatting,
                 pageRecords =>
                 {
-                    var logicalSheet = _visualFactory.CreateVariableDataSheet(document, targetDpi, diagnosticsEnabled: false, pageRecords);
+                    var logicalSheet = _visualFactory.CreateVariableDataSheet(document, targetDpi, showPaperEdge: false, pageRecords);
                     if (printAccess.RequiresWatermark)
                     {
                         TesterPrintWatermarkRenderer.Apply(logicalSheet, document, printAccess.WatermarkText);
@@ -350,7 +350,7 @@ public sealed class LabelPrintService : ILabelPrintService
         }
 
         counter.StartValue = nextStart;
-        if (counter.RangeMode == CounterRangeMode.FixedRange)
+        if (counter.RangeMode == CounterRangeMode.EndValue)
         {
             counter.EndValue = nextEnd;
         }
@@ -462,9 +462,9 @@ public sealed class LabelPrintService : ILabelPrintService
         if (printJobPlan.SourceMode == PrintJobSourceMode.CurrentLabel)
         {
             var context = new VariableDataRecordContext(
-                zeroBasedIndex: 0,
-                primaryVariables: new Dictionary<string, string>(),
-                resetVariables: null,
+                recordIndex: 0,
+                fields: new Dictionary<string, string>(),
+                variables: null,
                 fieldTypes: null);
             context.ApplyRegionalFormatting(document.RegionalFormatting);
             for (; counterOccurrence < printJobPlan.TotalLabels; counterOccurrence++)

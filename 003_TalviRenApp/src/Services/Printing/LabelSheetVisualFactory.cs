@@ -459,7 +459,7 @@ internal sealed class LabelSheetVisualFactory
         // turned off for output.
         return new ImageObjectVisual(
             imageObject,
-            showPlaceholder: false);
+            showMissingImagePlaceholder: false);
     }
 
     private FrameworkElement CreateLineVisual(LineObject lineObject)
@@ -534,15 +534,15 @@ internal sealed class LabelSheetVisualFactory
     }
 
     /// <summary>
-    /// WPF measures dash and gap lengths in multiples of the stroke thickness, so Dashed means 5
+    /// WPF measures dash and gap lengths in multiples of the stroke thickness, so Dash means 5
     /// thicknesses drawn and 3 skipped whatever the line width; null gives a solid stroke.
     /// </summary>
     private static DoubleCollection? CreateLineDashArray(LabelLineStyle lineStyle)
     {
         return lineStyle switch
         {
-            LabelLineStyle.Dashed => new DoubleCollection { 5, 3 },
-            LabelLineStyle.Dotted => new DoubleCollection { 1, 2 },
+            LabelLineStyle.Dash => new DoubleCollection { 5, 3 },
+            LabelLineStyle.Dot => new DoubleCollection { 1, 2 },
             LabelLineStyle.DashDot => new DoubleCollection { 5, 2, 1, 2 },
             _ => null
         };
@@ -767,7 +767,7 @@ internal sealed class LabelSheetVisualFactory
             new BarcodeVisual(
                 barcodeObject,
                 _barcodeEncoder,
-                scale: Scale,
+                effectiveScale: Scale,
                 targetDpi: targetDpi,
                 recordContext: recordContext)
             {
@@ -870,18 +870,18 @@ internal sealed class LabelSheetVisualFactory
                 TextHorizontalAlignment.Right => System.Windows.TextAlignment.Right,
                 _ => System.Windows.TextAlignment.Left
             },
-            TextWrapping = textObject.Wrapping == TextWrappingMode.On
+            TextWrapping = textObject.Wrapping == TextWrappingMode.Wrap
                 ? System.Windows.TextWrapping.Wrap
                 : System.Windows.TextWrapping.NoWrap,
             TextTrimming =
-                textObject.FitMode == TextFitMode.None &&
-                textObject.Wrapping == TextWrappingMode.Off
+                textObject.FitMode == TextFitMode.Fixed &&
+                textObject.Wrapping == TextWrappingMode.NoWrap
                     ? System.Windows.TextTrimming.CharacterEllipsis
                     : System.Windows.TextTrimming.None,
             HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch,
             VerticalAlignment = textObject.VerticalAlignment switch
             {
-                TextVerticalAlignment.Middle => System.Windows.VerticalAlignment.Center,
+                TextVerticalAlignment.Center => System.Windows.VerticalAlignment.Center,
                 TextVerticalAlignment.Bottom => System.Windows.VerticalAlignment.Bottom,
                 _ => System.Windows.VerticalAlignment.Top
             },
@@ -948,7 +948,7 @@ internal sealed class LabelSheetVisualFactory
         return rotationHost;
     }
     /// <summary>
-    /// The preferred size is used unless the fit mode is ShrinkFont and the text doesn't fit. In
+    /// The preferred size is used unless the fit mode is ShrinkToFit and the text doesn't fit. In
     /// that case the result is the largest fitting size between the minimum and the preferred size,
     /// or the minimum if even that overflows.
     /// </summary>
@@ -974,9 +974,9 @@ internal sealed class LabelSheetVisualFactory
             contentWidthMillimeters,
             contentHeightMillimeters);
 
-        // Any fit mode other than ShrinkFont keeps the preferred size even when the text
+        // Any fit mode other than ShrinkToFit keeps the preferred size even when the text
         // overflows.
-        if (textObject.FitMode == TextFitMode.ShrinkFont &&
+        if (textObject.FitMode == TextFitMode.ShrinkToFit &&
             !measurement.Fits)
         {
             // The minimum is clamped between 1 and the preferred size, so a minimum set above the
@@ -1096,7 +1096,7 @@ internal sealed class LabelSheetVisualFactory
             TextDecorations = textObject.IsUnderline
                 ? System.Windows.TextDecorations.Underline
                 : null,
-            TextWrapping = textObject.Wrapping == TextWrappingMode.On
+            TextWrapping = textObject.Wrapping == TextWrappingMode.Wrap
                 ? System.Windows.TextWrapping.Wrap
                 : System.Windows.TextWrapping.NoWrap,
             TextTrimming = System.Windows.TextTrimming.None
@@ -1114,7 +1114,7 @@ internal sealed class LabelSheetVisualFactory
         // Wrapped text breaks lines at the logical width, so overflow shows up as extra height;
         // unwrapped text gets unlimited width so its full line length is measured.
         var measurementWidth =
-            textObject.Wrapping == TextWrappingMode.On
+            textObject.Wrapping == TextWrappingMode.Wrap
                 ? availableLogicalWidthDips
                 : double.PositiveInfinity;
 
@@ -1184,7 +1184,7 @@ internal sealed class LabelSheetVisualFactory
         bool Fits);
 
     /// <summary>
-    /// The clip always spans the whole label rectangle. Circle inscribes an ellipse in it, so a
+    /// The clip always spans the whole label rectangle. Ellipse inscribes an ellipse in it, so a
     /// non-square label is clipped to an oval, and any shape not listed falls back to a plain
     /// rectangle.
     /// </summary>
@@ -1204,7 +1204,7 @@ internal sealed class LabelSheetVisualFactory
                 Math.Max(0, shapeSettings.CornerRadius * Scale),
                 Math.Max(0, shapeSettings.CornerRadius * Scale)),
 
-            LabelShapeKind.Circle => new EllipseGeometry(rect),
+            LabelShapeKind.Ellipse => new EllipseGeometry(rect),
 
             _ => new RectangleGeometry(rect)
         };
@@ -1229,7 +1229,7 @@ internal sealed class LabelSheetVisualFactory
                 RadiusY = Math.Max(0, shapeSettings.CornerRadius * Scale)
             },
 
-            LabelShapeKind.Circle => new Ellipse
+            LabelShapeKind.Ellipse => new Ellipse
             {
                 Width = width,
                 Height = height
@@ -1250,7 +1250,7 @@ internal sealed class LabelSheetVisualFactory
         shape.SnapsToDevicePixels = false;
 
         // Only the dashed style adds a dash pattern; any other style is drawn solid.
-        if (shapeSettings.OutlineStyle == OutlineLineStyle.Dashed)
+        if (shapeSettings.OutlineStyle == OutlineLineStyle.Dash)
         {
             shape.StrokeDashArray = new DoubleCollection { 5, 3 };
         }

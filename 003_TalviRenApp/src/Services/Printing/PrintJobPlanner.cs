@@ -105,13 +105,13 @@ namespace TalviRen.App.Services.Printing
                 issues.Add(new PrintJobPlanIssue(null, "Select at least one data record to print."));
             }
 
-            if (quantityMode == PrintQuantityMode.FixedQuantity &&
+            if (quantityMode == PrintQuantityMode.Fixed &&
                 (fixedQuantity < 1 || fixedQuantity > 999))
             {
                 issues.Add(new PrintJobPlanIssue(null, "Fixed quantity must be between 1 and 999."));
             }
 
-            if (quantityMode == PrintQuantityMode.FromDataField &&
+            if (quantityMode == PrintQuantityMode.Field &&
                 string.IsNullOrWhiteSpace(quantityFieldName))
             {
                 issues.Add(new PrintJobPlanIssue(null, "Choose the data field that contains the print quantity."));
@@ -132,14 +132,14 @@ namespace TalviRen.App.Services.Printing
             foreach (var record in selectedRecords)
             {
                 int recordQuantity;
-                if (quantityMode == PrintQuantityMode.FixedQuantity)
+                if (quantityMode == PrintQuantityMode.Fixed)
                 {
                     recordQuantity = fixedQuantity;
                 }
                 else
                 {
                     // The null-forgiving operator relies on the earlier check, which rejected a
-                    // blank field name in FromDataField mode.
+                    // blank field name in Field mode.
                     var quantityResolution = ResolveRecordQuantity(record.Record, quantityFieldName!, documentCulture);
                     if (!quantityResolution.Success)
                     {
@@ -230,7 +230,7 @@ namespace TalviRen.App.Services.Printing
         }
 
         /// <summary>
-        /// Tries each culture in turn and stops at the first one that parses. Number and currency
+        /// Tries each culture in turn and stops at the first one that parses. Integer and decimal
         /// fields try the current culture first; other fields try the document culture first. A
         /// parse that yields a fraction fails at once without trying later cultures. With a
         /// document culture that uses a comma as decimal separator, "2,5" in a text field is
@@ -244,7 +244,7 @@ namespace TalviRen.App.Services.Printing
         {
             CultureInfo[] cultures = fieldType switch
             {
-                DataFieldType.Number or DataFieldType.Currency => new[]
+                DataFieldType.Integer or DataFieldType.Decimal => new[]
                 {
                     CultureInfo.CurrentCulture,
                     CultureInfo.InvariantCulture,

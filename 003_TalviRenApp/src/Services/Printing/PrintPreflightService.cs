@@ -219,7 +219,7 @@ public static class PrintPreflightService
                     FontWeight = item.IsBold ? FontWeights.Bold : FontWeights.Normal,
                     FontStyle = item.IsItalic ? FontStyles.Italic : FontStyles.Normal,
                     TextDecorations = item.IsUnderline ? TextDecorations.Underline : null,
-                    TextWrapping = item.Wrapping == TextWrappingMode.Width
+                    TextWrapping = item.Wrapping == TextWrappingMode.Wrap
                         ? TextWrapping.Wrap
                         : TextWrapping.NoWrap,
                     TextTrimming = TextTrimming.None
@@ -227,7 +227,7 @@ public static class PrintPreflightService
 
                 // Without wrapping the width is unbounded, so the TextBlock reports its natural
                 // single-line width.
-                var constrainedWidth = item.Wrapping == TextWrappingMode.Width
+                var constrainedWidth = item.Wrapping == TextWrappingMode.Wrap
                     ? measureWidth
                     : double.PositiveInfinity;
 

@@ -215,7 +215,7 @@ internal static class TesterPrintWatermarkRenderer
                     Math.Max(0d, document.Shape.CornerRadius * Scale),
                     Math.Max(0d, document.Shape.CornerRadius * Scale)),
 
-            TalviRen.Core.Configuration.LabelShapeKind.Oval =>
+            TalviRen.Core.Configuration.LabelShapeKind.Ellipse =>
                 new EllipseGeometry(bounds),
 
             _ =>

@@ -190,11 +190,11 @@ internal sealed class VariableDataPrintDocumentPaginator : DocumentPaginator
 
     private static RecordSpan[] BuildSpans(PrintJobPlan printJobPlan, RegionalFormatSettings regionalFormatting)
     {
-        // Manual mode prints one blank record, formatted for the region, as a single span covering
-        // every label. Each copy can then differ only through the counter.
-        if (printJobPlan.SourceMode == PrintJobSourceMode.ManualSingleLabel)
+        // A current-label job prints one blank record, formatted for the region, as a single span
+        // covering every label. Each copy can then differ only through the counter.
+        if (printJobPlan.SourceMode == PrintJobSourceMode.CurrentLabel)
         {
-            VariableDataRecordContext manualRecord = new(0, new Dictionary<string, string>(), values: null, fieldTypes: null);
+            VariableDataRecordContext manualRecord = new(0, new Dictionary<string, string>(), variables: null, fieldTypes: null);
             manualRecord.ApplyRegionalFormatting(regionalFormatting);
             return
             [
