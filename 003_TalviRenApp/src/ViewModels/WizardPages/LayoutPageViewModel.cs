@@ -48,9 +48,9 @@ public sealed class LayoutPageViewModel : INotifyPropertyChanged
 
         SizingModes = new ObservableCollection<LayoutSizingMode>
         {
-            LayoutSizingMode.FitTemplateToPaper,
-            LayoutSizingMode.DistributeGap,
-            LayoutSizingMode.ManualTemplateAndGap
+            LayoutSizingMode.FitLabelsToPage,
+            LayoutSizingMode.DistributeGaps,
+            LayoutSizingMode.FullyManual
         };
 
         // The first recalculation fills in computed sizes, validation and the preview before the
@@ -83,26 +83,26 @@ public sealed class LayoutPageViewModel : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// In FitTemplateToPaper the label size is computed, and in DistributeGap the gaps are
+    /// In FitLabelsToPage the label size is computed, and in DistributeGaps the gaps are
     /// computed; a field is editable only where it is not computed.
     /// </summary>
     public bool IsTemplateSizeEditable =>
         SizingMode is
-            LayoutSizingMode.DistributeGap or
-            LayoutSizingMode.ManualTemplateAndGap;
+            LayoutSizingMode.DistributeGaps or
+            LayoutSizingMode.FullyManual;
 
     public bool IsGapEditable =>
         SizingMode is
-            LayoutSizingMode.FitTemplateToPaper or
-            LayoutSizingMode.ManualTemplateAndGap;
+            LayoutSizingMode.FitLabelsToPage or
+            LayoutSizingMode.FullyManual;
 
     public string SizingModeDescription => SizingMode switch
     {
-        LayoutSizingMode.FitTemplateToPaper =>
+        LayoutSizingMode.FitLabelsToPage =>
             UiLanguageService.GetString("Wizard_LayoutSizing_Fit_Description"),
-        LayoutSizingMode.DistributeGap =>
+        LayoutSizingMode.DistributeGaps =>
             UiLanguageService.GetString("Wizard_LayoutSizing_Distribute_Description"),
-        LayoutSizingMode.ManualTemplateAndGap =>
+        LayoutSizingMode.FullyManual =>
             UiLanguageService.GetString("Wizard_LayoutSizing_Manual_Description"),
         _ => UiLanguageService.GetString(string.Empty)
     };
@@ -317,12 +317,12 @@ public sealed class LayoutPageViewModel : INotifyPropertyChanged
                 return UiLanguageService.GetString("Wizard_Layout_LabelSizePositive");
 
             // Gaps that are slightly negative, within the tolerance, are accepted. In
-            // DistributeGap a negative gap means the labels take more room than the paper offers,
+            // DistributeGaps a negative gap means the labels take more room than the paper offers,
             // so the labels-too-large message is shown instead.
             if (HorizontalGap < -Tolerance ||
                 VerticalGap < -Tolerance)
             {
-                if (SizingMode == LayoutSizingMode.DistributeGap)
+                if (SizingMode == LayoutSizingMode.DistributeGaps)
                     return UiLanguageService.GetString("Wizard_Layout_LabelsTooLarge");
 
                 return UiLanguageService.GetString("Wizard_Layout_GapsNonNegative");
@@ -401,15 +401,15 @@ public sealed class LayoutPageViewModel : INotifyPropertyChanged
         {
             switch (SizingMode)
             {
-                case LayoutSizingMode.FitTemplateToPaper:
+                case LayoutSizingMode.FitLabelsToPage:
                     CalculateTemplateSize();
                     break;
 
-                case LayoutSizingMode.DistributeGap:
+                case LayoutSizingMode.DistributeGaps:
                     CalculateDistributedGaps();
                     break;
 
-                case LayoutSizingMode.ManualTemplateAndGap:
+                case LayoutSizingMode.FullyManual:
                     break;
 
                 default:

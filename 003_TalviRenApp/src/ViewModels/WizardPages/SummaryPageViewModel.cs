@@ -109,9 +109,9 @@ public sealed class SummaryPageViewModel : INotifyPropertyChanged
             // Any sizing mode not listed here falls back to the manual-size text.
             return TalviRen.App.Services.Localization.UiLanguageService.GetString(Layout.SizingMode switch
             {
-                LayoutSizingMode.FitToPaper => "Summary_LayoutFit",
-                LayoutSizingMode.DistributeByDefinedSize => "Summary_LayoutDistribute",
-                LayoutSizingMode.ManualSize => "Summary_LayoutManual",
+                LayoutSizingMode.FitLabelsToPage => "Summary_LayoutFit",
+                LayoutSizingMode.DistributeGaps => "Summary_LayoutDistribute",
+                LayoutSizingMode.FullyManual => "Summary_LayoutManual",
                 _ => "Summary_LayoutManual"
             });
         }

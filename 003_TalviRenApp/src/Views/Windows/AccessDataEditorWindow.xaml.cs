@@ -53,7 +53,7 @@ namespace TalviRen.App.Views.Windows
             // data source fails at construction and no window is shown.
             var dataSource = document.VariableData?.DataSource ?? throw new InvalidOperationException("This label document is not connected to a data source.");
 
-            if (dataSource.Kind != DataSourceKind.AccessTable)
+            if (dataSource.Kind != DataSourceKind.Access)
             {
                 throw new NotSupportedException("The Access Data Editor supports Microsoft Access data sources only.");
             }

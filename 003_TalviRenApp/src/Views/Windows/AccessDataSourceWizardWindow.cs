@@ -64,7 +64,7 @@ public partial class AccessDataSourceWizardWindow : Window
         var existing = _document.VariableData?.DataSource;
         // Only an existing Access source is reopened. Any other kind, or no source, leaves the
         // wizard blank.
-        if (existing == null || existing.Kind != DataSourceKind.AccessDatabase)
+        if (existing == null || existing.Kind != DataSourceKind.Access)
         {
             return;
         }
@@ -304,7 +304,7 @@ public partial class AccessDataSourceWizardWindow : Window
         // part of the definition.
         DataSourceDefinition = new DataSourceDefinition
         {
-            Kind = DataSourceKind.AccessDatabase,
+            Kind = DataSourceKind.Access,
             DisplayName = Path.GetFileName(filePath),
             SourcePath = storedPath,
             PathMode = pathMode,

@@ -458,7 +458,7 @@ public partial class DataSourceManagerWindow
     {
         // For SQL, the display prefers the session's source path. It falls back to the connection
         // reference, then to a dash.
-        if (source.Kind == DataSourceKind.Sql)
+        if (source.Kind == DataSourceKind.SqlServer)
         {
             return _session?.SourcePath ?? (string.IsNullOrWhiteSpace(source.ConnectionReference) ? "—" : source.ConnectionReference!);
         }
@@ -491,7 +491,7 @@ public partial class DataSourceManagerWindow
 
         if (source.IsFileBased)
         {
-            details.Add(source.PathMode == DataSourcePathMode.DocumentRelative
+            details.Add(source.PathMode == DataSourcePathMode.RelativeToDocument
                 ? (_vietnamese ? "Đường dẫn lưu tương đối theo tài liệu." : "Path is stored relative to the document.")
                 : (_vietnamese ? "Đường dẫn lưu tuyệt đối." : "Path is stored as an absolute path."));
         }
@@ -587,7 +587,7 @@ public partial class DataSourceManagerWindow
     /// </summary>
     private static IEnumerable<string> GetReferencedFieldNames(ObjectValueBinding binding)
     {
-        if (binding.SourceKind == ValueSourceKind.DataField)
+        if (binding.SourceKind == ValueSourceKind.Field)
         {
             if (!string.IsNullOrWhiteSpace(binding.FieldName))
             {
@@ -709,7 +709,7 @@ public partial class DataSourceManagerWindow
             DataSourceKind.Csv => "CSV",
             DataSourceKind.Text => "Text",
             DataSourceKind.Access => "Microsoft Access",
-            DataSourceKind.Sql => "SQL Server",
+            DataSourceKind.SqlServer => "SQL Server",
             _ => kind.ToString()
         };
     }
@@ -721,7 +721,7 @@ public partial class DataSourceManagerWindow
     {
         return type switch
         {
-            DataFieldType.String => _vietnamese ? "Văn bản" : "Text",
+            DataFieldType.Text => _vietnamese ? "Văn bản" : "Text",
             DataFieldType.Integer => _vietnamese ? "Số nguyên" : "Integer",
             DataFieldType.Decimal => _vietnamese ? "Số thập phân" : "Decimal",
             DataFieldType.Boolean => "Boolean",

@@ -80,7 +80,7 @@ public partial class DataSourceWizardWindow : Window
     {
         DataSourceDefinition? existing = _document.VariableData?.DataSource;
 
-        if (existing?.Kind != DataSourceKind.ExcelWorkbook)
+        if (existing?.Kind != DataSourceKind.Excel)
         {
             return;
         }
@@ -373,7 +373,7 @@ public partial class DataSourceWizardWindow : Window
 
         DataSourceDefinition = new DataSourceDefinition
         {
-            Kind = DataSourceKind.ExcelWorkbook,
+            Kind = DataSourceKind.Excel,
             DisplayName = Path.GetFileName(filePath),
             SourcePath = storedPath,
             PathMode = pathMode,

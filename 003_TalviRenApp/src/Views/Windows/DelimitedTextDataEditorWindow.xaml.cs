@@ -434,7 +434,7 @@ public partial class DelimitedTextDataEditorWindow : Window
             ?? DataGrid.CurrentColumn.Header?.ToString()
             ?? "Field";
 
-        var fieldType = GetFieldTypeText(field?.FieldType ?? DataFieldType.Unspecified);
+        var fieldType = GetFieldTypeText(field?.FieldType ?? DataFieldType.Unknown);
 
         CellInfoText.Text =
             "Record " +
@@ -841,10 +841,10 @@ public partial class DelimitedTextDataEditorWindow : Window
                 }
 
                 // The field type comes from the definition whose ordinal equals the table column
-                // index, or Unspecified when none matches.
+                // index, or Unknown when none matches.
                 var fieldType = _editableData.Fields
                     .FirstOrDefault(field => field.Ordinal == columnIndex)
-                    ?.FieldType ?? DataFieldType.Unspecified;
+                    ?.FieldType ?? DataFieldType.Unknown;
 
                 edits.Add(new DelimitedTextCellEdit(
                     recordNumber,

@@ -76,7 +76,7 @@ public partial class DelimitedTextDataSourceWizardWindow : System.Windows.Window
 
         // When existing is null, existing?.Kind is null, which also matches this pattern, so a
         // document without a data source or with a different kind skips the prefill.
-        if (existing?.Kind is not DataSourceKind.CsvFile and not DataSourceKind.TextFile)
+        if (existing?.Kind is not DataSourceKind.Csv and not DataSourceKind.Text)
         {
             return;
         }
@@ -300,10 +300,10 @@ public partial class DelimitedTextDataSourceWizardWindow : System.Windows.Window
         string filePath = SourceFilePathTextBox.Text;
         (string storedPath, DataSourcePathMode pathMode) = DataSourcePathResolver.CreateStoredPath(_document, filePath);
         // The kind follows the extension alone, ignoring case. For example, "data.CSV" gives
-        // CsvFile, while "data.tsv" and "data.txt" give TextFile.
+        // Csv, while "data.tsv" and "data.txt" give Text.
         DataSourceKind kind = string.Equals(Path.GetExtension(filePath), ".csv", StringComparison.OrdinalIgnoreCase)
-            ? DataSourceKind.CsvFile
-            : DataSourceKind.TextFile;
+            ? DataSourceKind.Csv
+            : DataSourceKind.Text;
 
         DataSourceDefinition = new DataSourceDefinition
         {
@@ -524,7 +524,7 @@ public partial class DelimitedTextDataSourceWizardWindow : System.Windows.Window
         // The order matters: the constructor selects index 0, so Automatic must stay first.
         return new[]
         {
-            new EnumDisplayOption<DelimitedTextEncodingKind>(DelimitedTextEncodingKind.Automatic, "Auto detect"),
+            new EnumDisplayOption<DelimitedTextEncodingKind>(DelimitedTextEncodingKind.Auto, "Auto detect"),
             new EnumDisplayOption<DelimitedTextEncodingKind>(DelimitedTextEncodingKind.Utf8, "UTF-8"),
             new EnumDisplayOption<DelimitedTextEncodingKind>(
                 DelimitedTextEncodingKind.Utf16LittleEndian,
@@ -542,7 +542,7 @@ public partial class DelimitedTextDataSourceWizardWindow : System.Windows.Window
         return new[]
         {
             new EnumDisplayOption<DelimitedTextDelimiterKind>(
-                DelimitedTextDelimiterKind.Automatic,
+                DelimitedTextDelimiterKind.Auto,
                 "Auto detect"),
             new EnumDisplayOption<DelimitedTextDelimiterKind>(
                 DelimitedTextDelimiterKind.Comma,

@@ -57,7 +57,7 @@ public partial class ExcelDataEditorWindow : Window
         _dataSource = document.VariableData?.DataSource
             ?? throw new InvalidOperationException("This label document is not connected to a data source.");
 
-        if (_dataSource.Kind != DataSourceKind.ExcelWorkbook)
+        if (_dataSource.Kind != DataSourceKind.Excel)
         {
             throw new NotSupportedException("The D3 Data Editor currently supports Excel data sources only.");
         }
@@ -353,7 +353,7 @@ public partial class ExcelDataEditorWindow : Window
 
     /// <summary>
     /// Assumes a field's Ordinal equals the DataTable column ordinal. The header text and
-    /// Unspecified are used when no field matches.
+    /// Unknown are used when no field matches.
     /// </summary>
     private void UpdateCurrentCellInfo()
     {
@@ -376,7 +376,7 @@ public partial class ExcelDataEditorWindow : Window
             new ExcelCellCoordinate(sourceRowNumber, columnIndex));
 
         var fieldName = field?.DisplayName ?? DataGrid.CurrentColumn.Header?.ToString() ?? "Field";
-        var fieldType = GetFieldTypeText(field?.FieldType ?? DataFieldType.Unspecified);
+        var fieldType = GetFieldTypeText(field?.FieldType ?? DataFieldType.Unknown);
 
         CellInfoText.Text = $"{GetCellReference(columnIndex, sourceRowNumber)}  ·  {fieldName}  ·  {fieldType}"
             + (isReadOnly ? "  ·  Formula / read-only" : string.Empty);
@@ -754,7 +754,7 @@ public partial class ExcelDataEditorWindow : Window
                 }
 
                 var fieldType = _editableData.Fields.FirstOrDefault(field => field.Ordinal == columnIndex)?.FieldType
-                    ?? DataFieldType.Unspecified;
+                    ?? DataFieldType.Unknown;
 
                 edits.Add(new ExcelCellEdit(rowNumber, columnIndex, currentValue, fieldType));
             }

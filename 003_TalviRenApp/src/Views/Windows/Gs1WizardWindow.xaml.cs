@@ -399,7 +399,7 @@ public partial class Gs1WizardWindow : Window
             Expression = row.Expression ?? string.Empty,
             FallbackValue = string.Empty,
             PreviewValue = string.Empty,
-            FormatKind = string.IsNullOrWhiteSpace(row.CustomFormat) ? DataValueFormatKind.None : DataValueFormatKind.Custom,
+            FormatKind = string.IsNullOrWhiteSpace(row.CustomFormat) ? DataValueFormatKind.General : DataValueFormatKind.Custom,
             CustomFormat = row.CustomFormat?.Trim() ?? string.Empty
         };
 

@@ -45,7 +45,7 @@ public partial class PageSetupWindow : Window
 
         IPrinterService printerService = new PrinterService();
         // When DesignOnly is set, ValidatePrinter skips every printer check.
-        _printerViewModel = new PrinterPageViewModel(_workingDefinition, printerService, allowDesignOnly: true);
+        _printerViewModel = new PrinterPageViewModel(_workingDefinition, printerService, preserveExistingSettingsOnInitialLoad: true);
         _paperViewModel = new PaperPageViewModel(_workingDefinition, printerService);
         _layoutViewModel = new LayoutPageViewModel(_workingDefinition);
         _shapeViewModel = new ShapePageViewModel(_workingDefinition);

@@ -1340,7 +1340,7 @@ public partial class PrintPreviewWindow : Window
 
         var rangeMode = CounterEndValueRadioButton.IsChecked == true
             ? CounterRangeMode.EndValue
-            : CounterRangeMode.PrintQuantity;
+            : CounterRangeMode.PrintJobQuantity;
         if (counter.RangeMode != rangeMode)
         {
             counter.RangeMode = rangeMode;
@@ -1527,10 +1527,10 @@ public partial class PrintPreviewWindow : Window
         }
 
         var effectiveMode = DataRecordsRadioButton.IsChecked == true
-            ? CounterRangeMode.PrintQuantity
+            ? CounterRangeMode.PrintJobQuantity
             : CounterEndValueRadioButton.IsChecked == true
                 ? CounterRangeMode.EndValue
-                : CounterRangeMode.PrintQuantity;
+                : CounterRangeMode.PrintJobQuantity;
 
         if (!TryCreateCounterCandidate(effectiveMode, out var candidate, out message))
         {
@@ -2130,7 +2130,7 @@ public partial class PrintPreviewWindow : Window
         _isUpdatingPrintJobControls = true;
         try
         {
-            if (policy.Mode == PrintQuantityMode.PerRecordField && _variableDataSession?.Fields.Count > 0)
+            if (policy.Mode == PrintQuantityMode.Field && _variableDataSession?.Fields.Count > 0)
             {
                 FieldQuantityRadioButton.IsChecked = true;
                 if (!string.IsNullOrWhiteSpace(policy.FieldName))
@@ -2193,8 +2193,8 @@ public partial class PrintPreviewWindow : Window
         if (DataRecordsRadioButton.IsChecked == true)
         {
             var mode = FieldQuantityRadioButton.IsChecked == true
-                ? PrintQuantityMode.PerRecordField
-                : PrintQuantityMode.FixedQuantity;
+                ? PrintQuantityMode.Field
+                : PrintQuantityMode.Fixed;
             if (policy.Mode != mode)
             {
                 policy.Mode = mode;
@@ -2250,13 +2250,13 @@ public partial class PrintPreviewWindow : Window
 
         var dataMode = DataRecordsRadioButton.IsChecked == true && _variableDataSession is not null;
         var quantityMode = dataMode && FieldQuantityRadioButton.IsChecked == true
-            ? PrintQuantityMode.PerRecordField
-            : PrintQuantityMode.FixedQuantity;
+            ? PrintQuantityMode.Field
+            : PrintQuantityMode.Fixed;
 
         var strictFixedQuantity = true;
         // Per-record field quantities ignore the copies box, so its text is checked only when
         // copies decide the count.
-        var previewCopiesCurrentLabel = !dataMode || quantityMode == PrintQuantityMode.FixedQuantity;
+        var previewCopiesCurrentLabel = !dataMode || quantityMode == PrintQuantityMode.Fixed;
         var fixedQuantity = 1;
         if (previewCopiesCurrentLabel && !TryGetStrictFixedQuantity(out fixedQuantity))
         {
@@ -2384,10 +2384,10 @@ public partial class PrintPreviewWindow : Window
     {
         value = string.Empty;
         var candidateMode = DataRecordsRadioButton.IsChecked == true
-            ? CounterRangeMode.PrintQuantity
+            ? CounterRangeMode.PrintJobQuantity
             : CounterEndValueRadioButton.IsChecked == true
                 ? CounterRangeMode.EndValue
-                : CounterRangeMode.PrintQuantity;
+                : CounterRangeMode.PrintJobQuantity;
         if (!TryCreateCounterCandidate(candidateMode, out var counter, out _) ||
             !counter.TryGetNextRangeAfterPrint(plan.TotalLabels, out var nextStartValue, out _))
         {
@@ -2395,7 +2395,7 @@ public partial class PrintPreviewWindow : Window
         }
 
         counter.StartValue = nextStartValue;
-        counter.RangeMode = CounterRangeMode.PrintQuantity;
+        counter.RangeMode = CounterRangeMode.PrintJobQuantity;
         return counter.TryFormatValueAt(0, out value);
     }
 

@@ -1,0 +1,29 @@
+/*
+ * An ICommand over two delegates. CanExecuteChanged is routed through CommandManager.RequerySuggested,
+ * so CommandManager.InvalidateRequerySuggested makes bound controls ask CanExecute again.
+ */
+using System.Windows.Input;
+
+namespace TalviRen.App.Commands;
+
+public sealed class RelayCommand : ICommand
+{
+    private readonly Action<object?> _execute;
+    private readonly Func<object?, bool>? _canExecute;
+
+    public RelayCommand(Action<object?> execute, Func<object?, bool>? canExecute = null)
+    {
+        _execute = execute ?? throw new ArgumentNullException(nameof(execute));
+        _canExecute = canExecute;
+    }
+
+    public event EventHandler? CanExecuteChanged
+    {
+        add => CommandManager.RequerySuggested += value;
+        remove => CommandManager.RequerySuggested -= value;
+    }
+
+    public bool CanExecute(object? parameter) => _canExecute?.Invoke(parameter) ?? true;
+
+    public void Execute(object? parameter) => _execute(parameter);
+}
