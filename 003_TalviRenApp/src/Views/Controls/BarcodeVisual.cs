@@ -9,6 +9,9 @@
  * are millimetres multiplied by _effectiveScale to give device-independent units.
  */
 using System.Globalization;
+using System.IO;
+using System.Windows;
+using System.Windows.Media;
 using TalviRen.Barcode;
 using TalviRen.Core.Models;
 
@@ -216,14 +219,14 @@ internal sealed class BarcodeVisual : FrameworkElement
         int renderedHeight = matrix.Height + (verticalQuietZone * 2);
 
         double moduleSize;
-        if (_barcodeObject.SizingMode == BarcodeSizingMode.FixedPrinterModule)
+        if (_barcodeObject.SizingMode == BarcodeSizingMode.FixedPrinterDots)
         {
             // Converts whole printer dots to millimetres and then to DIPs. For example, 2 dots at
             // 203 dpi is about 0.2502 mm, or about 1.001 DIP at 4 DIP/mm.
             int dpi = _targetDpi is > 0 ? _targetDpi.Value : 203;
             moduleSize = Math.Max(1, _barcodeObject.PrinterModuleDots) * MillimetersPerInch / dpi * _effectiveScale;
         }
-        else if (_barcodeObject.SizingMode == BarcodeSizingMode.FixedModuleSize)
+        else if (_barcodeObject.SizingMode == BarcodeSizingMode.FixedModule)
         {
             // Fixed module width has a 0.01-DIP floor, so a zero or negative setting still gives a
             // drawable module.
@@ -252,11 +255,11 @@ internal sealed class BarcodeVisual : FrameworkElement
 
         // Fixed-dot sizing is already a whole number of dots; the other modes are snapped here
         // only when a printer DPI is known.
-        if (_targetDpi is > 0 && _barcodeObject.SizingMode != BarcodeSizingMode.FixedPrinterModule)
+        if (_targetDpi is > 0 && _barcodeObject.SizingMode != BarcodeSizingMode.FixedPrinterDots)
         {
             // Fit mode rounds down so the snapped barcode can never outgrow the area that produced
             // it; fixed module width rounds to the nearest dot.
-            moduleSize = QuantizeModuleSizeForPrinter(moduleSize, _barcodeObject.SizingMode == BarcodeSizingMode.Fit);
+            moduleSize = QuantizeModuleSizeForPrinter(moduleSize, _barcodeObject.SizingMode == BarcodeSizingMode.AutoFit);
             if (moduleSize <= 0d)
             {
                 return BarcodeLayout.Invalid("The barcode module is smaller than one printer dot.");
@@ -269,7 +272,7 @@ internal sealed class BarcodeVisual : FrameworkElement
         double renderedMatrixHeight = capabilities.IsTwoDimensional
             ? renderedHeight * moduleSize
             : barcodeArea.Height;
-        bool fixedSize = _barcodeObject.SizingMode is BarcodeSizingMode.FixedModuleSize or BarcodeSizingMode.FixedPrinterModule;
+        bool fixedSize = _barcodeObject.SizingMode is BarcodeSizingMode.FixedModule or BarcodeSizingMode.FixedPrinterDots;
         // Only fixed sizes can overflow, since Fit sizes were derived from the area. The 0.001
         // tolerance absorbs floating-point noise at an exact fit.
         if (fixedSize && (renderedMatrixWidth > barcodeArea.Width + 0.001d || renderedMatrixHeight > barcodeArea.Height + 0.001d))
@@ -598,7 +601,7 @@ internal sealed class BarcodeVisual : FrameworkElement
         // Normalization may append a check digit, so data entered without one still qualifies for
         // the retail layout. The plain-line fallback below prints the original text unchanged.
         string normalizedText = NormalizeRetailText(_barcodeObject.Symbology, text);
-        if (_barcodeObject.HumanReadableContentMode == BarcodeHumanReadableContentMode.Automatic
+        if (_barcodeObject.HumanReadableContentMode == BarcodeHumanReadableContentMode.EncodedData
             && _barcodeObject.Symbology == BarcodeSymbology.Ean13
             && normalizedText.Length == 13)
         {
@@ -613,7 +616,7 @@ internal sealed class BarcodeVisual : FrameworkElement
             return;
         }
 
-        if (_barcodeObject.HumanReadableContentMode == BarcodeHumanReadableContentMode.Automatic
+        if (_barcodeObject.HumanReadableContentMode == BarcodeHumanReadableContentMode.EncodedData
             && _barcodeObject.Symbology == BarcodeSymbology.Ean8
             && normalizedText.Length == 8)
         {
@@ -628,7 +631,7 @@ internal sealed class BarcodeVisual : FrameworkElement
             return;
         }
 
-        if (_barcodeObject.HumanReadableContentMode == BarcodeHumanReadableContentMode.Automatic
+        if (_barcodeObject.HumanReadableContentMode == BarcodeHumanReadableContentMode.EncodedData
             && _barcodeObject.Symbology == BarcodeSymbology.UpcA
             && normalizedText.Length == 12)
         {
@@ -652,7 +655,7 @@ internal sealed class BarcodeVisual : FrameworkElement
             _barcodeObject.HumanReadableAlignment,
             verticalOffset: 0d,
             clipBounds: null,
-            fitToWidth: _barcodeObject.HumanReadableFitMode == BarcodeHumanReadableFitMode.FitToWidth);
+            fitToWidth: _barcodeObject.HumanReadableFitMode == BarcodeHumanReadableFitMode.AutoFit);
     }
 
     /// <summary>
@@ -689,7 +692,7 @@ internal sealed class BarcodeVisual : FrameworkElement
         string rightDigits = text.Substring(7, 6);
         // In fit mode both halves share the smaller fitted size, so the two six-digit groups
         // always match; the leading digit reuses that size.
-        double segmentFontSize = _barcodeObject.HumanReadableFitMode == BarcodeHumanReadableFitMode.FitToWidth
+        double segmentFontSize = _barcodeObject.HumanReadableFitMode == BarcodeHumanReadableFitMode.AutoFit
             ? CalculateSharedFittedFontSize(foregroundBrush, fontSize, (leftDigits, leftArea), (rightDigits, rightArea))
             : Math.Max(0.1d, fontSize);
 
@@ -768,7 +771,7 @@ internal sealed class BarcodeVisual : FrameworkElement
 
         string leftDigits = text.Substring(1, 5);
         string rightDigits = text.Substring(6, 5);
-        double segmentFontSize = _barcodeObject.HumanReadableFitMode == BarcodeHumanReadableFitMode.FitToWidth
+        double segmentFontSize = _barcodeObject.HumanReadableFitMode == BarcodeHumanReadableFitMode.AutoFit
             ? CalculateSharedFittedFontSize(foregroundBrush, fontSize, (leftDigits, leftArea), (rightDigits, rightArea))
             : Math.Max(0.1d, fontSize);
 
@@ -835,7 +838,7 @@ internal sealed class BarcodeVisual : FrameworkElement
         Rect rightArea = new(barcodeContentLeft + (36d * moduleSize), textArea.Top, 28d * moduleSize, textArea.Height);
         string leftDigits = text[..4];
         string rightDigits = text[4..];
-        double segmentFontSize = _barcodeObject.HumanReadableFitMode == BarcodeHumanReadableFitMode.FitToWidth
+        double segmentFontSize = _barcodeObject.HumanReadableFitMode == BarcodeHumanReadableFitMode.AutoFit
             ? CalculateSharedFittedFontSize(foregroundBrush, fontSize, (leftDigits, leftArea), (rightDigits, rightArea))
             : Math.Max(0.1d, fontSize);
         DrawSpacedText(
@@ -1052,7 +1055,7 @@ internal sealed class BarcodeVisual : FrameworkElement
         return showText
             && barcodeObject.ExtendGuardBars
             && barcodeObject.HumanReadablePosition == BarcodeHumanReadablePosition.Below
-            && barcodeObject.HumanReadableContentMode == BarcodeHumanReadableContentMode.Automatic
+            && barcodeObject.HumanReadableContentMode == BarcodeHumanReadableContentMode.EncodedData
             && barcodeObject.Symbology is BarcodeSymbology.Ean13 or BarcodeSymbology.Ean8 or BarcodeSymbology.UpcA;
     }
 
@@ -1128,7 +1131,7 @@ internal sealed class BarcodeVisual : FrameworkElement
     /// </summary>
     private static string GetHumanReadableText(BarcodeObject barcodeObject, string resolvedData, TalviRen.Core.Data.VariableDataRecordContext? recordContext)
     {
-        if (barcodeObject.HumanReadableContentMode == BarcodeHumanReadableContentMode.Custom)
+        if (barcodeObject.HumanReadableContentMode == BarcodeHumanReadableContentMode.CustomText)
         {
             return barcodeObject.HumanReadableText ?? string.Empty;
         }

@@ -12,17 +12,14 @@ using System.Linq;
 using TalviRen.Barcode;
 using TalviRen.Core.Data;
 using TalviRen.Core.Documents;
-using TalviRen.Core.Imaging;
-using TalviRen.Core.IO;
 using TalviRen.Core.Models;
-using TalviRen.Core.Resources;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using TalviRen.App.Editing;
+using TalviRen.App.ViewModels;
 using TalviRen.App.Services;
-using ModelTextBox = TalviRen.Core.Models.TextBox;
 using Shapes = System.Windows.Shapes;
 using WpfPoint = System.Windows.Point;
 using WpfColors = System.Windows.Media.Colors;
@@ -355,7 +352,7 @@ public partial class DesignSurfaceControl : UserControl
     /// </summary>
     public bool SetPrimaryBarcodeShowQrLogo(bool showLogo)
     {
-        if (Document is null || PrimaryObject as BarcodeObject is not { } barcode || barcode.Symbology != BarcodeSymbology.QRCode || barcode.ShowQrLogo == showLogo)
+        if (Document is null || PrimaryObject as BarcodeObject is not { } barcode || barcode.Symbology != BarcodeSymbology.QrCode || barcode.ShowQrLogo == showLogo)
         {
             return false;
         }
@@ -371,7 +368,7 @@ public partial class DesignSurfaceControl : UserControl
     /// </summary>
     public bool SetPrimaryBarcodeQrLogoImage(string? fileName, string? mimeType, string dataBase64)
     {
-        if (Document is null || PrimaryObject as BarcodeObject is not { } barcode || barcode.Symbology != BarcodeSymbology.QRCode || string.IsNullOrWhiteSpace(dataBase64))
+        if (Document is null || PrimaryObject as BarcodeObject is not { } barcode || barcode.Symbology != BarcodeSymbology.QrCode || string.IsNullOrWhiteSpace(dataBase64))
         {
             return false;
         }
@@ -381,7 +378,7 @@ public partial class DesignSurfaceControl : UserControl
         barcode.QrLogoMimeType = mimeType ?? string.Empty;
         barcode.QrLogoDataBase64 = dataBase64;
         barcode.ShowQrLogo = true;
-        barcode.ErrorCorrectionLevel = BarcodeErrorCorrectionLevel.H;
+        barcode.ErrorCorrectionLevel = BarcodeErrorCorrectionLevel.High;
         return CommitHistoryEdit(old, barcode.Name + " center logo changed.");
     }
 
@@ -406,7 +403,7 @@ public partial class DesignSurfaceControl : UserControl
 
     public bool SetPrimaryBarcodeQrLogoSizePercent(double value)
     {
-        if (Document is null || PrimaryObject as BarcodeObject is not { } barcode || barcode.Symbology != BarcodeSymbology.QRCode)
+        if (Document is null || PrimaryObject as BarcodeObject is not { } barcode || barcode.Symbology != BarcodeSymbology.QrCode)
         {
             return false;
         }
@@ -425,7 +422,7 @@ public partial class DesignSurfaceControl : UserControl
 
     public bool SetPrimaryBarcodeQrLogoBackgroundEnabled(bool enabled)
     {
-        if (Document is null || PrimaryObject as BarcodeObject is not { } barcode || barcode.Symbology != BarcodeSymbology.QRCode || barcode.QrLogoBackgroundEnabled == enabled)
+        if (Document is null || PrimaryObject as BarcodeObject is not { } barcode || barcode.Symbology != BarcodeSymbology.QrCode || barcode.QrLogoBackgroundEnabled == enabled)
         {
             return false;
         }
@@ -593,7 +590,7 @@ public partial class DesignSurfaceControl : UserControl
     {
         // Falls back to 203 when there is no document or its printer resolution is zero or
         // negative.
-        return Document?.Printer.ResolutionDpi is > 0 ? Document.Printer.ResolutionDpi : 203;
+        return Document?.Printer.ResolutionDpi is > 0 ? Document.Printer.ResolutionDpi.Value : 203;
     }
 
     /// <summary>
@@ -655,11 +652,11 @@ public partial class DesignSurfaceControl : UserControl
         // The module size is also written into the field that matches the sizing mode.
         // PredefinedTarget stores it in millimetres: the dot count is multiplied by
         // MillimetersPerInch and divided by the DPI. Other modes change only the size.
-        if (barcodeObject.SizingMode == BarcodeSizingMode.PrinterDots)
+        if (barcodeObject.SizingMode == BarcodeSizingMode.FixedPrinterDots)
         {
             barcodeObject.PrinterModuleDots = targetDots;
         }
-        else if (barcodeObject.SizingMode == BarcodeSizingMode.PredefinedTarget)
+        else if (barcodeObject.SizingMode == BarcodeSizingMode.FixedModule)
         {
             barcodeObject.ModuleWidthMm = targetDots * MillimetersPerInch / sizing.TargetDpi;
         }

@@ -8,13 +8,8 @@
  * snapshot with a readable description, and refocuses the designer. Selection state comes from
  * _selectedObjects, which is ordered, and _selectedObjectSet, which is used for membership tests.
  */
-using TalviRen.BarcodeRendering;
 using TalviRen.Core.Documents;
-using TalviRen.Core.Enums;
-using TalviRen.Core.Fonts;
-using TalviRen.Core.Graphics;
 using TalviRen.Core.Models;
-using TalviRen.Core.Services;
 using TalviRen.App.Editing;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -15,12 +15,9 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using TalviRen.App.Editing;
-using TalviRen.App.Settings;
 using TalviRen.App.ViewModels;
-using TalviRen.Core.Designer;
 using TalviRen.Core.Documents;
 using TalviRen.Core.Models;
-using TalviRen.Core.Serialization;
 
 namespace TalviRen.App.Views.Controls;
 
@@ -360,7 +357,7 @@ public partial class DesignSurfaceControl
         try
         {
             CancelMarqueeSelection(false);
-            if (_activeTool != DesignerTool.Selection)
+            if (_activeTool != DesignerTool.Select)
             {
                 CancelActiveTool();
             }
@@ -398,7 +395,7 @@ public partial class DesignSurfaceControl
         var actionCursor = _isPanPointerDown
             ? Cursors.ScrollAll
             : isPanMode ? Cursors.Hand : Cursors.Arrow;
-        var drawingCursor = _activeTool is DesignerTool.Text or DesignerTool.Barcode or DesignerTool.Image or DesignerTool.Rectangle or DesignerTool.Line or DesignerTool.Triangle
+        var drawingCursor = _activeTool is DesignerTool.Text or DesignerTool.Barcode or DesignerTool.Image or DesignerTool.Rectangle or DesignerTool.Line or DesignerTool.Ellipse
             ? Cursors.Cross
             : actionCursor;
 
@@ -408,7 +405,7 @@ public partial class DesignSurfaceControl
 
         // Objects take the mouse only in selection mode without panning, so drawing and panning
         // clicks reach the canvases beneath them.
-        var objectsShouldReceiveMouse = _activeTool == DesignerTool.Selection && !_isSpacePanMode && !_isPanPointerDown;
+        var objectsShouldReceiveMouse = _activeTool == DesignerTool.Select && !_isSpacePanMode && !_isPanPointerDown;
         foreach (var control in _designItems.Values)
         {
             control.IsHitTestVisible = objectsShouldReceiveMouse;

@@ -23,13 +23,9 @@ using MediaColor = System.Windows.Media.Color;
 using MediaCursor = System.Windows.Input.Cursor;
 using MediaCursors = System.Windows.Input.Cursors;
 using MediaPen = System.Windows.Media.Pen;
-using TalviRen.Core.Barcode;
-using TalviRen.Core.Compatibility;
 using TalviRen.Core.Data;
 using TalviRen.Core.Documents;
-using TalviRen.Core.Graphics;
 using TalviRen.Core.Models;
-using TalviRen.Core.Shapes;
 
 namespace TalviRen.App.Views.Controls;
 
@@ -588,7 +584,7 @@ public partial class DesignSurfaceControl : UserControl
             }
 
             // Every item, new or existing, is force-updated so that it reflects the current scale.
-            UpdateDesignItem(labelObject, force: true);
+            UpdateDesignItem(labelObject, refreshObjectVisual: true);
         }
     }
 

@@ -241,7 +241,7 @@ namespace TalviRen.App.Views.Controls
 
         private FrameworkElement CreateImageObjectVisual(ImageObject imageObject)
         {
-            return new ImageObjectVisual(imageObject, preferWindowsRuntime: true)
+            return new ImageObjectVisual(imageObject, showMissingImagePlaceholder: true)
             {
                 ToolTip = imageObject.Name
             };
@@ -312,8 +312,8 @@ namespace TalviRen.App.Views.Controls
         {
             return lineStyle switch
             {
-                LabelLineStyle.Dashed => new DoubleCollection { 5, 3 },
-                LabelLineStyle.Dotted => new DoubleCollection { 1, 2 },
+                LabelLineStyle.Dash => new DoubleCollection { 5, 3 },
+                LabelLineStyle.Dot => new DoubleCollection { 1, 2 },
                 LabelLineStyle.DashDot => new DoubleCollection { 5, 2, 1, 2 },
                 _ => null
             };
@@ -408,7 +408,7 @@ namespace TalviRen.App.Views.Controls
                     _ => TextAlignment.Left
                 },
                 TextWrapping = textObject.Wrapping == TextWrappingMode.Wrap ? TextWrapping.Wrap : TextWrapping.NoWrap,
-                TextTrimming = textObject.FitMode == TextFitMode.None && textObject.Wrapping == TextWrappingMode.NoWrap
+                TextTrimming = textObject.FitMode == TextFitMode.Fixed && textObject.Wrapping == TextWrappingMode.NoWrap
                     ? TextTrimming.CharacterEllipsis
                     : TextTrimming.None,
                 HorizontalAlignment = HorizontalAlignment.Stretch,
@@ -508,7 +508,7 @@ namespace TalviRen.App.Views.Controls
             double effectiveFontSize = maximumFontSize;
             TextMeasurement measurement = MeasureText(textObject, text, maximumFontSize, contentWidth, contentHeight);
 
-            if (textObject.FitMode == TextFitMode.AutoFit && !measurement.Fits)
+            if (textObject.FitMode == TextFitMode.ShrinkToFit && !measurement.Fits)
             {
                 double minimumFontSize = Math.Clamp(textObject.MinimumFontSize, 1, maximumFontSize);
                 TextMeasurement minimumMeasurement = MeasureText(textObject, text, minimumFontSize, contentWidth, contentHeight);

@@ -26,7 +26,7 @@ public partial class DesignSurfaceControl : UserControl
     /// </summary>
     private bool ApplyGrowHeightToFit(TextObject textObject)
     {
-        if (Document == null || textObject.IsLocked || textObject.FitMode != TextFitMode.GrowObject)
+        if (Document == null || textObject.IsLocked || textObject.FitMode != TextFitMode.GrowHeightToFit)
         {
             return false;
         }
@@ -102,14 +102,14 @@ public partial class DesignSurfaceControl : UserControl
         {
             return textObject.FitMode switch
             {
-                TextFitMode.ShrinkFont when layout.EffectiveFontSize < textObject.FontSize - 0.0001
+                TextFitMode.ShrinkToFit when layout.EffectiveFontSize < textObject.FontSize - 0.0001
                     => $"Fits after shrinking to {layout.EffectiveFontSize:0.###} pt.",
-                TextFitMode.GrowObject => "Fits after growing the object.",
+                TextFitMode.GrowHeightToFit => "Fits after growing the object.",
                 _ => "Text fits inside the object."
             };
         }
 
-        return textObject.FitMode == TextFitMode.ShrinkFont
+        return textObject.FitMode == TextFitMode.ShrinkToFit
             ? "Minimum font size reached; text still overflows."
             : "Text overflows the object.";
     }
@@ -288,7 +288,7 @@ public partial class DesignSurfaceControl : UserControl
             // Ctrl+wheel steps to the next or previous zoom level, keeping the point under the
             // cursor fixed. Unlike a finished pan, it does not save the view state.
             double nextZoom = GetAdjacentZoomFactor(e.Delta > 0);
-            ApplyZoomFactor(nextZoom, CaptureViewportAnchor(e.GetPosition(WorkspaceScrollViewer)), saveState: false);
+            ApplyZoomFactor(nextZoom, CaptureViewportAnchor(e.GetPosition(WorkspaceScrollViewer)), centerTemplate: false);
             e.Handled = true;
             return;
         }
@@ -1045,7 +1045,7 @@ public partial class DesignSurfaceControl : UserControl
             VerticalAlignment = TextVerticalAlignment.Top,
             Wrapping = TextWrappingMode.Wrap,
             TextColor = "#FF000000",
-            FitMode = TextFitMode.None,
+            FitMode = TextFitMode.Fixed,
             MinimumFontSize = 6
         };
 

@@ -93,7 +93,7 @@ public partial class DesignSurfaceControl : UserControl
             PixelHeight = imageData.PixelHeight,
             DpiX = imageData.DpiX,
             DpiY = imageData.DpiY,
-            ContentMode = ImageContentMode.Uniform,
+            ContentMode = ImageContentMode.Fit,
             LockAspectRatio = true,
             Opacity = 1
         };
@@ -232,15 +232,15 @@ public partial class DesignSurfaceControl : UserControl
                 FallbackValue = data
             },
             Symbology = selectedSymbology,
-            SizingMode = BarcodeSizingMode.ManualPixels,
+            SizingMode = BarcodeSizingMode.AutoFit,
             ModuleWidthMm = 0.25,
             QuietZoneMode = BarcodeQuietZoneMode.Automatic,
             QuietZoneModules = capabilities.AutomaticQuietZoneModules,
             ShowHumanReadableText = capabilities.DefaultShowHumanReadableText,
-            HumanReadableContentMode = BarcodeHumanReadableContentMode.UseBarcodeValue,
+            HumanReadableContentMode = BarcodeHumanReadableContentMode.EncodedData,
             HumanReadableText = string.Empty,
             HumanReadablePosition = BarcodeHumanReadablePosition.Below,
-            HumanReadableFitMode = BarcodeHumanReadableFitMode.AllowInforming,
+            HumanReadableFitMode = BarcodeHumanReadableFitMode.AutoFit,
             HumanReadableGapMm = 0,
             HumanReadableFontFamily = "Segoe UI",
             HumanReadableFontSize = 9,
@@ -255,7 +255,7 @@ public partial class DesignSurfaceControl : UserControl
             QrLogoSizePercent = 15,
             QrLogoBackgroundEnabled = true,
             IsGs1 = false,
-            ErrorCorrectionLevel = BarcodeErrorCorrectionLevel.M,
+            ErrorCorrectionLevel = BarcodeErrorCorrectionLevel.Medium,
             CharacterSet = "UTF-8",
             ForegroundColor = "#FF000000",
             BackgroundColor = "#FFFFFFFF"
@@ -274,7 +274,7 @@ public partial class DesignSurfaceControl : UserControl
     {
         // Select and Pan place nothing, so they hide the preview, just as a pointer that leaves
         // the object canvas does.
-        if (Document is null || _effectiveScale <= 0 || !IsPointInsideObjectCanvas(position) || _activeTool is DesignerTool.Select or DesignerTool.Pan)
+        if (Document is null || _effectiveScale <= 0 || !IsPointInsideObjectCanvas(position) || _activeTool is DesignerTool.Select or DesignerTool.Hand)
         {
             HidePlacementPreview();
             return;
@@ -582,7 +582,7 @@ public partial class DesignSurfaceControl : UserControl
 
             // Switching to another text object commits the current edit first, so only one inline
             // edit is ever open.
-            CompleteInlineTextEditing(commit: true, restoreFocus: true);
+            CompleteInlineTextEditing(commitChanges: true, focusDesigner: true);
         }
 
         SelectOnlyObject(textObject);
@@ -666,7 +666,7 @@ public partial class DesignSurfaceControl : UserControl
         };
         InlineTextEditor.VerticalContentAlignment = textObject.VerticalAlignment switch
         {
-            TextVerticalAlignment.Middle => VerticalAlignment.Center,
+            TextVerticalAlignment.Center => VerticalAlignment.Center,
             TextVerticalAlignment.Bottom => VerticalAlignment.Bottom,
             _ => VerticalAlignment.Top
         };

@@ -172,7 +172,7 @@ public partial class DesignSurfaceControl
     /// Returns true only when a rebuild was started; the requested factor is clamped to the range
     /// MinimumZoomFactor to 8.
     /// </summary>
-    private bool ApplyZoomFactor(double zoomFactor, ViewportAnchor? anchor, bool centerTemplate)
+    private bool ApplyZoomFactor(double zoomFactor, ViewportAnchor? anchor, bool centerTemplate = true)
     {
         if (Document is null)
         {
@@ -274,12 +274,6 @@ public partial class DesignSurfaceControl
         double TemplateYMillimeters,
         double ViewportX,
         double ViewportY);
-
-    private readonly partial record struct TextMeasurement(
-        bool Fits,
-        double DesiredWidthMillimeters,
-        double DesiredHeightMillimeters);
-
 
     /// <summary>
     /// Computed only while _baseScale is not yet positive, so it stays fixed until something resets
@@ -467,7 +461,7 @@ public partial class DesignSurfaceControl
             // stays visible when zoomed out.
             outline.StrokeThickness = Math.Max(0.5d, shapeSettings.OutlineThickness * scale);
 
-            if (shapeSettings.OutlineStyle == OutlineLineStyle.Dashed)
+            if (shapeSettings.OutlineStyle == OutlineLineStyle.Dash)
             {
                 outline.StrokeDashArray = [5, 3];
             }
@@ -477,7 +471,7 @@ public partial class DesignSurfaceControl
 
         // Only circles get a hole; its diameter is scaled from millimetres, kept at least 1 px,
         // and centred by the Grid's alignment.
-        if (shapeSettings.Shape == LabelShapeKind.Circle && shapeSettings.HasHole)
+        if (shapeSettings.Shape == LabelShapeKind.Ellipse && shapeSettings.HasHole)
         {
             var holeDiameter = Math.Max(1, shapeSettings.HoleDiameter * scale);
 
@@ -526,7 +520,7 @@ public partial class DesignSurfaceControl
                     RadiusX = cornerRadius,
                     RadiusY = cornerRadius
                 };
-            case LabelShapeKind.Circle:
+            case LabelShapeKind.Ellipse:
                 return new Ellipse
                 {
                     Width = width,

@@ -150,7 +150,7 @@ internal sealed class ImageObjectVisual : FrameworkElement
             {
                 Stretch = _imageObject.ContentMode switch
                 {
-                    ImageContentMode.Fill => Stretch.UniformToFill,
+                    ImageContentMode.Crop => Stretch.UniformToFill,
                     ImageContentMode.Stretch => Stretch.Fill,
                     _ => Stretch.Uniform
                 },

@@ -998,7 +998,7 @@ public partial class DesignSurfaceControl
         ResetBarcodeResizeSnap();
 
         if (Document is null
-            || labelObject is not BarcodeObject { SizingMode: BarcodeSizingMode.ExactModules } barcode)
+            || labelObject is not BarcodeObject { SizingMode: BarcodeSizingMode.FixedPrinterDots } barcode)
         {
             return;
         }

@@ -469,7 +469,7 @@ namespace TalviRen.App.Views.Controls
             SetRectangleCornerRadius(rectangleObject, corner, clampedValue);
             // UpdateDesignItem runs between the snapshot and the commit, so whatever it changes
             // falls within this history entry.
-            UpdateDesignItem(rectangleObject, captureHistory: true);
+            UpdateDesignItem(rectangleObject, refreshObjectVisual: true);
             // An unknown enum value falls back to the generic word "corner".
             var cornerLabel = corner switch
             {
@@ -519,7 +519,7 @@ namespace TalviRen.App.Views.Controls
                 rectangleObject.UseIndividualCornerRadii = false;
             }
 
-            UpdateDesignItem(rectangleObject, captureHistory: true);
+            UpdateDesignItem(rectangleObject, refreshObjectVisual: true);
             return CommitHistoryEdit(
                 before,
                 useIndividualCornerRadii

@@ -129,7 +129,7 @@ public partial class DesignSurfaceControl : UserControl
     private static string GetValueSourceDescription(TalviRen.Core.Models.ValueSourceKind sourceKind) =>
         sourceKind switch
         {
-            TalviRen.Core.Models.ValueSourceKind.DataField => "data field",
+            TalviRen.Core.Models.ValueSourceKind.Field => "data field",
             TalviRen.Core.Models.ValueSourceKind.Expression => "expression",
             _ => "static value"
         };
@@ -462,7 +462,7 @@ public partial class DesignSurfaceControl : UserControl
     {
         // Only an unlocked text object whose FitMode is GrowHeight can be fitted on demand; every
         // other case returns false without a snapshot.
-        if (Document is not { } || PrimaryObject is not TalviRen.Core.Models.TextObject textObject || textObject.IsLocked || textObject.FitMode != TalviRen.Core.Models.TextFitMode.GrowHeight)
+        if (Document is not { } || PrimaryObject is not TalviRen.Core.Models.TextObject textObject || textObject.IsLocked || textObject.FitMode != TalviRen.Core.Models.TextFitMode.GrowHeightToFit)
         {
             return false;
         }
@@ -476,7 +476,7 @@ public partial class DesignSurfaceControl : UserControl
             // When fitting reports nothing to apply, the item is refreshed through
             // UpdateDesignItem with fromDocument: true. False is then returned without a commit,
             // so the captured snapshot is dropped and no history entry appears.
-            UpdateDesignItem(textObject, fromDocument: true);
+            UpdateDesignItem(textObject, refreshObjectVisual: true);
             return false;
         }
 
@@ -518,9 +518,9 @@ public partial class DesignSurfaceControl : UserControl
             // reads as a plain fit.
             return textObject.FitMode switch
             {
-                TalviRen.Core.Models.TextFitMode.AutoShrink when layout.EffectiveFontSize < textObject.FontSize - 0.0001 =>
+                TalviRen.Core.Models.TextFitMode.ShrinkToFit when layout.EffectiveFontSize < textObject.FontSize - 0.0001 =>
                     $"Fits after shrinking to {layout.EffectiveFontSize:0.###} pt.",
-                TalviRen.Core.Models.TextFitMode.GrowHeight =>
+                TalviRen.Core.Models.TextFitMode.GrowHeightToFit =>
                     "Fits after growing the object.",
                 _ =>
                     "Text fits inside the object."
@@ -530,7 +530,7 @@ public partial class DesignSurfaceControl : UserControl
         // The shrink floor here is min(FontSize, max(1, MinimumFontSize)). With FontSize 12 and
         // minimum 6, an overflowing layout at 6 pt reports that the minimum was reached; a minimum
         // of 0 gives a floor of 1.
-        if (textObject.FitMode == TalviRen.Core.Models.TextFitMode.AutoShrink &&
+        if (textObject.FitMode == TalviRen.Core.Models.TextFitMode.ShrinkToFit &&
             AreEqual(layout.EffectiveFontSize, System.Math.Min(textObject.FontSize, System.Math.Max(1d, textObject.MinimumFontSize))))
         {
             return "Minimum font size reached; text still overflows.";
@@ -618,7 +618,7 @@ public partial class DesignSurfaceControl : UserControl
                 // shown content as fixed data after the element bindings are dropped.
                 barcode.DataBinding = new ObjectValueBinding
                 {
-                    SourceKind = ValueSourceKind.StaticValue,
+                    SourceKind = ValueSourceKind.Static,
                     StaticValue = preservedGs1HumanReadableText,
                     PreviewValue = preservedGs1HumanReadableText,
                     FallbackValue = preservedGs1HumanReadableText
@@ -667,7 +667,7 @@ public partial class DesignSurfaceControl : UserControl
         // Only switching to FixedModuleDots stores the value, so fixing keeps the size in effect
         // at that moment. For example, if the computed sizing chose 3 dots while 2 was stored, the
         // barcode is fixed at 3. Other modes leave PrinterModuleDots untouched.
-        if (sizingMode == TalviRen.Core.Models.BarcodeSizingMode.FixedModuleDots)
+        if (sizingMode == TalviRen.Core.Models.BarcodeSizingMode.FixedPrinterDots)
         {
             barcode.PrinterModuleDots = previousPrinterModuleDots;
         }

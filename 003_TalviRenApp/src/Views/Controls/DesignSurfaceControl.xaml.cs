@@ -9,16 +9,11 @@
  * list, and a counter tracks how many times they have been pasted.
  */
 using TalviRen.App.Editing;
-using TalviRen.App.Localization;
-using TalviRen.App.Models;
-using TalviRen.App.Relationships;
 using TalviRen.App.Services.Settings;
-using TalviRen.App.StandardShapes;
 using TalviRen.App.ViewModels;
 using TalviRen.Barcode;
 using TalviRen.Core.Data;
 using TalviRen.Core.Documents;
-using TalviRen.Core.Geometry;
 using TalviRen.Core.Layout;
 using TalviRen.Core.Models;
 using System;
@@ -32,7 +27,6 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Shapes;
 using CoreTextObject = TalviRen.Core.Models.TextObject;
-using TalviRen.Barcode.Validation;
 using WpfImage = System.Windows.Controls.Image;
 using WpfTextBox = System.Windows.Controls.TextBox;
 using WpfUserControl = System.Windows.Controls.UserControl;
@@ -340,7 +334,7 @@ namespace TalviRen.App.Views.Controls
             }
 
             // Zoom steps keep the point at the viewport centre fixed while the scale changes.
-            return ApplyZoomFactor(nextZoom, CaptureViewportCenterAnchor(), stretchShortTemplateToViewport: false);
+            return ApplyZoomFactor(nextZoom, CaptureViewportCenterAnchor(), centerTemplate: false);
         }
 
         public bool ZoomOut()
@@ -356,7 +350,7 @@ namespace TalviRen.App.Views.Controls
                 .DefaultIfEmpty(MinimumZoomFactor)
                 .Max();
 
-            return ApplyZoomFactor(previousZoom, CaptureViewportCenterAnchor(), stretchShortTemplateToViewport: false);
+            return ApplyZoomFactor(previousZoom, CaptureViewportCenterAnchor(), centerTemplate: false);
         }
 
         public bool SetZoomPercentage(double percentage)
@@ -368,7 +362,7 @@ namespace TalviRen.App.Views.Controls
 
             // A value such as 150 becomes a factor of 1.5. NaN and infinite input are rejected
             // above before ApplyZoomFactor runs.
-            return ApplyZoomFactor(percentage / 100d, CaptureViewportCenterAnchor(), stretchShortTemplateToViewport: false);
+            return ApplyZoomFactor(percentage / 100d, CaptureViewportCenterAnchor(), centerTemplate: false);
         }
 
         public bool ResetZoom()
@@ -379,7 +373,7 @@ namespace TalviRen.App.Views.Controls
             }
 
             // Unlike the zoom steps, this passes no viewport anchor.
-            return ApplyZoomFactor(1d, viewportAnchor: null);
+            return ApplyZoomFactor(1d, anchor: null);
         }
 
         public bool FitTemplate()
@@ -399,7 +393,7 @@ namespace TalviRen.App.Views.Controls
             // x 600; a 100 x 50 template gives min(8, 12) = 8; with a base scale of 4 the factor
             // is 2.
             var fittedScale = Math.Min(availableWidth / Document.Layout.TemplateWidth, availableHeight / Document.Layout.TemplateHeight);
-            return ApplyZoomFactor(fittedScale / _baseScale, viewportAnchor: null);
+            return ApplyZoomFactor(fittedScale / _baseScale, anchor: null);
         }
 
         public bool FitWidth()
@@ -413,7 +407,7 @@ namespace TalviRen.App.Views.Controls
             var availableWidth = Math.Max(1d, GetViewportSize().Width - ZoomFitPadding);
             // Only the width is considered, so a tall template can extend below the viewport.
             var fittedScale = availableWidth / Document.Layout.TemplateWidth;
-            return ApplyZoomFactor(fittedScale / _baseScale, viewportAnchor: null);
+            return ApplyZoomFactor(fittedScale / _baseScale, anchor: null);
         }
 
         public bool FitSelection()
@@ -440,7 +434,7 @@ namespace TalviRen.App.Views.Controls
             // The anchor maps the selection's centre to the viewport's centre, so the fitted
             // selection is centred. Objects at 10 to 30 horizontally centre on 20.
             var anchor = new ViewportAnchor((left + right) / 2d, (top + bottom) / 2d, viewportSize.Width / 2d, viewportSize.Height / 2d);
-            return ApplyZoomFactor(fittedScale / _baseScale, anchor, stretchShortTemplateToViewport: false);
+            return ApplyZoomFactor(fittedScale / _baseScale, anchor, centerTemplate: false);
         }
 
         public bool Undo()

@@ -489,8 +489,8 @@ public partial class ObjectPropertiesPanel : UserControl
                     : new SolidColorBrush(WpfColor.FromRgb(62, 92, 54));
                 // Minimum font size is editable only in FitToObject mode. Fit now is enabled only
                 // in OnDemand mode and only for an unlocked object.
-                MinimumFontSizeTextBox.IsEnabled = textObject.FitMode == TextFitMode.FitToObject;
-                FitTextNowButton.IsEnabled = !textObject.IsLocked && textObject.FitMode == TextFitMode.OnDemand;
+                MinimumFontSizeTextBox.IsEnabled = textObject.FitMode == TextFitMode.ShrinkToFit;
+                FitTextNowButton.IsEnabled = !textObject.IsLocked && textObject.FitMode == TextFitMode.GrowHeightToFit;
 
                 // The editors follow the value source. Typed text needs Static. The field combo
                 // needs DataField and at least one known field. The expression box needs
@@ -500,11 +500,11 @@ public partial class ObjectPropertiesPanel : UserControl
                 var staticTextEditable = textObject.DataBinding.SourceKind == ValueSourceKind.Static;
                 TextContentTextBox.IsEnabled = staticTextEditable;
                 TextFieldComboBox.IsEnabled =
-                    textObject.DataBinding.SourceKind == ValueSourceKind.DataField &&
+                    textObject.DataBinding.SourceKind == ValueSourceKind.Field &&
                     _variableDataFields.Count > 0;
-                TextExpressionTextBox.IsEnabled = textObject.DataBinding.SourceKind == ValueSourceKind.DataExpression;
+                TextExpressionTextBox.IsEnabled = textObject.DataBinding.SourceKind == ValueSourceKind.Expression;
                 var formattingEditable = textObject.DataBinding.SourceKind is
-                    ValueSourceKind.DataField or ValueSourceKind.DataExpression;
+                    ValueSourceKind.Field or ValueSourceKind.Expression;
                 TextDataFormatComboBox.IsEnabled = formattingEditable;
                 TextCustomFormatTextBox.IsEnabled =
                     formattingEditable &&
@@ -577,7 +577,7 @@ public partial class ObjectPropertiesPanel : UserControl
                 // A lock disables every barcode editor below, not just the geometry editors.
                 var barcodeEditable = !barcodeObject.IsLocked;
                 var humanReadableTextEditable =
-                    barcodeObject.HumanReadableContentMode == BarcodeHumanReadableContentMode.Custom;
+                    barcodeObject.HumanReadableContentMode == BarcodeHumanReadableContentMode.CustomText;
                 // Structured GS1 data takes the place of the ordinary value source. While it is
                 // present, the source, field, expression and static data editors are disabled. The
                 // GS1 wizard button remains enabled whenever the symbology supports GS1.
@@ -586,10 +586,10 @@ public partial class ObjectPropertiesPanel : UserControl
                 BarcodeSymbologyComboBox.IsEnabled = barcodeEditable;
                 BarcodeValueSourceComboBox.IsEnabled = barcodeEditable && !structuredGs1Bound;
                 BarcodeFieldComboBox.IsEnabled = barcodeEditable && !structuredGs1Bound &&
-                    barcodeObject.DataBinding.SourceKind == ValueSourceKind.DataField &&
+                    barcodeObject.DataBinding.SourceKind == ValueSourceKind.Field &&
                     _variableDataFields.Count > 0;
                 BarcodeExpressionTextBox.IsEnabled = barcodeEditable && !structuredGs1Bound &&
-                    barcodeObject.DataBinding.SourceKind == ValueSourceKind.DataExpression;
+                    barcodeObject.DataBinding.SourceKind == ValueSourceKind.Expression;
                 BarcodeDataTextBox.IsEnabled = barcodeEditable && !structuredGs1Bound &&
                     barcodeObject.DataBinding.SourceKind == ValueSourceKind.Static;
                 BarcodeSizingModeComboBox.IsEnabled = barcodeEditable;
@@ -597,13 +597,13 @@ public partial class ObjectPropertiesPanel : UserControl
                 // only in the other sizing mode. Each box is disabled in the mode that does not
                 // use it.
                 BarcodeModuleWidthTextBox.IsEnabled = barcodeEditable &&
-                    barcodeObject.SizingMode == BarcodeSizingMode.GenericPrinter;
+                    barcodeObject.SizingMode == BarcodeSizingMode.FixedModule;
                 BarcodePrinterModuleDotsTextBox.IsEnabled = barcodeEditable &&
-                    barcodeObject.SizingMode == BarcodeSizingMode.BartenderCompatible;
+                    barcodeObject.SizingMode == BarcodeSizingMode.FixedPrinterDots;
                 BarcodeQuietZoneModeComboBox.IsEnabled = barcodeEditable;
                 // Quiet zone modules can be typed only in Manual quiet-zone mode.
                 BarcodeQuietZoneModulesTextBox.IsEnabled = barcodeEditable &&
-                    barcodeObject.QuietZoneMode == BarcodeQuietZoneMode.Manual;
+                    barcodeObject.QuietZoneMode == BarcodeQuietZoneMode.Custom;
                 // GS1 and character-set controls depend on the catalog's capability flags for the
                 // current symbology.
                 BarcodeGs1CheckBox.IsEnabled = barcodeEditable && symbologyCapabilities.SupportsGs1;
@@ -651,7 +651,7 @@ public partial class ObjectPropertiesPanel : UserControl
                     barcodeObject.ExtendGuardBars;
                 // The two leading-digit settings are limited further: their labels and editors
                 // show only for EAN-13.
-                var isEanThirteen = barcodeObject.Symbology == BarcodeSymbology.EanThirteen;
+                var isEanThirteen = barcodeObject.Symbology == BarcodeSymbology.Ean13;
                 BarcodeLeadingDigitOffsetLabel.Visibility = isEanThirteen
                     ? Visibility.Visible
                     : Visibility.Collapsed;
@@ -694,13 +694,13 @@ public partial class ObjectPropertiesPanel : UserControl
                 BarcodeNextValidSizeButton.IsEnabled = barcodeEditable && printerSizing.CanUseNextSize;
                 BarcodeStatusText.Text = printerSizing.StatusText;
                 var printQuality = printerSizing.Quality;
-                // Each quality level maps to its own text colour, and any level other than Safe,
-                // Balanced or Warning falls to the last arm. New brushes are created on every
+                // Each quality level maps to its own text colour, and any level other than Good,
+                // Acceptable or Warning falls to the last arm. New brushes are created on every
                 // refresh.
                 BarcodeStatusText.Foreground = printQuality switch
                 {
-                    BarcodePrintQualityLevel.Safe => new SolidColorBrush(WpfColor.FromRgb(46, 100, 48)),
-                    BarcodePrintQualityLevel.Balanced => new SolidColorBrush(WpfColor.FromRgb(79, 92, 42)),
+                    BarcodePrintQualityLevel.Good => new SolidColorBrush(WpfColor.FromRgb(46, 100, 48)),
+                    BarcodePrintQualityLevel.Acceptable => new SolidColorBrush(WpfColor.FromRgb(79, 92, 42)),
                     BarcodePrintQualityLevel.Warning => new SolidColorBrush(WpfColor.FromRgb(154, 92, 0)),
                     _ => new SolidColorBrush(WpfColor.FromRgb(176, 0, 32))
                 };
@@ -708,10 +708,10 @@ public partial class ObjectPropertiesPanel : UserControl
                 // quality level as the text colour.
                 var (statusBackground, statusBorder) = printQuality switch
                 {
-                    BarcodePrintQualityLevel.Safe => (
+                    BarcodePrintQualityLevel.Good => (
                         WpfColor.FromRgb(243, 248, 241),
                         WpfColor.FromRgb(167, 198, 157)),
-                    BarcodePrintQualityLevel.Balanced => (
+                    BarcodePrintQualityLevel.Acceptable => (
                         WpfColor.FromRgb(246, 248, 234),
                         WpfColor.FromRgb(199, 208, 138)),
                     BarcodePrintQualityLevel.Warning => (
@@ -1340,7 +1340,7 @@ public partial class ObjectPropertiesPanel : UserControl
 
         // DataField is refused while no fields are known, and the refresh puts the combo back on
         // the stored source.
-        if (sourceKind == ValueSourceKind.DataField && _variableDataFields.Count == 0)
+        if (sourceKind == ValueSourceKind.Field && _variableDataFields.Count == 0)
         {
             RefreshFromSelection();
             ShowValidation("Connect a data source before selecting a data field.");
@@ -1349,13 +1349,13 @@ public partial class ObjectPropertiesPanel : UserControl
 
         var binding = CreateBindingForSource(textObject.DataBinding, sourceKind, textObject.Text);
         // When leaving Static for a field or an expression with no format chosen, the format
-        // becomes Plain. The preview is then resolved again, because CreateBindingForSource
+        // becomes Automatic. The preview is then resolved again, because CreateBindingForSource
         // computed it before the format changed. The barcode handler has no such step.
-        if ((sourceKind == ValueSourceKind.DataField || sourceKind == ValueSourceKind.DataExpression) &&
+        if ((sourceKind == ValueSourceKind.Field || sourceKind == ValueSourceKind.Expression) &&
             textObject.DataBinding.SourceKind == ValueSourceKind.Static &&
-            binding.FormatKind == DataValueFormatKind.None)
+            binding.FormatKind == DataValueFormatKind.General)
         {
-            binding.FormatKind = DataValueFormatKind.Plain;
+            binding.FormatKind = DataValueFormatKind.Automatic;
             binding.PreviewValue = ResolveBindingPreview(binding, textObject.Text);
         }
 
@@ -1371,7 +1371,7 @@ public partial class ObjectPropertiesPanel : UserControl
         if (_isRefreshing ||
             _isApplyingEdit ||
             _designSurface?.PrimaryObject is not TextObject textObject ||
-            textObject.DataBinding.SourceKind != ValueSourceKind.DataField ||
+            textObject.DataBinding.SourceKind != ValueSourceKind.Field ||
             TextFieldComboBox.SelectedItem is not string displayName)
         {
             return;
@@ -1428,7 +1428,7 @@ public partial class ObjectPropertiesPanel : UserControl
         if (_isRefreshing ||
             _isApplyingEdit ||
             _designSurface?.PrimaryObject is not TextObject textObject ||
-            textObject.DataBinding.SourceKind != ValueSourceKind.DataExpression)
+            textObject.DataBinding.SourceKind != ValueSourceKind.Expression)
         {
             return;
         }
@@ -1517,7 +1517,7 @@ public partial class ObjectPropertiesPanel : UserControl
             return;
         }
 
-        if (sourceKind == ValueSourceKind.DataField && _variableDataFields.Count == 0)
+        if (sourceKind == ValueSourceKind.Field && _variableDataFields.Count == 0)
         {
             RefreshFromSelection();
             ShowValidation("Connect a data source before selecting a data field.");
@@ -1537,7 +1537,7 @@ public partial class ObjectPropertiesPanel : UserControl
         if (_isRefreshing ||
             _isApplyingEdit ||
             _designSurface?.PrimaryObject is not BarcodeObject barcodeObject ||
-            barcodeObject.DataBinding.SourceKind != ValueSourceKind.DataField ||
+            barcodeObject.DataBinding.SourceKind != ValueSourceKind.Field ||
             BarcodeFieldComboBox.SelectedItem is not string displayName)
         {
             return;
@@ -1585,7 +1585,7 @@ public partial class ObjectPropertiesPanel : UserControl
         if (_isRefreshing ||
             _isApplyingEdit ||
             _designSurface?.PrimaryObject is not BarcodeObject barcodeObject ||
-            barcodeObject.DataBinding.SourceKind != ValueSourceKind.DataExpression)
+            barcodeObject.DataBinding.SourceKind != ValueSourceKind.Expression)
         {
             return;
         }
@@ -1615,7 +1615,7 @@ public partial class ObjectPropertiesPanel : UserControl
         binding.StaticValue = staticValue ?? string.Empty;
         binding.FallbackValue = staticValue ?? string.Empty;
 
-        if (sourceKind == ValueSourceKind.DataField)
+        if (sourceKind == ValueSourceKind.Field)
         {
             if (!_variableDataFields.Any(field => string.Equals(field.Name, binding.FieldName, StringComparison.OrdinalIgnoreCase)))
             {
@@ -1632,7 +1632,7 @@ public partial class ObjectPropertiesPanel : UserControl
             return binding;
         }
 
-        if (sourceKind == ValueSourceKind.DataExpression)
+        if (sourceKind == ValueSourceKind.Expression)
         {
             binding.PreviewValue = ResolveBindingPreview(binding, staticValue ?? string.Empty);
             return binding;
@@ -1644,7 +1644,7 @@ public partial class ObjectPropertiesPanel : UserControl
             // so a later switch to another source starts from empty values.
             binding.FieldName = string.Empty;
             binding.Expression = string.Empty;
-            binding.FormatKind = DataValueFormatKind.None;
+            binding.FormatKind = DataValueFormatKind.General;
             binding.CustomFormat = string.Empty;
             binding.PreviewValue = ResolveCounterPreview(staticValue ?? string.Empty);
             return binding;

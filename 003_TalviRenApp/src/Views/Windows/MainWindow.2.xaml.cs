@@ -586,8 +586,8 @@ public partial class MainWindow
                     ConnectExcelDataMenuItem_Click(this, routedArgs);
                     break;
 
-                case DataSourceKind.DelimitedText:
-                case DataSourceKind.FixedWidthText:
+                case DataSourceKind.Csv:
+                case DataSourceKind.Text:
                     ConnectDelimitedTextDataMenuItem_Click(this, routedArgs);
                     break;
 

@@ -120,12 +120,12 @@ public partial class MainWindow : Window
                 EditExcelDataMenuItem_Click(this, new RoutedEventArgs());
                 break;
 
-            case DataSourceKind.CsvFile:
-            case DataSourceKind.TextFile:
+            case DataSourceKind.Csv:
+            case DataSourceKind.Text:
                 EditDelimitedTextDataMenuItem_Click(this, new RoutedEventArgs());
                 break;
 
-            case DataSourceKind.AccessDatabase:
+            case DataSourceKind.Access:
                 EditAccessDataMenuItem_Click(this, new RoutedEventArgs());
                 break;
         }
@@ -249,7 +249,7 @@ public partial class MainWindow : Window
         DataSourceDefinition? source = document?.VariableData?.DataSource;
 
         // Both CsvFile and TextFile kinds are accepted; no document or any other kind returns.
-        if (document is null || (source?.Kind != DataSourceKind.CsvFile && source?.Kind != DataSourceKind.TextFile))
+        if (document is null || (source?.Kind != DataSourceKind.Csv && source?.Kind != DataSourceKind.Text))
         {
             return;
         }
@@ -309,7 +309,7 @@ public partial class MainWindow : Window
         LabelDocument? document = _viewModel.CurrentDocument;
         DataSourceDefinition? source = document?.VariableData?.DataSource;
 
-        if (document is null || source?.Kind != DataSourceKind.AccessDatabase)
+        if (document is null || source?.Kind != DataSourceKind.Access)
         {
             return;
         }
@@ -619,17 +619,17 @@ public partial class MainWindow : Window
             : "Data_ConnectExcel");
 
         _connectDelimitedTextDataMenuItem.IsEnabled = document is not null;
-        _connectDelimitedTextDataMenuItem.Header = UiLanguageService.GetString(source?.Kind is DataSourceKind.CsvFile or DataSourceKind.TextFile
+        _connectDelimitedTextDataMenuItem.Header = UiLanguageService.GetString(source?.Kind is DataSourceKind.Csv or DataSourceKind.Text
             ? "Data_ChangeDelimited"
             : "Data_ConnectDelimited");
 
         _connectAccessDataMenuItem.IsEnabled = document is not null;
-        _connectAccessDataMenuItem.Header = UiLanguageService.GetString(source?.Kind == DataSourceKind.AccessDatabase
+        _connectAccessDataMenuItem.Header = UiLanguageService.GetString(source?.Kind == DataSourceKind.Access
             ? "Data_ChangeAccess"
             : "Data_ConnectAccess");
 
         _connectSqlServerDataMenuItem.IsEnabled = document is not null;
-        _connectSqlServerDataMenuItem.Header = UiLanguageService.GetString(source?.Kind == DataSourceKind.SqlServerQuery
+        _connectSqlServerDataMenuItem.Header = UiLanguageService.GetString(source?.Kind == DataSourceKind.SqlServer
             ? "Data_ChangeSql"
             : "Data_ConnectSql");
         // Manage, refresh and disconnect need a source, while each edit item needs its own kind,
@@ -637,8 +637,8 @@ public partial class MainWindow : Window
         _manageDataSourceMenuItem.IsEnabled = source is not null;
         _refreshDataMenuItem.IsEnabled = source is not null;
         _editExcelDataMenuItem.IsEnabled = source?.Kind == DataSourceKind.Excel;
-        _editDelimitedTextDataMenuItem.IsEnabled = source?.Kind is DataSourceKind.CsvFile or DataSourceKind.TextFile;
-        _editAccessDataMenuItem.IsEnabled = source?.Kind == DataSourceKind.AccessDatabase;
+        _editDelimitedTextDataMenuItem.IsEnabled = source?.Kind is DataSourceKind.Csv or DataSourceKind.Text;
+        _editAccessDataMenuItem.IsEnabled = source?.Kind == DataSourceKind.Access;
         _disconnectDataSourceMenuItem.IsEnabled = source is not null;
 
         if (document is null)
@@ -710,10 +710,10 @@ public partial class MainWindow : Window
         return kind switch
         {
             DataSourceKind.Excel => "Excel",
-            DataSourceKind.CsvFile => "CSV",
-            DataSourceKind.TextFile => "Text",
-            DataSourceKind.AccessDatabase => "Access",
-            DataSourceKind.SqlServerQuery => "SQL Server",
+            DataSourceKind.Csv => "CSV",
+            DataSourceKind.Text => "Text",
+            DataSourceKind.Access => "Access",
+            DataSourceKind.SqlServer => "SQL Server",
             _ => kind.ToString()
         };
     }

@@ -79,7 +79,7 @@ public partial class MainWindow
             }
             : new ObjectValueBinding
             {
-                SourceKind = ValueSourceKind.Literal,
+                SourceKind = ValueSourceKind.Static,
                 StaticValue = source.Text,
                 PreviewValue = source.Text,
                 FallbackValue = source.Text
@@ -113,9 +113,9 @@ public partial class MainWindow
                 BarTenderImportModels.BtwTextHorizontalAlignment.Right => TextHorizontalAlignment.Right,
                 _ => TextHorizontalAlignment.Left
             },
-            VerticalAlignment = TextVerticalAlignment.Middle,
+            VerticalAlignment = TextVerticalAlignment.Center,
             Wrapping = TextWrappingMode.NoWrap,
-            FitMode = TextFitMode.None,
+            FitMode = TextFitMode.Fixed,
             MinimumFontSize = Math.Min(6d, source.FontSizePoints),
             TextColor = "#FF000000"
         };
@@ -355,10 +355,10 @@ public partial class MainWindow
             Padding = 0,
             Prefix = string.Empty,
             Suffix = string.Empty,
-            RangeMode = CounterRangeMode.Infinite,
+            RangeMode = CounterRangeMode.PrintJobQuantity,
             EndValue = start,
             ContinueFromNextValue = false,
-            AdvanceMode = CounterAdvanceMode.OnUsage,
+            AdvanceMode = CounterAdvanceMode.PerPhysicalLabel,
             VariableName = "Counter"
         };
     }
@@ -502,7 +502,7 @@ public partial class MainWindow
             {
                 Kind = Path.GetExtension(resolvedPath).Equals(".csv", StringComparison.OrdinalIgnoreCase)
                     ? DataSourceKind.Csv
-                    : DataSourceKind.TextFile,
+                    : DataSourceKind.Text,
                 DisplayName = Path.GetFileName(resolvedPath),
                 SourcePath = Path.GetFullPath(resolvedPath),
                 PathMode = DataSourcePathMode.Absolute,

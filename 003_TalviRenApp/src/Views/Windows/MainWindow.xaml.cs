@@ -322,7 +322,7 @@ public partial class MainWindow : Window
                         },
                         Layout = new LabelLayout
                         {
-                                SizingMode = LayoutSizingMode.Custom,
+                                SizingMode = LayoutSizingMode.FullyManual,
                                 Rows = 1,
                                 Columns = 1,
                                 MarginLeft = 0,
@@ -347,7 +347,7 @@ public partial class MainWindow : Window
                 if (dataBinding?.DataSource is not null)
                 {
                         document.VariableData.DataSource = dataBinding.DataSource;
-                        document.VariableData.PrintSource = PrintSourcePreference.UseDataSource;
+                        document.VariableData.PrintSource = PrintSourcePreference.DataRecords;
                 }
 
                 // Only the first text marked as a serialization counter configures the document's
@@ -617,7 +617,7 @@ public partial class MainWindow : Window
                         }
                         : new ObjectValueBinding
                         {
-                                SourceKind = ValueSourceKind.DataField,
+                                SourceKind = ValueSourceKind.Field,
                                 FieldName = fieldName,
                                 StaticValue = string.Empty,
                                 PreviewValue = staticValue,
@@ -646,17 +646,17 @@ public partial class MainWindow : Window
                         Data = staticValue,
                         DataBinding = valueBinding,
                         Symbology = symbology,
-                        SizingMode = hasExplicitModuleWidth ? BarcodeSizingMode.ModuleWidth : BarcodeSizingMode.FitToObject,
+                        SizingMode = hasExplicitModuleWidth ? BarcodeSizingMode.FixedModule : BarcodeSizingMode.AutoFit,
                         ModuleWidthMm = hasExplicitModuleWidth ? explicitModuleWidth : 0.25d,
                         QuietZoneMode = symbology == TalviRen.Core.Models.BarcodeSymbology.Code128
                             ? BarcodeQuietZoneMode.Automatic
-                            : BarcodeQuietZoneMode.Manual,
+                            : BarcodeQuietZoneMode.Custom,
                         QuietZoneModules = symbology == TalviRen.Core.Models.BarcodeSymbology.Code128 ? 0 : metadata.AutomaticQuietZoneModules,
                         ShowHumanReadableText = source.ShowHumanReadableText && metadata.DefaultShowHumanReadableText,
-                        HumanReadableContentMode = BarcodeHumanReadableContentMode.StructuredSegments,
+                        HumanReadableContentMode = BarcodeHumanReadableContentMode.EncodedData,
                         HumanReadableText = string.Empty,
                         HumanReadablePosition = BarcodeHumanReadablePosition.Below,
-                        HumanReadableFitMode = BarcodeHumanReadableFitMode.FitToObjectWidth,
+                        HumanReadableFitMode = BarcodeHumanReadableFitMode.AutoFit,
                         HumanReadableGapMm = 0d,
                         HumanReadableFontFamily = ResolveImportedFontFamilyName(source.HumanReadableFontFamily, fontSubstitutions),
                         HumanReadableFontSize = System.Math.Clamp(source.HumanReadableFontSizePoints, 1d, 200d),
@@ -671,7 +671,7 @@ public partial class MainWindow : Window
                         EanLeadingDigitVerticalOffsetMm = -0.5d,
                         EanLeadingDigitGuardGapMm = 0.5d,
                         IsGs1 = false,
-                        ErrorCorrectionLevel = BarcodeErrorCorrectionLevel.M,
+                        ErrorCorrectionLevel = BarcodeErrorCorrectionLevel.Medium,
                         CharacterSet = "UTF-8",
                         ForegroundColor = "#FF000000",
                         BackgroundColor = "#FFFFFFFF",

@@ -1,0 +1,11 @@
+namespace TalviRen.App.Views.Controls;
+
+public enum ObjectAlignment
+{
+    Left,
+    HorizontalCenter,
+    Right,
+    Top,
+    VerticalCenter,
+    Bottom
+}

@@ -1,0 +1,9 @@
+namespace TalviRen.App.Views.Controls;
+
+public enum ObjectOrderAction
+{
+    BringToFront,
+    BringForward,
+    SendBackward,
+    SendToBack
+}

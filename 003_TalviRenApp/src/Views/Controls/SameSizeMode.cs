@@ -1,0 +1,8 @@
+namespace TalviRen.App.Views.Controls;
+
+public enum SameSizeMode
+{
+    Width,
+    Height,
+    Both
+}
