@@ -283,7 +283,7 @@ public partial class DesignSurfaceControl : UserControl
         var (widthMm, heightMm) = _activeTool switch
         {
             DesignerTool.Text => GetDefaultTextSize(),
-            DesignerTool.Barcode => GetDefaultBarcodeSize(_barcodePreferenceService.GetPreferredSymbology()),
+            DesignerTool.Barcode => GetDefaultBarcodeSize(_barcodePlacementSymbologyOverride ?? _barcodePreferenceService.GetPreferredSymbology()),
             DesignerTool.Image => GetDefaultImageSize(4, 3),
             DesignerTool.Line => GetDefaultLineSize(),
             DesignerTool.Ellipse => GetDefaultEllipseSize(),
@@ -314,7 +314,7 @@ public partial class DesignSurfaceControl : UserControl
         // Only the fallback rectangle tool gets the light blue tint; all the named tools show just
         // the dashed outline.
         _placementPreviewOutline.Fill = isText || isBarcode || isImage || isLine || isEllipse ? Brushes.Transparent : new SolidColorBrush(Color.FromArgb(35, 0, 120, 212));
-        _placementPreviewText.Text = isBarcode ? GetBarcodeSymbologyDescription(_barcodePreferenceService.GetPreferredSymbology()) : isImage ? "Image" : isLine ? "Line" : isEllipse ? "Ellipse" : "Text";
+        _placementPreviewText.Text = isBarcode ? GetBarcodeSymbologyDescription(_barcodePlacementSymbologyOverride ?? _barcodePreferenceService.GetPreferredSymbology()) : isImage ? "Image" : isLine ? "Line" : isEllipse ? "Ellipse" : "Text";
         _placementPreviewText.HorizontalAlignment = isBarcode ? HorizontalAlignment.Center : HorizontalAlignment.Stretch;
         _placementPreviewText.VerticalAlignment = isBarcode ? VerticalAlignment.Center : VerticalAlignment.Top;
         _placementPreviewText.TextAlignment = isBarcode ? TextAlignment.Center : TextAlignment.Left;

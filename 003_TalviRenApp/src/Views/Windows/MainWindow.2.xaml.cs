@@ -26,22 +26,9 @@ using Microsoft.Win32;
 using TalviRen.App.Views.Controls;
 using TalviRen.App.Services.Diagnostics;
 using TalviRen.App.Services.Printing;
-using TalviRen.App.Services.Fonts;
-using TalviRen.App.Services.Barcode;
-using TalviRen.App.Services.Project;
-using TalviRen.App.Services.Export;
-using TalviRen.Controls;
-using TalviRen.App.Services.Sample;
-using TalviRen.App.Services.Updates;
-using TalviRen.Core.Primitives;
 using TalviRen.BartenderImport.Models;
 using TalviRen.BartenderImport.Parsing;
-using TalviRen.BartenderImport.Mapping;
-using TalviRen.Barcode.ZplNative.Models;
-using TalviRen.Core.Commands;
 using TalviRen.Core.Documents;
-using TalviRen.Core.Objects;
-using TalviRen.Core.Compatibility;
 using TalviRen.Core.Data;
 
 namespace TalviRen.App.Views.Windows;
@@ -366,7 +353,7 @@ public partial class MainWindow
 
         // The session is loaded before the reconnect step, which looks in _variableDataSessions
         // first and loads again only when no session is found there.
-        LoadVariableDataSession(document, showLoadingMessage: true);
+        LoadVariableDataSession(document, showErrorMessage: true);
         _viewModel.RefreshCurrentDocument(
             $"{document.Name} connected to Excel data: {wizard.DataSourceDefinition.DisplayName} / {wizard.DataSourceDefinition.DataSetName}.");
         // This does nothing unless a reconnect for this same document is pending. It only has an
@@ -403,7 +390,7 @@ public partial class MainWindow
         document.VariableData.DataSource = wizard.DataSourceDefinition;
         document.IsModified = true;
 
-        LoadVariableDataSession(document, showLoadingMessage: true);
+        LoadVariableDataSession(document, showErrorMessage: true);
         _viewModel.RefreshCurrentDocument(
             $"{document.Name} connected to {GetDataSourceKindDisplayName(wizard.DataSourceDefinition.Kind)} data: {wizard.DataSourceDefinition.DisplayName}.");
         CompletePendingDataSourceReconnect(document);
@@ -436,7 +423,7 @@ public partial class MainWindow
         document.VariableData.DataSource = wizard.DataSourceDefinition;
         document.IsModified = true;
 
-        LoadVariableDataSession(document, showLoadingMessage: true);
+        LoadVariableDataSession(document, showErrorMessage: true);
         _viewModel.RefreshCurrentDocument(
             $"{document.Name} connected to Access data: {wizard.DataSourceDefinition.DisplayName} / {wizard.DataSourceDefinition.DataSetName}.");
         CompletePendingDataSourceReconnect(document);
@@ -470,7 +457,7 @@ public partial class MainWindow
         document.VariableData.DataSource = wizard.DataSourceDefinition;
         document.IsModified = true;
 
-        LoadVariableDataSession(document, showLoadingMessage: true);
+        LoadVariableDataSession(document, showErrorMessage: true);
         _viewModel.RefreshCurrentDocument(
             $"{document.Name} connected to SQL Server data: {wizard.DataSourceDefinition.DisplayName} / {wizard.DataSourceDefinition.DataSetName}.");
         CompletePendingDataSourceReconnect(document);
@@ -502,7 +489,7 @@ public partial class MainWindow
             _variableDataSessions.TryGetValue(document, out var session);
 
             if (session is null)
-                session = LoadVariableDataSession(document, showLoadingMessage: false);
+                session = LoadVariableDataSession(document, showErrorMessage: false);
 
             _variableDataLoadErrors.TryGetValue(document, out var loadError);
 
@@ -546,7 +533,7 @@ public partial class MainWindow
     /// </summary>
     private void RefreshDataSourceFromManager(LabelDocument document)
     {
-        var session = LoadVariableDataSession(document, showLoadingMessage: true);
+        var session = LoadVariableDataSession(document, showErrorMessage: true);
 
         if (session is null)
             return;
@@ -621,7 +608,7 @@ public partial class MainWindow
         if (definition is null)
             return;
 
-        var originalSession = LoadVariableDataSession(document, showLoadingMessage: true);
+        var originalSession = LoadVariableDataSession(document, showErrorMessage: true);
 
         if (originalSession is null)
             return;
@@ -637,7 +624,7 @@ public partial class MainWindow
         {
             definition.Fields = DataSourceFieldMappingService.CloneFields(originalSession.Fields);
             document.IsModified = true;
-            var refreshedSession = LoadVariableDataSession(document, showLoadingMessage: true);
+            var refreshedSession = LoadVariableDataSession(document, showErrorMessage: true);
             ApplyVariableDataContextToDesigner(document);
             DesignSurface.RefreshObjects();
             _viewModel.SetStatus(refreshedSession is null
@@ -661,7 +648,7 @@ public partial class MainWindow
         definition.Fields = DataSourceFieldMappingService.CloneFields(originalSession.Fields);
         document.IsModified = true;
 
-        var newSession = LoadVariableDataSession(document, showLoadingMessage: true);
+        var newSession = LoadVariableDataSession(document, showErrorMessage: true);
         ApplyVariableDataContextToDesigner(document);
         DesignSurface.RefreshObjects();
 
@@ -708,7 +695,7 @@ public partial class MainWindow
             // The session loaded by the connect handler is preferred. A new load happens only when
             // no session is cached for this document.
             if (!_variableDataSessions.TryGetValue(document, out var session))
-                session = LoadVariableDataSession(document, showLoadingMessage: true);
+                session = LoadVariableDataSession(document, showErrorMessage: true);
 
             // A null session means the new source could not be loaded, so the previous source and
             // bindings are put back.
@@ -778,7 +765,7 @@ public partial class MainWindow
 
         // Reloads the data for the restored source and reapplies it to the designer, so the canvas
         // shows the old source's values again.
-        LoadVariableDataSession(document, showLoadingMessage: true);
+        LoadVariableDataSession(document, showErrorMessage: true);
         ApplyVariableDataContextToDesigner(document);
         DesignSurface.RefreshObjects();
 

@@ -8,26 +8,13 @@
  * menu headers and navigator buttons through UpdateVariableDataMenuState. The record navigator is
  * built once in code and stays collapsed until the current document has a session with records.
  */
-using TalviRen.App.Assets.Displayable;
-using TalviRen.App.Services.Barcode;
 using TalviRen.App.Services.Data;
-using TalviRen.App.Services.Designer;
-using TalviRen.App.Services.Downloads;
-using TalviRen.App.Services.ImportExport;
-using TalviRen.App.Services.History;
 using TalviRen.App.Services.Localization;
 using TalviRen.App.Services.Printing;
-using TalviRen.App.Services.Project;
-using TalviRen.App.Services.Templates;
-using TalviRen.App.Services.Updates;
 using TalviRen.App.ViewModels;
 using TalviRen.App.Views.Controls;
-using TalviRen.App.Views.Designer;
 using TalviRen.Core.Documents;
 using TalviRen.Core.Data;
-using TalviRen.Core.Geometry;
-using TalviRen.Core.LabelObjects;
-using TalviRen.Core.Serialization;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
@@ -38,7 +25,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using MoneyAssetModel = TalviRen.Core.Assets.Money.MoneyAsset;
 using SystemPrintException = System.Printing.PrintQueueException;
 using WpfApplication = System.Windows.Application;
 using WpfButton = System.Windows.Controls.Button;
@@ -63,7 +49,6 @@ using WpfRect = System.Windows.Rect;
 using WpfSize = System.Windows.Size;
 using WpfTabItem = System.Windows.Controls.TabItem;
 using WpfTextBox = System.Windows.Controls.TextBox;
-using WpfNavigationCancelEventArgs = System.Windows.Navigation.NavigationCancelEventArgs;
 using WpfNavigationEventArgs = System.Windows.Navigation.NavigationEventArgs;
 using WpfCheckBox = System.Windows.Controls.CheckBox;
 using WpfTextBlock = System.Windows.Controls.TextBlock;

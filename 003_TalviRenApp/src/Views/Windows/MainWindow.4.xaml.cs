@@ -22,7 +22,6 @@ using TalviRen.App.Services.Localization;
 using TalviRen.App.Services.Printing;
 using TalviRen.App.Services.RecentFiles;
 using TalviRen.App.Services.Settings;
-using TalviRen.App.Services.UI;
 using TalviRen.App.ViewModels;
 using TalviRen.App.Views.Controls;
 using TalviRen.Core.Documents;
@@ -441,7 +440,8 @@ public partial class MainWindow : Window
             var previewWindow = new PrintPreviewWindow(
                 document,
                 _labelPrintService,
-                _printerService)
+                _printerService,
+                _licenseService)
             {
                 Owner = this
             };

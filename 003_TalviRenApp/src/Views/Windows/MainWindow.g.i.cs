@@ -411,7 +411,7 @@ namespace TalviRen.App.Views.Windows {
                     string fitLogPath = TalviRen.App.Services.Diagnostics.ApplicationCrashReporter.Report(
                         fitException,
                         "MainWindow.FitDocumentAfterLayout",
-                        showMessageBox: false);
+                        terminating: false);
 
                     _viewModel.SetStatus(string.IsNullOrWhiteSpace(fitLogPath)
                         ? TalviRen.App.Services.Localization.UiLanguageService.GetString("Main_Status_AutoFitFailed")
@@ -465,7 +465,7 @@ namespace TalviRen.App.Views.Windows {
             }
             catch (System.Exception ex)
             {
-                string logPath = TalviRen.App.Services.Diagnostics.ApplicationCrashReporter.Report(ex, "MainWindow.CreateNewDocument", showMessageBox: false);
+                string logPath = TalviRen.App.Services.Diagnostics.ApplicationCrashReporter.Report(ex, "MainWindow.CreateNewDocument", terminating: false);
                 string message = TalviRen.App.Services.Diagnostics.ApplicationCrashReporter.BuildUserMessage(logPath);
 
                 System.Windows.MessageBox.Show(

@@ -20,12 +20,9 @@ using TalviRen.App.Services.Localization;
 using TalviRen.App.Views.Dialogs;
 using TalviRen.Core.Data;
 using TalviRen.Core.Documents;
-using TalviRen.Core.Imaging;
 using TalviRen.Core.Models;
 using BarTenderImportModels = TalviRen.BartenderImport.Models;
 using DrawingImage = System.Drawing.Image;
-using BarcodeType = TalviRen.Core.Models.BarcodeType;
-using CoreShapeKind = TalviRen.Core.Models.ShapeKind;
 using DrawingFontStyle = System.Drawing.FontStyle;
 
 namespace TalviRen.App.Views.Windows;

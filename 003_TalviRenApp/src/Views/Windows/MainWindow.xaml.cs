@@ -561,15 +561,15 @@ public partial class MainWindow : Window
                 double templateHeightMm,
                 int zIndex)
         {
-                // Only five symbologies are mapped; any other parsed symbology silently becomes
-                // Code128, so its data is encoded differently from the source.
+                // Each symbology the importer reads maps to its own; an Unknown one becomes
+                // Code128.
                 var symbology = source.Symbology switch
                 {
                         TalviRen.BartenderImport.Models.BtwBarcodeSymbology.Code128 => TalviRen.Core.Models.BarcodeSymbology.Code128,
                         TalviRen.BartenderImport.Models.BtwBarcodeSymbology.Ean13 => TalviRen.Core.Models.BarcodeSymbology.Ean13,
                         TalviRen.BartenderImport.Models.BtwBarcodeSymbology.Ean8 => TalviRen.Core.Models.BarcodeSymbology.Ean8,
-                        TalviRen.BartenderImport.Models.BtwBarcodeSymbology.QrCode => TalviRen.Core.Models.BarcodeSymbology.QrCode,
-                        TalviRen.BartenderImport.Models.BtwBarcodeSymbology.Code39 => TalviRen.Core.Models.BarcodeSymbology.Code39,
+                        TalviRen.BartenderImport.Models.BtwBarcodeSymbology.UpcA => TalviRen.Core.Models.BarcodeSymbology.UpcA,
+                        TalviRen.BartenderImport.Models.BtwBarcodeSymbology.UpcE => TalviRen.Core.Models.BarcodeSymbology.UpcE,
                         _ => TalviRen.Core.Models.BarcodeSymbology.Code128
                 };
                 // Catalog metadata for the chosen symbology supplies the default size, quiet zone,
