@@ -14,8 +14,8 @@ public static class DataValueFormatter
         string rawValue,
         DataFieldType fieldType,
         DataValueFormatKind formatKind,
-        string customFormat = null,
-        CultureInfo culture = null)
+        string? customFormat = null,
+        CultureInfo? culture = null)
     {
         var value = rawValue ?? string.Empty;
 
@@ -125,7 +125,7 @@ public static class DataValueFormatter
 private static string FormatCustom(
         string value,
         DataFieldType fieldType,
-        string customFormat,
+        string? customFormat,
         CultureInfo culture)
     {
         if (string.IsNullOrWhiteSpace(customFormat))

@@ -20,10 +20,10 @@ namespace TalviRen.Core.Documents;
 public class LabelDocument : INotifyPropertyChanged
 {
     private string _name = string.Empty;
-    private string _filePath;
+    private string? _filePath;
     private bool _isModified;
 
-    public event PropertyChangedEventHandler PropertyChanged;
+    public event PropertyChangedEventHandler? PropertyChanged;
 
     public string Name
     {
@@ -41,7 +41,7 @@ public class LabelDocument : INotifyPropertyChanged
         }
     }
 
-    public string FilePath
+    public string? FilePath
     {
         get => _filePath;
         set
@@ -82,7 +82,7 @@ public LabelShapeSettings Shape { get; set; } = new LabelShapeSettings();
     /// <summary>
     /// CallerMemberName fills in the calling property's name, so the setters pass no argument.
     /// </summary>
-    private void OnPropertyChanged([CallerMemberName] string propertyName = null)
+    private void OnPropertyChanged([CallerMemberName] string? propertyName = null)
     {
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
     }
