@@ -8,26 +8,13 @@
  * menu headers and navigator buttons through UpdateVariableDataMenuState. The record navigator is
  * built once in code and stays collapsed until the current document has a session with records.
  */
-using TalviRen.App.Assets.Displayable;
-using TalviRen.App.Services.Barcode;
 using TalviRen.App.Services.Data;
-using TalviRen.App.Services.Designer;
-using TalviRen.App.Services.Downloads;
-using TalviRen.App.Services.ImportExport;
-using TalviRen.App.Services.History;
 using TalviRen.App.Services.Localization;
 using TalviRen.App.Services.Printing;
-using TalviRen.App.Services.Project;
-using TalviRen.App.Services.Templates;
-using TalviRen.App.Services.Updates;
 using TalviRen.App.ViewModels;
 using TalviRen.App.Views.Controls;
-using TalviRen.App.Views.Designer;
 using TalviRen.Core.Documents;
 using TalviRen.Core.Data;
-using TalviRen.Core.Geometry;
-using TalviRen.Core.LabelObjects;
-using TalviRen.Core.Serialization;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
@@ -38,7 +25,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using MoneyAssetModel = TalviRen.Core.Assets.Money.MoneyAsset;
 using SystemPrintException = System.Printing.PrintQueueException;
 using WpfApplication = System.Windows.Application;
 using WpfButton = System.Windows.Controls.Button;
@@ -63,7 +49,6 @@ using WpfRect = System.Windows.Rect;
 using WpfSize = System.Windows.Size;
 using WpfTabItem = System.Windows.Controls.TabItem;
 using WpfTextBox = System.Windows.Controls.TextBox;
-using WpfNavigationCancelEventArgs = System.Windows.Navigation.NavigationCancelEventArgs;
 using WpfNavigationEventArgs = System.Windows.Navigation.NavigationEventArgs;
 using WpfCheckBox = System.Windows.Controls.CheckBox;
 using WpfTextBlock = System.Windows.Controls.TextBlock;
@@ -120,12 +105,12 @@ public partial class MainWindow : Window
                 EditExcelDataMenuItem_Click(this, new RoutedEventArgs());
                 break;
 
-            case DataSourceKind.CsvFile:
-            case DataSourceKind.TextFile:
+            case DataSourceKind.Csv:
+            case DataSourceKind.Text:
                 EditDelimitedTextDataMenuItem_Click(this, new RoutedEventArgs());
                 break;
 
-            case DataSourceKind.AccessDatabase:
+            case DataSourceKind.Access:
                 EditAccessDataMenuItem_Click(this, new RoutedEventArgs());
                 break;
         }
@@ -249,7 +234,7 @@ public partial class MainWindow : Window
         DataSourceDefinition? source = document?.VariableData?.DataSource;
 
         // Both CsvFile and TextFile kinds are accepted; no document or any other kind returns.
-        if (document is null || (source?.Kind != DataSourceKind.CsvFile && source?.Kind != DataSourceKind.TextFile))
+        if (document is null || (source?.Kind != DataSourceKind.Csv && source?.Kind != DataSourceKind.Text))
         {
             return;
         }
@@ -309,7 +294,7 @@ public partial class MainWindow : Window
         LabelDocument? document = _viewModel.CurrentDocument;
         DataSourceDefinition? source = document?.VariableData?.DataSource;
 
-        if (document is null || source?.Kind != DataSourceKind.AccessDatabase)
+        if (document is null || source?.Kind != DataSourceKind.Access)
         {
             return;
         }
@@ -619,17 +604,17 @@ public partial class MainWindow : Window
             : "Data_ConnectExcel");
 
         _connectDelimitedTextDataMenuItem.IsEnabled = document is not null;
-        _connectDelimitedTextDataMenuItem.Header = UiLanguageService.GetString(source?.Kind is DataSourceKind.CsvFile or DataSourceKind.TextFile
+        _connectDelimitedTextDataMenuItem.Header = UiLanguageService.GetString(source?.Kind is DataSourceKind.Csv or DataSourceKind.Text
             ? "Data_ChangeDelimited"
             : "Data_ConnectDelimited");
 
         _connectAccessDataMenuItem.IsEnabled = document is not null;
-        _connectAccessDataMenuItem.Header = UiLanguageService.GetString(source?.Kind == DataSourceKind.AccessDatabase
+        _connectAccessDataMenuItem.Header = UiLanguageService.GetString(source?.Kind == DataSourceKind.Access
             ? "Data_ChangeAccess"
             : "Data_ConnectAccess");
 
         _connectSqlServerDataMenuItem.IsEnabled = document is not null;
-        _connectSqlServerDataMenuItem.Header = UiLanguageService.GetString(source?.Kind == DataSourceKind.SqlServerQuery
+        _connectSqlServerDataMenuItem.Header = UiLanguageService.GetString(source?.Kind == DataSourceKind.SqlServer
             ? "Data_ChangeSql"
             : "Data_ConnectSql");
         // Manage, refresh and disconnect need a source, while each edit item needs its own kind,
@@ -637,8 +622,8 @@ public partial class MainWindow : Window
         _manageDataSourceMenuItem.IsEnabled = source is not null;
         _refreshDataMenuItem.IsEnabled = source is not null;
         _editExcelDataMenuItem.IsEnabled = source?.Kind == DataSourceKind.Excel;
-        _editDelimitedTextDataMenuItem.IsEnabled = source?.Kind is DataSourceKind.CsvFile or DataSourceKind.TextFile;
-        _editAccessDataMenuItem.IsEnabled = source?.Kind == DataSourceKind.AccessDatabase;
+        _editDelimitedTextDataMenuItem.IsEnabled = source?.Kind is DataSourceKind.Csv or DataSourceKind.Text;
+        _editAccessDataMenuItem.IsEnabled = source?.Kind == DataSourceKind.Access;
         _disconnectDataSourceMenuItem.IsEnabled = source is not null;
 
         if (document is null)
@@ -710,10 +695,10 @@ public partial class MainWindow : Window
         return kind switch
         {
             DataSourceKind.Excel => "Excel",
-            DataSourceKind.CsvFile => "CSV",
-            DataSourceKind.TextFile => "Text",
-            DataSourceKind.AccessDatabase => "Access",
-            DataSourceKind.SqlServerQuery => "SQL Server",
+            DataSourceKind.Csv => "CSV",
+            DataSourceKind.Text => "Text",
+            DataSourceKind.Access => "Access",
+            DataSourceKind.SqlServer => "SQL Server",
             _ => kind.ToString()
         };
     }
