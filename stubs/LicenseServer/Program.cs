@@ -1,8 +1,9 @@
 // Entry point of the licence server stand-in (see RefusingLicenseServer.cs): takes the port to
-// listen on at 127.0.0.1 and refuses every licensing call until stopped with Ctrl+C.
+// listen on at 127.0.0.1 (0 picks a free one) and refuses every licensing call until stopped
+// with Ctrl+C.
 using TalviRen.Stubs.LicenseServer;
 
-if (args.Length != 1 || !int.TryParse(args[0], out var port) || port is < 1 or > 65535)
+if (args.Length != 1 || !int.TryParse(args[0], out var port) || port is < 0 or > 65535)
 {
     Console.Error.WriteLine("Usage: dotnet run --project stubs/LicenseServer -- <port>");
     return 2;

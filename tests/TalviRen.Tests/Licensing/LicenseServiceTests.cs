@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using TalviRen.App.Services.Licensing;
 using TalviRen.Stubs.LicenseServer;
@@ -12,7 +10,7 @@ public sealed class LicenseServiceTests : IDisposable
     private const string MachineCode = "TEST-MACHINE-0001";
 
     private readonly string _directory = Path.Combine(Path.GetTempPath(), "TalviRen.Tests", Guid.NewGuid().ToString("N"));
-    private readonly RefusingLicenseServer _server = RefusingLicenseServer.Start(GetFreeLoopbackPort());
+    private readonly RefusingLicenseServer _server = RefusingLicenseServer.Start(0);
 
     public void Dispose()
     {
@@ -90,15 +88,6 @@ public sealed class LicenseServiceTests : IDisposable
             new LocalLicenseUsageStore(_directory),
             new LicenseServerClient(new HttpClient(), _server.BaseAddress),
             new LicenseCertificateVerifier(new ThrowawayPublicKeyProvider()));
-
-    private static int GetFreeLoopbackPort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
 
     private sealed class FixedMachineIdentity : IMachineIdentityService
     {
