@@ -1,7 +1,7 @@
 /*
  * Remembers the colours last chosen in the properties panel, newest first, as six-digit RGB hex
- * text in a small JSON file under the local application data folder, for the colour picker to
- * offer again. Read and write failures are swallowed: recent colours are a convenience only.
+ * text in a small JSON file under the local application data folder. Read and write failures are
+ * swallowed: recent colours are a convenience only.
  */
 using System.IO;
 using System.Text.Json;
@@ -17,7 +17,7 @@ public static class RecentColorStore
         "TalviRen",
         "recent-colors.json");
 
-    public static IReadOnlyList<string> GetRecentColors()
+    private static IReadOnlyList<string> GetRecentColors()
     {
         try
         {
