@@ -93,7 +93,7 @@ public partial class DesignSurfaceControl : UserControl
             PixelHeight = imageData.PixelHeight,
             DpiX = imageData.DpiX,
             DpiY = imageData.DpiY,
-            ContentMode = ImageContentMode.Uniform,
+            ContentMode = ImageContentMode.Fit,
             LockAspectRatio = true,
             Opacity = 1
         };
@@ -232,15 +232,15 @@ public partial class DesignSurfaceControl : UserControl
                 FallbackValue = data
             },
             Symbology = selectedSymbology,
-            SizingMode = BarcodeSizingMode.ManualPixels,
+            SizingMode = BarcodeSizingMode.AutoFit,
             ModuleWidthMm = 0.25,
             QuietZoneMode = BarcodeQuietZoneMode.Automatic,
             QuietZoneModules = capabilities.AutomaticQuietZoneModules,
             ShowHumanReadableText = capabilities.DefaultShowHumanReadableText,
-            HumanReadableContentMode = BarcodeHumanReadableContentMode.UseBarcodeValue,
+            HumanReadableContentMode = BarcodeHumanReadableContentMode.EncodedData,
             HumanReadableText = string.Empty,
             HumanReadablePosition = BarcodeHumanReadablePosition.Below,
-            HumanReadableFitMode = BarcodeHumanReadableFitMode.AllowInforming,
+            HumanReadableFitMode = BarcodeHumanReadableFitMode.AutoFit,
             HumanReadableGapMm = 0,
             HumanReadableFontFamily = "Segoe UI",
             HumanReadableFontSize = 9,
@@ -255,7 +255,7 @@ public partial class DesignSurfaceControl : UserControl
             QrLogoSizePercent = 15,
             QrLogoBackgroundEnabled = true,
             IsGs1 = false,
-            ErrorCorrectionLevel = BarcodeErrorCorrectionLevel.M,
+            ErrorCorrectionLevel = BarcodeErrorCorrectionLevel.Medium,
             CharacterSet = "UTF-8",
             ForegroundColor = "#FF000000",
             BackgroundColor = "#FFFFFFFF"
@@ -274,7 +274,7 @@ public partial class DesignSurfaceControl : UserControl
     {
         // Select and Pan place nothing, so they hide the preview, just as a pointer that leaves
         // the object canvas does.
-        if (Document is null || _effectiveScale <= 0 || !IsPointInsideObjectCanvas(position) || _activeTool is DesignerTool.Select or DesignerTool.Pan)
+        if (Document is null || _effectiveScale <= 0 || !IsPointInsideObjectCanvas(position) || _activeTool is DesignerTool.Select or DesignerTool.Hand)
         {
             HidePlacementPreview();
             return;
@@ -283,7 +283,7 @@ public partial class DesignSurfaceControl : UserControl
         var (widthMm, heightMm) = _activeTool switch
         {
             DesignerTool.Text => GetDefaultTextSize(),
-            DesignerTool.Barcode => GetDefaultBarcodeSize(_barcodePreferenceService.GetPreferredSymbology()),
+            DesignerTool.Barcode => GetDefaultBarcodeSize(_barcodePlacementSymbologyOverride ?? _barcodePreferenceService.GetPreferredSymbology()),
             DesignerTool.Image => GetDefaultImageSize(4, 3),
             DesignerTool.Line => GetDefaultLineSize(),
             DesignerTool.Ellipse => GetDefaultEllipseSize(),
@@ -314,7 +314,7 @@ public partial class DesignSurfaceControl : UserControl
         // Only the fallback rectangle tool gets the light blue tint; all the named tools show just
         // the dashed outline.
         _placementPreviewOutline.Fill = isText || isBarcode || isImage || isLine || isEllipse ? Brushes.Transparent : new SolidColorBrush(Color.FromArgb(35, 0, 120, 212));
-        _placementPreviewText.Text = isBarcode ? GetBarcodeSymbologyDescription(_barcodePreferenceService.GetPreferredSymbology()) : isImage ? "Image" : isLine ? "Line" : isEllipse ? "Ellipse" : "Text";
+        _placementPreviewText.Text = isBarcode ? GetBarcodeSymbologyDescription(_barcodePlacementSymbologyOverride ?? _barcodePreferenceService.GetPreferredSymbology()) : isImage ? "Image" : isLine ? "Line" : isEllipse ? "Ellipse" : "Text";
         _placementPreviewText.HorizontalAlignment = isBarcode ? HorizontalAlignment.Center : HorizontalAlignment.Stretch;
         _placementPreviewText.VerticalAlignment = isBarcode ? VerticalAlignment.Center : VerticalAlignment.Top;
         _placementPreviewText.TextAlignment = isBarcode ? TextAlignment.Center : TextAlignment.Left;
@@ -582,7 +582,7 @@ public partial class DesignSurfaceControl : UserControl
 
             // Switching to another text object commits the current edit first, so only one inline
             // edit is ever open.
-            CompleteInlineTextEditing(commit: true, restoreFocus: true);
+            CompleteInlineTextEditing(commitChanges: true, focusDesigner: true);
         }
 
         SelectOnlyObject(textObject);
@@ -666,7 +666,7 @@ public partial class DesignSurfaceControl : UserControl
         };
         InlineTextEditor.VerticalContentAlignment = textObject.VerticalAlignment switch
         {
-            TextVerticalAlignment.Middle => VerticalAlignment.Center,
+            TextVerticalAlignment.Center => VerticalAlignment.Center,
             TextVerticalAlignment.Bottom => VerticalAlignment.Bottom,
             _ => VerticalAlignment.Top
         };
