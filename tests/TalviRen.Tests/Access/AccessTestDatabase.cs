@@ -29,6 +29,9 @@ internal sealed class AccessTestDatabase : IDisposable
             INSERT INTO Log VALUES (1, 'created');
             """;
         command.ExecuteNonQuery();
+        connection.Close();
+        // Back-dated, so the first save changes the file time even within the clock's granularity.
+        File.SetLastWriteTimeUtc(FilePath, DateTime.UtcNow.AddMinutes(-1));
     }
 
     public DirectoryInfo Directory { get; }

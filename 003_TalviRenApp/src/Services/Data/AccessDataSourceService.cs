@@ -11,6 +11,7 @@
 using System.Data;
 using System.Data.Common;
 using System.Data.OleDb;
+using System.IO;
 using TalviRen.Core.Data;
 
 namespace TalviRen.App.Services.Data;
@@ -169,8 +170,8 @@ public sealed class AccessDataSourceService : IAccessDataSourceService
                 records.Add(new VariableDataRecordContext(
                     rowIndex,
                     values,
-                    initialValuesByFieldName: null,
-                    fieldTypeMap: fieldTypes));
+                    variables: null,
+                    fieldTypes: fieldTypes));
                 rowIndex++;
             }
 
@@ -504,7 +505,7 @@ public sealed class AccessDataSourceService : IAccessDataSourceService
 
         return fieldType switch
         {
-            DataFieldType.Date when value is DateTime dateTime =>
+            DataFieldType.DateTime when value is DateTime dateTime =>
                 dateTime.ToString("O", System.Globalization.CultureInfo.InvariantCulture),
             DataFieldType.Boolean when value is bool boolean =>
                 boolean ? bool.TrueString : bool.FalseString,
@@ -516,7 +517,7 @@ public sealed class AccessDataSourceService : IAccessDataSourceService
 
     /// <summary>
     /// Unwraps Nullable&lt;T&gt; first, then maps booleans, dates, all integral widths and floating
-    /// or decimal types; anything else, such as string or Guid, becomes String.
+    /// or decimal types; anything else, such as string or Guid, becomes Text.
     /// </summary>
     private static DataFieldType MapFieldType(Type? fieldType)
     {
@@ -534,7 +535,7 @@ public sealed class AccessDataSourceService : IAccessDataSourceService
 
         if (underlyingType == typeof(DateTime) || underlyingType == typeof(DateTimeOffset))
         {
-            return DataFieldType.Date;
+            return DataFieldType.DateTime;
         }
 
         if (underlyingType == typeof(byte) ||
@@ -556,7 +557,7 @@ public sealed class AccessDataSourceService : IAccessDataSourceService
             return DataFieldType.Decimal;
         }
 
-        return DataFieldType.String;
+        return DataFieldType.Text;
     }
 
     /// <summary>

@@ -89,3 +89,15 @@ public sealed class AccessRowEdit
 
     public required IReadOnlyList<AccessCellEdit> Cells { get; init; }
 }
+
+/// <summary>
+/// One changed cell: the text typed in the grid, the canonical value the row was loaded with
+/// (null for a database null), and the field's types.
+/// </summary>
+public sealed record AccessCellEdit(
+    string FieldName,
+    string Value,
+    string? OriginalCanonicalValue,
+    DataFieldType FieldType,
+    string StorageType,
+    bool IsNullable);
