@@ -204,17 +204,12 @@ namespace System.Data.OleDb
         public void Dispose() => Sqlite.Dispose();
     }
 
+    /// <summary>Bound by position, as OLE DB binds ? placeholders; SQLite takes the value's own type.</summary>
     public sealed class OleDbParameter
     {
         public OleDbParameter(string name, OleDbType dataType)
         {
-            ParameterName = name;
-            OleDbType = dataType;
         }
-
-        internal string ParameterName { get; }
-
-        internal OleDbType OleDbType { get; }
 
         public int Size { get; set; }
 
