@@ -130,7 +130,7 @@ internal static class DataSourceFieldMappingService
     {
         ArgumentNullException.ThrowIfNull(binding);
 
-        if (binding.SourceKind == ValueSourceKind.DataField)
+        if (binding.SourceKind == ValueSourceKind.Field)
         {
             return string.IsNullOrWhiteSpace(binding.FieldName)
                 ? Array.Empty<string>()
@@ -200,7 +200,7 @@ internal static class DataSourceFieldMappingService
             var binding = snapshot.Binding.Clone();
             var changed = false;
 
-            if (binding.SourceKind == ValueSourceKind.DataField &&
+            if (binding.SourceKind == ValueSourceKind.Field &&
                 !string.IsNullOrWhiteSpace(binding.FieldName) &&
                 TryGetMapping(mappings, binding.FieldName, out var mappedField) &&
                 !string.Equals(binding.FieldName.Trim(), mappedField, StringComparison.OrdinalIgnoreCase))
@@ -231,7 +231,7 @@ internal static class DataSourceFieldMappingService
                     // An element with no binding gets a new one, and it is assigned back below, so
                     // every element in the new list ends with a non-null ValueBinding.
                     var elementBinding = element.ValueBinding ?? new ObjectValueBinding();
-                    if (elementBinding.SourceKind == ValueSourceKind.DataField &&
+                    if (elementBinding.SourceKind == ValueSourceKind.Field &&
                         !string.IsNullOrWhiteSpace(elementBinding.FieldName) &&
                         TryGetMapping(mappings, elementBinding.FieldName, out var mappedGs1Field) &&
                         !string.Equals(elementBinding.FieldName.Trim(), mappedGs1Field, StringComparison.OrdinalIgnoreCase))

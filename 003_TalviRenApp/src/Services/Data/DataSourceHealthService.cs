@@ -6,6 +6,7 @@
  * pass adds issues on its own, so one problem can yield several issues. The final sort means the
  * order does not depend on which pass found an issue.
  */
+using System.IO;
 using TalviRen.Core.Data;
 using TalviRen.Core.Documents;
 using TalviRen.Core.Models;

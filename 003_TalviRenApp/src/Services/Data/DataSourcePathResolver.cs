@@ -2,6 +2,7 @@
  * Converts between the data-source path stored in a label document and a full path on disk,
  * storing paths relative to the document's folder when the document has one.
  */
+using System.IO;
 using TalviRen.Core.Data;
 using TalviRen.Core.Documents;
 
@@ -71,6 +72,6 @@ public static class DataSourcePathResolver
         }
 
         var relativePath = Path.GetRelativePath(baseDirectory, absolutePath);
-        return (relativePath, DataSourcePathMode.Relative);
+        return (relativePath, DataSourcePathMode.RelativeToDocument);
     }
 }

@@ -8,6 +8,7 @@
  * layout. It applies the document's regional formatting to every record before returning the
  * session.
  */
+using System.IO;
 using TalviRen.Core.Data;
 using TalviRen.Core.Documents;
 
