@@ -236,7 +236,7 @@ internal sealed class EncryptedExcelDataReaderService
         }
     }
 
-    private static ExcelCellValue? ConvertCellValue(object? rawValue)
+    internal static ExcelCellValue? ConvertCellValue(object? rawValue)
     {
         if (rawValue is null || rawValue is DBNull)
         {
@@ -291,7 +291,7 @@ internal sealed class EncryptedExcelDataReaderService
         return new ExcelCellValue(Convert.ToString(rawValue, System.Globalization.CultureInfo.CurrentCulture) ?? string.Empty, DataFieldType.Text);
     }
 
-    private static ExcelDataPreview BuildPreview(WorksheetReadResult source, bool firstRowHasHeaders, int maximumPreviewRows)
+    internal static ExcelDataPreview BuildPreview(WorksheetReadResult source, bool firstRowHasHeaders, int maximumPreviewRows)
     {
         // A negative maximum column index means no non-empty cell was found, so an empty table
         // with no fields is returned.
@@ -371,7 +371,7 @@ internal sealed class EncryptedExcelDataReaderService
         };
     }
 
-    private static ExcelDataSnapshot BuildSnapshot(WorksheetReadResult source, bool firstRowHasHeaders)
+    internal static ExcelDataSnapshot BuildSnapshot(WorksheetReadResult source, bool firstRowHasHeaders)
     {
         if (source.MaximumColumnIndex < 0)
         {
@@ -445,7 +445,7 @@ internal sealed class EncryptedExcelDataReaderService
         };
     }
 
-    private static string[] CreateFieldNames(IReadOnlyDictionary<int, ExcelCellValue>? headerRow, int columnCount)
+    internal static string[] CreateFieldNames(IReadOnlyDictionary<int, ExcelCellValue>? headerRow, int columnCount)
     {
         var names = new string[columnCount];
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -483,7 +483,7 @@ internal sealed class EncryptedExcelDataReaderService
         return names;
     }
 
-    private static DataFieldType MergeFieldType(DataFieldType current, DataFieldType incoming)
+    internal static DataFieldType MergeFieldType(DataFieldType current, DataFieldType incoming)
     {
         // Unknown never changes the result, and a mix of Integer and Decimal widens to Decimal.
         // Any other disagreement, such as Integer then Boolean or DateTime then Text, falls back
@@ -521,7 +521,7 @@ internal sealed class EncryptedExcelDataReaderService
             : value.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.CurrentCulture);
     }
 
-    private static string GetColumnLetters(int zeroBasedIndex)
+    internal static string GetColumnLetters(int zeroBasedIndex)
     {
         // Converts to bijective base 26 by working one-based and subtracting one before each
         // digit. Index 25 gives 26, then 25, which is "Z"; index 26 gives 27, then 26, which is
@@ -559,13 +559,13 @@ internal sealed class EncryptedExcelDataReaderService
         }
     }
 
-    private sealed record ExcelCellValue(string DisplayValue, DataFieldType FieldType);
+    internal sealed record ExcelCellValue(string DisplayValue, DataFieldType FieldType);
 
     /// <summary>
     /// Rows holds at most the requested number of stored rows, while TotalNonEmptyRows counts every
     /// non-empty row in the sheet. MaximumColumnIndex is -1 when the sheet has no non-empty cell.
     /// </summary>
-    private sealed record WorksheetReadResult(
+    internal sealed record WorksheetReadResult(
         IReadOnlyList<Dictionary<int, ExcelCellValue>> Rows,
         int TotalNonEmptyRows,
         int MaximumColumnIndex,
