@@ -162,7 +162,7 @@ public sealed class DocumentRecoveryService
             }
 
             document.Name = candidate.Name;
-            document.FilePath = candidate.OriginalFilePath!;
+            document.FilePath = candidate.OriginalFilePath;
             recoveredDocuments.Add(new RecoveredDocument(document, candidate));
         }
 
