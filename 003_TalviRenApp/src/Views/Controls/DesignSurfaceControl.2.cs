@@ -650,7 +650,7 @@ public partial class DesignSurfaceControl : UserControl
         barcodeObject.Width = newWidth;
         barcodeObject.Height = newHeight;
         // The module size is also written into the field that matches the sizing mode.
-        // PredefinedTarget stores it in millimetres: the dot count is multiplied by
+        // FixedModule stores it in millimetres: the dot count is multiplied by
         // MillimetersPerInch and divided by the DPI. Other modes change only the size.
         if (barcodeObject.SizingMode == BarcodeSizingMode.FixedPrinterDots)
         {

@@ -21,7 +21,7 @@ namespace TalviRen.App.Views.Controls;
 public partial class DesignSurfaceControl : UserControl
 {
     /// <summary>
-    /// Only objects in GrowObject fit mode are resized. Locked objects and a missing document
+    /// Only objects in GrowHeightToFit fit mode are resized. Locked objects and a missing document
     /// return false, which tells the caller that nothing changed.
     /// </summary>
     private bool ApplyGrowHeightToFit(TextObject textObject)

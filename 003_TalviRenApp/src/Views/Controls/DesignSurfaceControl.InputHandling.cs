@@ -987,7 +987,7 @@ public partial class DesignSurfaceControl
     }
 
     /// <summary>
-    /// Prepares width snapping only for one-dimensional barcodes in ExactModules mode that are not
+    /// Prepares width snapping only for one-dimensional barcodes in FixedPrinterDots mode that are not
     /// turned a quarter turn. The barcode is encoded once at the start of the drag to count its
     /// total width in modules. If encoding fails or returns no matrix, the snap stays off and the
     /// resize is free.

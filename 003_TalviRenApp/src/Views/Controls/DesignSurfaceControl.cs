@@ -123,7 +123,7 @@ public partial class DesignSurfaceControl : UserControl
         string.Equals(left.FallbackValue, right.FallbackValue, StringComparison.Ordinal);
 
     /// <summary>
-    /// Maps a source kind to the phrase used in history descriptions. DataField and Expression have
+    /// Maps a source kind to the phrase used in history descriptions. Field and Expression have
     /// their own wording; every other kind falls through to "static value".
     /// </summary>
     private static string GetValueSourceDescription(TalviRen.Core.Models.ValueSourceKind sourceKind) =>
@@ -460,7 +460,7 @@ public partial class DesignSurfaceControl : UserControl
     /// </summary>
     public bool FitPrimaryTextNow()
     {
-        // Only an unlocked text object whose FitMode is GrowHeight can be fitted on demand; every
+        // Only an unlocked text object whose FitMode is GrowHeightToFit can be fitted on demand; every
         // other case returns false without a snapshot.
         if (Document is not { } || PrimaryObject is not TalviRen.Core.Models.TextObject textObject || textObject.IsLocked || textObject.FitMode != TalviRen.Core.Models.TextFitMode.GrowHeightToFit)
         {
@@ -512,9 +512,9 @@ public partial class DesignSurfaceControl : UserControl
 
         if (!layout.IsOverflowing)
         {
-            // When the text fits, AutoShrink reports a shrink only if the effective size is more
+            // When the text fits, ShrinkToFit reports a shrink only if the effective size is more
             // than 0.0001 below FontSize; for example, 12 pt shrunk to 9.5 gives "Fits after
-            // shrinking to 9.5 pt." GrowHeight always gets its grow message, and every other case
+            // shrinking to 9.5 pt." GrowHeightToFit always gets its grow message, and every other case
             // reads as a plain fit.
             return textObject.FitMode switch
             {
@@ -664,7 +664,7 @@ public partial class DesignSurfaceControl : UserControl
         TalviRen.App.Editing.ObjectDocumentSnapshot beforeState = CaptureHistorySnapshot();
         barcode.SizingMode = sizingMode;
 
-        // Only switching to FixedModuleDots stores the value, so fixing keeps the size in effect
+        // Only switching to FixedPrinterDots stores the value, so fixing keeps the size in effect
         // at that moment. For example, if the computed sizing chose 3 dots while 2 was stored, the
         // barcode is fixed at 3. Other modes leave PrinterModuleDots untouched.
         if (sizingMode == TalviRen.Core.Models.BarcodeSizingMode.FixedPrinterDots)

@@ -53,7 +53,7 @@ public partial class ObjectPropertiesPanel : UserControl
     /// <summary>
     /// Fields offered for data binding. This is never null, because SetVariableDataContext
     /// substitutes an empty array. An empty list disables both field combos and blocks switching a
-    /// value source to DataField.
+    /// value source to Field.
     /// </summary>
     private IReadOnlyList<DataFieldDefinition> _variableDataFields = Array.Empty<DataFieldDefinition>();
     /// <summary>
@@ -487,14 +487,14 @@ public partial class ObjectPropertiesPanel : UserControl
                 TextFitStatusText.Foreground = overflowing
                     ? new SolidColorBrush(WpfColor.FromRgb(176, 0, 32))
                     : new SolidColorBrush(WpfColor.FromRgb(62, 92, 54));
-                // Minimum font size is editable only in FitToObject mode. Fit now is enabled only
-                // in OnDemand mode and only for an unlocked object.
+                // Minimum font size is editable only in ShrinkToFit mode. Fit now is enabled only
+                // in GrowHeightToFit mode and only for an unlocked object.
                 MinimumFontSizeTextBox.IsEnabled = textObject.FitMode == TextFitMode.ShrinkToFit;
                 FitTextNowButton.IsEnabled = !textObject.IsLocked && textObject.FitMode == TextFitMode.GrowHeightToFit;
 
                 // The editors follow the value source. Typed text needs Static. The field combo
-                // needs DataField and at least one known field. The expression box needs
-                // DataExpression. Format choices need DataField or DataExpression, and the custom
+                // needs Field and at least one known field. The expression box needs
+                // Expression. Format choices need Field or Expression, and the custom
                 // format box also needs the Custom format kind. A Counter source leaves all of
                 // these disabled.
                 var staticTextEditable = textObject.DataBinding.SourceKind == ValueSourceKind.Static;
@@ -593,7 +593,7 @@ public partial class ObjectPropertiesPanel : UserControl
                 BarcodeDataTextBox.IsEnabled = barcodeEditable && !structuredGs1Bound &&
                     barcodeObject.DataBinding.SourceKind == ValueSourceKind.Static;
                 BarcodeSizingModeComboBox.IsEnabled = barcodeEditable;
-                // Module width is editable only in GenericPrinter mode, and printer module dots
+                // Module width is editable only in FixedModule mode, and printer module dots
                 // only in the other sizing mode. Each box is disabled in the mode that does not
                 // use it.
                 BarcodeModuleWidthTextBox.IsEnabled = barcodeEditable &&
@@ -1338,7 +1338,7 @@ public partial class ObjectPropertiesPanel : UserControl
             return;
         }
 
-        // DataField is refused while no fields are known, and the refresh puts the combo back on
+        // Field is refused while no fields are known, and the refresh puts the combo back on
         // the stored source.
         if (sourceKind == ValueSourceKind.Field && _variableDataFields.Count == 0)
         {
@@ -1419,7 +1419,7 @@ public partial class ObjectPropertiesPanel : UserControl
     }
 
     /// <summary>
-    /// Applies only while the source is DataExpression, so losing focus on a disabled box writes
+    /// Applies only while the source is Expression, so losing focus on a disabled box writes
     /// nothing. The preview is resolved with the new expression and falls back to the current text
     /// when it comes out empty.
     /// </summary>
@@ -1503,7 +1503,7 @@ public partial class ObjectPropertiesPanel : UserControl
     }
 
     /// <summary>
-    /// Follows the same flow as the text value source but without the Plain-format default. The
+    /// Follows the same flow as the text value source but without the Automatic-format default. The
     /// barcode's current Data becomes the static and fallback value.
     /// </summary>
     private void BarcodeValueSourceComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -1600,7 +1600,7 @@ public partial class ObjectPropertiesPanel : UserControl
 
     /// <summary>
     /// Clones the current binding, sets the new source kind, and uses staticValue as the static and
-    /// fallback value, with null becoming empty. DataField keeps the existing field name if it
+    /// fallback value, with null becoming empty. Field keeps the existing field name if it
     /// matches a known field ignoring case, and otherwise takes the field with the lowest Ordinal.
     /// Expression resolves the binding for its preview. Counter clears the field, expression and
     /// formatting. Static previews its own value.
@@ -1894,7 +1894,7 @@ public partial class ObjectPropertiesPanel : UserControl
     }
 
     /// <summary>
-    /// Runs the surface's text fit once. The button is enabled only in OnDemand fit mode.
+    /// Runs the surface's text fit once. The button is enabled only in GrowHeightToFit fit mode.
     /// </summary>
     private void FitTextNowButton_Click(object sender, RoutedEventArgs e)
     {
