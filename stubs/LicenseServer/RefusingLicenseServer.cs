@@ -2,7 +2,7 @@
  * Stand-in for the TalviRen licensing server, which can't be had here. It listens on loopback
  * (127.0.0.1, the port given; 0 picks a free one) with a minimal HTTP/1.1 server over TcpListener,
  * so it needs no URL reservation on Windows, and answers every route the App's LicenseServerClient
- * calls (/api/v1/license/request, activate, refresh, deactivate, public-key) with the client's
+ * calls (/api/v1/license/request, activate, refresh, deactivate) with the client's
  * JSON envelope: success false, a readable message, the server time and data.errorCode
  * "request_refused", a code the client maps to no licence status. It always refuses: it issues no
  * licence, key, token or certificate.
@@ -25,8 +25,7 @@ public sealed class RefusingLicenseServer : IDisposable
         ["/api/v1/license/request"] = "The licence request",
         ["/api/v1/license/activate"] = "The activation",
         ["/api/v1/license/refresh"] = "The licence refresh",
-        ["/api/v1/license/deactivate"] = "The deactivation",
-        ["/api/v1/license/public-key"] = "The public key request"
+        ["/api/v1/license/deactivate"] = "The deactivation"
     };
 
     private readonly TcpListener _listener;

@@ -10,8 +10,6 @@ public interface ILicenseService
 
     LicenseState CurrentState { get; }
 
-    string? StoragePath { get; }
-
     int? RemainingInitialPrints { get; }
 
     LicensePrintAccess GetPrintAccess(int requestedPrints = 1);
