@@ -3,9 +3,10 @@
  * writes cell edits back. Every call reads the whole file afresh: the encoding comes from the
  * settings or the byte-order mark, the delimiter from the settings or from the first records, and
  * fields are split by RFC 4180 quoting with the configured quote character. Column types are
- * inferred per column with the document's regional formatting. Saving rewrites only the edited
- * records and copies everything between them (line endings, blank lines, untouched records)
- * unchanged, in the file's own encoding and byte-order mark, through a temporary file.
+ * inferred per value with the document's regional formatting and merged per column as the Excel
+ * reader merges them. Saving rewrites only the edited records and copies everything between them
+ * (line endings, blank lines, untouched records) unchanged, in the file's own encoding and
+ * byte-order mark, through a temporary file.
  */
 using System.Data;
 using System.Globalization;
@@ -612,7 +613,7 @@ public sealed class DelimitedTextDataSourceService : IDelimitedTextDataSourceSer
             var fieldType = DataFieldType.Unknown;
             foreach (var record in dataRecords)
             {
-                fieldType = MergeFieldType(fieldType, InferFieldType(GetValue(record, columnIndex), culture, dateFormats));
+                fieldType = EncryptedExcelDataReaderService.MergeFieldType(fieldType, InferFieldType(GetValue(record, columnIndex), culture, dateFormats));
                 if (fieldType == DataFieldType.Text)
                 {
                     break;
@@ -698,29 +699,6 @@ public sealed class DelimitedTextDataSourceService : IDelimitedTextDataSourceSer
         if (DateTime.TryParseExact(trimmed, dateFormats, culture, DateTimeStyles.AllowWhiteSpaces, out _))
         {
             return DataFieldType.DateTime;
-        }
-
-        return DataFieldType.Text;
-    }
-
-    /// <summary>
-    /// Integer and Decimal widen to Decimal; any other disagreement gives Text.
-    /// </summary>
-    private static DataFieldType MergeFieldType(DataFieldType current, DataFieldType incoming)
-    {
-        if (incoming == DataFieldType.Unknown || current == incoming)
-        {
-            return current;
-        }
-
-        if (current == DataFieldType.Unknown)
-        {
-            return incoming;
-        }
-
-        if ((current, incoming) is (DataFieldType.Integer, DataFieldType.Decimal) or (DataFieldType.Decimal, DataFieldType.Integer))
-        {
-            return DataFieldType.Decimal;
         }
 
         return DataFieldType.Text;
