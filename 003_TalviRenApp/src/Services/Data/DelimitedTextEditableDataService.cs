@@ -113,6 +113,21 @@ internal sealed class EncryptedExcelDataReaderService
         }
 
         using var reader = OpenReader(filePath);
+        return ReadWorksheet(reader, worksheetName, maximumStoredRows, rowNumbers: null)
+            ?? throw new InvalidDataException($"The worksheet '{worksheetName}' was not found in the encrypted workbook.");
+    }
+
+    /// <summary>
+    /// Walks the reader's sheets to the named one and reads it; null when no sheet has that name.
+    /// When rowNumbers is given, it receives the one-based worksheet row number of each stored row
+    /// (the reader returns every row from the first, empty ones included).
+    /// </summary>
+    internal static WorksheetReadResult? ReadWorksheet(
+        IExcelDataReader reader,
+        string worksheetName,
+        int maximumStoredRows,
+        List<int>? rowNumbers)
+    {
         do
         {
             // Names are compared case-sensitively. In a do-while, continue jumps to the NextResult
@@ -125,9 +140,11 @@ internal sealed class EncryptedExcelDataReaderService
             var rows = new List<Dictionary<int, ExcelCellValue>>();
             var totalNonEmptyRows = 0;
             var maximumColumnIndex = -1;
+            var rowNumber = 0;
 
             while (reader.Read())
             {
+                rowNumber++;
                 var values = new Dictionary<int, ExcelCellValue>();
                 for (var columnIndex = 0; columnIndex < reader.FieldCount; columnIndex++)
                 {
@@ -155,6 +172,7 @@ internal sealed class EncryptedExcelDataReaderService
                 if (rows.Count < maximumStoredRows)
                 {
                     rows.Add(values);
+                    rowNumbers?.Add(rowNumber);
                 }
             }
 
@@ -169,7 +187,7 @@ internal sealed class EncryptedExcelDataReaderService
         }
         while (reader.NextResult());
 
-        throw new InvalidDataException($"The worksheet '{worksheetName}' was not found in the encrypted workbook.");
+        return null;
     }
 
     private static IExcelDataReader OpenReader(string filePath)

@@ -289,8 +289,8 @@ public sealed class PasswordAwareExcelDataSourceService : IExcelDataSourceServic
     }
 
     /// <summary>
-    /// The same walk as the encrypted reader, but also keeps each stored row's one-based worksheet
-    /// row number (the reader returns every row from the first, empty ones included).
+    /// The encrypted reader's walk on a reader opened without a password, keeping each stored row's
+    /// one-based worksheet row number.
     /// </summary>
     private static WorksheetRows ReadWorksheet(string filePath, string worksheetName, int maximumStoredRows)
     {
@@ -301,59 +301,10 @@ public sealed class PasswordAwareExcelDataSourceService : IExcelDataSourceServic
         }
 
         using var reader = OpenReader(filePath);
-        do
-        {
-            if (!string.Equals(reader.Name, worksheetName, StringComparison.Ordinal))
-            {
-                continue;
-            }
-
-            var rows = new List<Dictionary<int, EncryptedExcelDataReaderService.ExcelCellValue>>();
-            var rowNumbers = new List<int>();
-            var totalNonEmptyRows = 0;
-            var maximumColumnIndex = -1;
-            var rowNumber = 0;
-
-            while (reader.Read())
-            {
-                rowNumber++;
-                var values = new Dictionary<int, EncryptedExcelDataReaderService.ExcelCellValue>();
-                for (var columnIndex = 0; columnIndex < reader.FieldCount; columnIndex++)
-                {
-                    var converted = EncryptedExcelDataReaderService.ConvertCellValue(reader.GetValue(columnIndex));
-                    if (converted is null)
-                    {
-                        continue;
-                    }
-
-                    values[columnIndex] = converted;
-                    maximumColumnIndex = Math.Max(maximumColumnIndex, columnIndex);
-                }
-
-                if (values.Count == 0)
-                {
-                    continue;
-                }
-
-                totalNonEmptyRows++;
-                if (rows.Count < maximumStoredRows)
-                {
-                    rows.Add(values);
-                    rowNumbers.Add(rowNumber);
-                }
-            }
-
-            var usedRange = maximumColumnIndex < 0 || totalNonEmptyRows == 0
-                ? string.Empty
-                : $"A1:{EncryptedExcelDataReaderService.GetColumnLetters(maximumColumnIndex)}{totalNonEmptyRows}";
-
-            return new WorksheetRows(
-                new EncryptedExcelDataReaderService.WorksheetReadResult(rows, totalNonEmptyRows, maximumColumnIndex, usedRange),
-                rowNumbers);
-        }
-        while (reader.NextResult());
-
-        throw new InvalidDataException($"The worksheet '{worksheetName}' was not found in the workbook.");
+        var rowNumbers = new List<int>();
+        var result = EncryptedExcelDataReaderService.ReadWorksheet(reader, worksheetName, maximumStoredRows, rowNumbers)
+            ?? throw new InvalidDataException($"The worksheet '{worksheetName}' was not found in the workbook.");
+        return new WorksheetRows(result, rowNumbers);
     }
 
     private static IExcelDataReader OpenReader(string filePath)
