@@ -55,9 +55,9 @@ public class DataFormattingTests
             .WithVariable("Counter", "0005");
         record.ApplyRegionalFormatting(RegionalFormatSettings.CreateEnglishUnitedStates());
 
-        var text = new TextObject
+        var barcode = new BarcodeObject
         {
-            Text = "design text",
+            Data = "design data",
             DataBinding = new ObjectValueBinding
             {
                 SourceKind = ValueSourceKind.Expression,
@@ -67,14 +67,14 @@ public class DataFormattingTests
             }
         };
 
-        Assert.Equal("Lot A7 #0005 1234.50 {unclosed", text.GetResolvedText(record));
-        Assert.Equal("preview", text.GetResolvedText(null));
+        Assert.Equal("Lot A7 #0005 1234.50 {unclosed", barcode.GetResolvedData(record));
+        Assert.Equal("preview", barcode.GetResolvedData(null));
 
-        text.DataBinding.Expression = "{Missing}";
-        Assert.Equal("fallback", text.GetResolvedText(record));
+        barcode.DataBinding.Expression = "{Missing}";
+        Assert.Equal("fallback", barcode.GetResolvedData(record));
 
-        var counterBinding = new ObjectValueBinding { SourceKind = ValueSourceKind.Counter };
-        Assert.Equal("0005", counterBinding.ResolveValue(record));
+        barcode.DataBinding = new ObjectValueBinding { SourceKind = ValueSourceKind.Counter };
+        Assert.Equal("0005", barcode.GetResolvedData(record));
     }
 
     [Fact]

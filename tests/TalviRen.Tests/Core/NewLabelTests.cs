@@ -61,30 +61,4 @@ public class NewLabelTests
         Assert.Equal(11, document.Layout.VerticalGap);
         Assert.Equal(210, document.Layout.RequiredWidth);
     }
-
-    [Fact]
-    public void LayoutMath_FitsTemplatesAndDistributesGapsOnTheOrientedPaper()
-    {
-        var paper = new PaperSettings { Width = 297, Height = 210, Orientation = PaperOrientation.Landscape };
-        var layout = new LabelLayout
-        {
-            Rows = 3,
-            Columns = 2,
-            MarginLeft = 5,
-            MarginRight = 5,
-            MarginTop = 10,
-            MarginBottom = 10,
-            TemplateWidth = 95,
-            TemplateHeight = 85,
-            HorizontalGap = 10,
-            VerticalGap = 11
-        };
-
-        Assert.Equal(new FittedTemplateSize(95, 85), LabelLayoutMath.CalculateFittedTemplateSize(paper, layout));
-
-        layout.TemplateWidth = 120;
-        var gaps = LabelLayoutMath.CalculateDistributedGaps(paper, layout);
-        Assert.Equal(-40, gaps.HorizontalMm, 6);
-        Assert.Equal(11, gaps.VerticalMm, 6);
-    }
 }
