@@ -135,12 +135,7 @@ internal sealed class AccessBridgeClient
             IsReadOnly = field.IsReadOnly
         }).ToList();
 
-        DataTable table = new();
-        foreach (AccessEditableField field in fields)
-        {
-            table.Columns.Add(field.Name, typeof(string));
-        }
-
+        DataTable table = AccessDataEditorService.CreateEditableTable(fields);
         List<AccessEditableRow> rows = [];
         foreach (AccessBridgeRow bridgeRow in response.Rows)
         {

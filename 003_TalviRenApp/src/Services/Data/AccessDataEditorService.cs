@@ -558,7 +558,7 @@ public sealed class AccessDataEditorService : IAccessDataEditorService
         return fields;
     }
 
-    private static DataTable CreateEditableTable(IReadOnlyList<AccessEditableField> fields)
+    internal static DataTable CreateEditableTable(IReadOnlyList<AccessEditableField> fields)
     {
         DataTable table = new();
         foreach (AccessEditableField field in fields)
