@@ -588,7 +588,7 @@ public sealed class AccessDataSourceService : IAccessDataSourceService
     /// until the case-insensitive set accepts it; columns Name, name and a blank third column
     /// become Name, name_2 and Field3.
     /// </summary>
-    private static string CreateUniqueFieldName(string rawName, int ordinal, ISet<string> usedNames)
+    internal static string CreateUniqueFieldName(string rawName, int ordinal, ISet<string> usedNames)
     {
         var baseName = string.IsNullOrWhiteSpace(rawName) ? $"Field{ordinal + 1}" : rawName.Trim();
         var candidate = baseName;

@@ -636,7 +636,7 @@ public sealed class DelimitedTextDataSourceService : IDelimitedTextDataSourceSer
 
     /// <summary>
     /// Header text is trimmed; a blank or missing header becomes "Column n" (one-based), and names
-    /// repeated without regard to case get "_2", "_3" and so on.
+    /// repeated without regard to case get "_2", "_3" and so on, as Access field names do.
     /// </summary>
     private static string[] CreateFieldNames(ParsedRecord? header, int columnCount)
     {
@@ -650,15 +650,7 @@ public sealed class DelimitedTextDataSourceService : IDelimitedTextDataSourceSer
                 baseName = "Column " + (index + 1).ToString(CultureInfo.InvariantCulture);
             }
 
-            var name = baseName;
-            var suffix = 2;
-            while (!seen.Add(name))
-            {
-                name = $"{baseName}_{suffix}";
-                suffix++;
-            }
-
-            names[index] = name;
+            names[index] = AccessDataSourceService.CreateUniqueFieldName(baseName, index, seen);
         }
 
         return names;

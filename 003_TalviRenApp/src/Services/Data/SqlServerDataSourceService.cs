@@ -289,8 +289,8 @@ public sealed class SqlServerDataSourceService : ISqlServerDataSourceService
     }
 
     /// <summary>
-    /// Column names are made unique without regard to case ("_2", "_3"), and an unnamed column
-    /// becomes "Column n".
+    /// Column names are made unique as Access field names are: without regard to case ("_2",
+    /// "_3"), and an unnamed column becomes FieldN (one-based).
     /// </summary>
     private static List<DataFieldDefinition> ReadFields(SqlDataReader reader)
     {
@@ -299,20 +299,7 @@ public sealed class SqlServerDataSourceService : ISqlServerDataSourceService
         var fields = new List<DataFieldDefinition>();
         for (var index = 0; index < reader.FieldCount; index++)
         {
-            var baseName = reader.GetName(index).Trim();
-            if (string.IsNullOrWhiteSpace(baseName))
-            {
-                baseName = "Column " + (index + 1);
-            }
-
-            var name = baseName;
-            var suffix = 2;
-            while (!seen.Add(name))
-            {
-                name = $"{baseName}_{suffix}";
-                suffix++;
-            }
-
+            var name = AccessDataSourceService.CreateUniqueFieldName(reader.GetName(index), index, seen);
             fields.Add(new DataFieldDefinition
             {
                 Name = name,
