@@ -463,7 +463,7 @@ internal sealed class EncryptedExcelDataReaderService
         };
     }
 
-    internal static string[] CreateFieldNames(IReadOnlyDictionary<int, ExcelCellValue>? headerRow, int columnCount)
+    private static string[] CreateFieldNames(IReadOnlyDictionary<int, ExcelCellValue>? headerRow, int columnCount)
     {
         var names = new string[columnCount];
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);

@@ -8,7 +8,6 @@
  * formulas, and saving changes only the edited cells of an .xlsx/.xlsm through the Open XML SDK,
  * in a copy that then replaces the workbook.
  */
-using System.Data;
 using System.Globalization;
 using System.IO;
 using System.Text;
@@ -142,69 +141,27 @@ public sealed class PasswordAwareExcelDataSourceService : IExcelDataSourceServic
         var lastWriteUtc = GetLastWriteUtc(filePath);
         maxPreviewRows = Math.Clamp(maxPreviewRows, 1, 1_000_000);
         var source = ReadWorksheet(filePath, worksheetName, checked(maxPreviewRows + (firstRowHasHeaders ? 1 : 0)));
-        var result = source.Result;
-        var columnCount = result.MaximumColumnIndex + 1;
 
-        var hasHeader = firstRowHasHeaders && result.Rows.Count > 0;
-        var fieldNames = EncryptedExcelDataReaderService.CreateFieldNames(hasHeader ? result.Rows[0] : null, columnCount);
-        var fieldTypes = Enumerable.Repeat(DataFieldType.Unknown, columnCount).ToArray();
-        var table = new DataTable("ExcelData");
-        foreach (var fieldName in fieldNames)
-        {
-            table.Columns.Add(fieldName, typeof(string));
-        }
-
-        var sourceRowNumbers = new List<int>();
-        for (var rowIndex = hasHeader ? 1 : 0; rowIndex < result.Rows.Count; rowIndex++)
-        {
-            var target = table.NewRow();
-            for (var columnIndex = 0; columnIndex < columnCount; columnIndex++)
-            {
-                if (result.Rows[rowIndex].TryGetValue(columnIndex, out var cell) && cell is not null)
-                {
-                    target[columnIndex] = cell.DisplayValue;
-                    fieldTypes[columnIndex] = EncryptedExcelDataReaderService.MergeFieldType(fieldTypes[columnIndex], cell.FieldType);
-                }
-                else
-                {
-                    target[columnIndex] = string.Empty;
-                }
-            }
-
-            table.Rows.Add(target);
-            sourceRowNumbers.Add(source.RowNumbers[rowIndex]);
-        }
-
-        table.AcceptChanges();
+        // The grid is the preview table of the stored rows; the row numbers after the header run
+        // parallel to its rows.
+        var preview = EncryptedExcelDataReaderService.BuildPreview(source.Result, firstRowHasHeaders, maxPreviewRows);
+        preview.Table.AcceptChanges();
+        var sourceRowNumbers = source.RowNumbers.Skip(firstRowHasHeaders && source.RowNumbers.Count > 0 ? 1 : 0).ToList();
 
         var loadedRows = sourceRowNumbers.ToHashSet();
         var readOnlyCells = ReadFormulaCells(filePath, worksheetName)
-            .Where(cell => loadedRows.Contains(cell.SourceRowNumber) && cell.ColumnIndex < columnCount)
+            .Where(cell => loadedRows.Contains(cell.SourceRowNumber) && cell.ColumnIndex < preview.Fields.Count)
             .ToHashSet();
-
-        var fields = new List<DataFieldDefinition>();
-        for (var index = 0; index < columnCount; index++)
-        {
-            fields.Add(new DataFieldDefinition
-            {
-                Name = fieldNames[index],
-                DisplayName = fieldNames[index],
-                FieldType = fieldTypes[index],
-                Ordinal = index,
-                IsNullable = true,
-                IsReadOnly = false,
-            });
-        }
 
         return new ExcelEditableData
         {
-            Table = table,
-            Fields = fields,
+            Table = preview.Table,
+            Fields = preview.Fields,
             SourceRowNumbers = sourceRowNumbers,
             ReadOnlyCells = readOnlyCells,
             FormulaCellCount = readOnlyCells.Count,
-            TotalDataRowCount = CountDataRows(result, firstRowHasHeaders),
-            UsedRangeText = result.UsedRangeText,
+            TotalDataRowCount = preview.TotalDataRowCount,
+            UsedRangeText = preview.UsedRangeText,
             SourceLastWriteUtc = lastWriteUtc,
         };
     }
