@@ -1,6 +1,7 @@
 /*
- * A licensing server reply that refused or could not be read, with its HTTP status and the
- * server's error code. It is not an HttpRequestException, which refresh treats as being offline.
+ * A licensing server reply that refused or could not be read, with the server's error code (the
+ * client passes the HTTP status too; nothing reads it). It is not an HttpRequestException, which
+ * refresh treats as being offline.
  */
 using System.Net;
 
@@ -16,11 +17,8 @@ internal sealed class LicenseServerException : Exception
     public LicenseServerException(string message, HttpStatusCode? statusCode, string? errorCode)
         : base(message)
     {
-        StatusCode = statusCode;
         ErrorCode = errorCode;
     }
-
-    public HttpStatusCode? StatusCode { get; }
 
     public string? ErrorCode { get; }
 }
