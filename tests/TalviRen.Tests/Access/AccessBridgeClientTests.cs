@@ -21,6 +21,8 @@ public sealed class AccessBridgeClientTests
         Assert.Equal([0, 1, 2], snapshot.Records.Select(record => record.RecordIndex));
         Assert.Equal("B-2", snapshot.Records[1].Fields["Sku"]);
         Assert.Equal("7.25", snapshot.Records[1].Fields["Price"]);
+        Assert.Equal("True", snapshot.Records[0].Fields["InStock"]);
+        Assert.Equal("2024-01-02T10:00:00.0000000", snapshot.Records[0].Fields["Added"]);
         Assert.Null(snapshot.Records[0].Fields["Note"]);
     }
 

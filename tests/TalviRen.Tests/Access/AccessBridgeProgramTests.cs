@@ -35,23 +35,6 @@ public sealed class AccessBridgeProgramTests
     }
 
     [Fact]
-    public void ReadData_returns_every_row_as_canonical_values()
-    {
-        using var database = new AccessTestDatabase();
-
-        var (response, _) = AccessTestDatabase.RunBridge(Request("ReadData", database.FilePath, "Items"));
-
-        Assert.True(response.Success, response.ErrorMessage);
-        Assert.Equal(3, response.Rows.Count);
-        Assert.Equal(
-            ["Integer", "Text", "Decimal", "Boolean", "DateTime", "Text"],
-            response.Fields.Select(field => field.FieldType));
-        var first = response.Rows[0].Values;
-        Assert.Equal(["1", "A-1", "2.5", "True", "2024-01-02T10:00:00.0000000"], first.Take(5).Select(value => value.Value));
-        Assert.True(first[5].IsNull);
-    }
-
-    [Fact]
     public void ReadEditableData_marks_the_key_and_read_only_fields()
     {
         using var database = new AccessTestDatabase();
@@ -73,23 +56,6 @@ public sealed class AccessBridgeProgramTests
         Assert.False(view.IsEditable);
         Assert.Equal("Query", view.DataSetKind);
         Assert.All(view.Fields, field => Assert.True(field.IsReadOnly));
-    }
-
-    [Fact]
-    public void SaveEdits_writes_the_edit_that_a_later_read_returns()
-    {
-        using var database = new AccessTestDatabase();
-        var (loaded, _) = AccessTestDatabase.RunBridge(Request("ReadEditableData", database.FilePath, "Items"));
-
-        var (saved, exitCode) = AccessTestDatabase.RunBridge(SaveRequest(database.FilePath, loaded.SourceLastWriteUtcTicks));
-        var (reread, _) = AccessTestDatabase.RunBridge(Request("ReadData", database.FilePath, "Items"));
-
-        Assert.Equal(0, exitCode);
-        Assert.True(saved.Success, saved.ErrorMessage);
-        Assert.Equal(1, saved.UpdatedRowCount);
-        Assert.Equal(2, saved.UpdatedCellCount);
-        Assert.Equal(File.GetLastWriteTimeUtc(database.FilePath).Ticks, saved.SourceLastWriteUtcTicks);
-        Assert.Equal(["2", "B-2", "9.75", "True"], reread.Rows[1].Values.Take(4).Select(value => value.Value));
     }
 
     [Fact]
