@@ -84,11 +84,12 @@ public static class EmbeddedImageSourceFactory
             bitmap.BeginInit();
             bitmap.CacheOption = BitmapCacheOption.OnLoad;
             bitmap.StreamSource = stream;
+            bitmap.CreateOptions = BitmapCreateOptions.IgnoreColorProfile;
             bitmap.EndInit();
             bitmap.Freeze();
             return bitmap;
         }
-        catch (Exception ex) when (ex is FormatException or NotSupportedException or FileFormatException or ArgumentException or InvalidOperationException)
+        catch (Exception ex) when (ex is FormatException or NotSupportedException or IOException)
         {
             return null;
         }

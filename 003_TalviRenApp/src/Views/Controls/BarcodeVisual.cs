@@ -9,9 +9,9 @@
  * are millimetres multiplied by _effectiveScale to give device-independent units.
  */
 using System.Globalization;
-using System.IO;
 using System.Windows;
 using System.Windows.Media;
+using TalviRen.App.Services.Images;
 using TalviRen.Barcode;
 using TalviRen.Core.Models;
 
@@ -521,39 +521,10 @@ internal sealed class BarcodeVisual : FrameworkElement
     }
 
     /// <summary>
-    /// Decodes the stored base64 bytes into a bitmap. OnLoad caching reads the whole stream during
-    /// EndInit, so the stream can be disposed right after. Freezing makes the image read-only. Bad
-    /// base64, unsupported image data and stream errors return null, and the logo is then silently
-    /// skipped; other exception types propagate.
+    /// Bad base64 or image data gives null, and the logo is then silently skipped.
     /// </summary>
-    private ImageSource? TryCreateQrLogoImage()
-    {
-        try
-        {
-            byte[] bytes = Convert.FromBase64String(_barcodeObject.QrLogoDataBase64);
-            using MemoryStream stream = new(bytes, writable: false);
-            var image = new System.Windows.Media.Imaging.BitmapImage();
-            image.BeginInit();
-            image.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
-            image.StreamSource = stream;
-            image.CreateOptions = System.Windows.Media.Imaging.BitmapCreateOptions.IgnoreColorProfile;
-            image.EndInit();
-            image.Freeze();
-            return image;
-        }
-        catch (FormatException)
-        {
-            return null;
-        }
-        catch (NotSupportedException)
-        {
-            return null;
-        }
-        catch (System.IO.IOException)
-        {
-            return null;
-        }
-    }
+    private ImageSource? TryCreateQrLogoImage() =>
+        EmbeddedImageSourceFactory.CreateBitmapSource(_barcodeObject.QrLogoDataBase64);
 
     /// <summary>
     /// Chooses between the retail digit-group layouts and a single aligned line. Retail layouts are
