@@ -272,7 +272,7 @@ public partial class DesignSurfaceControl : UserControl
     }
     private void UpdatePlacementPreview(Point position)
     {
-        // Select and Pan place nothing, so they hide the preview, just as a pointer that leaves
+        // Select and Hand place nothing, so they hide the preview, just as a pointer that leaves
         // the object canvas does.
         if (Document is null || _effectiveScale <= 0 || !IsPointInsideObjectCanvas(position) || _activeTool is DesignerTool.Select or DesignerTool.Hand)
         {

@@ -474,8 +474,8 @@ public partial class DesignSurfaceControl : UserControl
         if (!ApplyGrowHeightToFit(textObject))
         {
             // When fitting reports nothing to apply, the item is refreshed through
-            // UpdateDesignItem with fromDocument: true. False is then returned without a commit,
-            // so the captured snapshot is dropped and no history entry appears.
+            // UpdateDesignItem with refreshObjectVisual: true. False is then returned without a
+            // commit, so the captured snapshot is dropped and no history entry appears.
             UpdateDesignItem(textObject, refreshObjectVisual: true);
             return false;
         }

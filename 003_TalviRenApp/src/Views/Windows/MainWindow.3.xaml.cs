@@ -233,7 +233,7 @@ public partial class MainWindow : Window
         LabelDocument? document = _viewModel.CurrentDocument;
         DataSourceDefinition? source = document?.VariableData?.DataSource;
 
-        // Both CsvFile and TextFile kinds are accepted; no document or any other kind returns.
+        // Both Csv and Text kinds are accepted; no document or any other kind returns.
         if (document is null || (source?.Kind != DataSourceKind.Csv && source?.Kind != DataSourceKind.Text))
         {
             return;

@@ -493,7 +493,7 @@ public partial class MainWindow
                 }
             }
 
-            // The kind follows the extension: ".csv" gives Csv, and anything else gives TextFile.
+            // The kind follows the extension: ".csv" gives Csv, and anything else gives Text.
             // The path is stored in absolute form.
             var dataSource = new DataSourceDefinition
             {
