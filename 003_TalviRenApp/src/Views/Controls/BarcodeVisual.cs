@@ -528,7 +528,7 @@ internal sealed class BarcodeVisual : FrameworkElement
 
     /// <summary>
     /// Chooses between the retail digit-group layouts and a single aligned line. Retail layouts are
-    /// used only in Automatic mode, and only when the normalized text has exactly the full digit
+    /// used only in EncodedData mode, and only when the normalized text has exactly the full digit
     /// count for EAN-13, EAN-8 or UPC-A.
     /// </summary>
     private void DrawHumanReadableText(
