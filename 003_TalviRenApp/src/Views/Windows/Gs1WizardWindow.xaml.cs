@@ -89,6 +89,9 @@ public partial class Gs1WizardWindow : Window
             ValidateAll();
         };
         LoadCurrentData(barcodeObject);
+        // With no row loaded, the detail text holds only the parse issue of data that could not be
+        // read; it is put back after the default row's validation below.
+        string loadIssue = Rows.Count == 0 ? ValidationDetailTextBlock.Text : string.Empty;
         // If nothing could be loaded, the dialog starts with one AI 01 row.
         if (Rows.Count == 0)
         {
@@ -99,6 +102,10 @@ public partial class Gs1WizardWindow : Window
         // for instance when AI 01 is not in the catalog.
         RewireRows();
         ValidateAll();
+        if (loadIssue.Length > 0)
+        {
+            ValidationDetailTextBlock.Text = loadIssue;
+        }
     }
 
     /// <summary>
