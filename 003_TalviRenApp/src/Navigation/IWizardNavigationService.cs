@@ -22,8 +22,4 @@ public interface IWizardNavigationService : INotifyPropertyChanged
     void GoBack();
 
     void GoNext();
-
-    void NavigateTo(NewLabelWizardStep step);
-
-    void Reset();
 }

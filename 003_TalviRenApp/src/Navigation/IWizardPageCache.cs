@@ -10,7 +10,5 @@ public interface IWizardPageCache
 {
     UserControl GetOrCreate(NewLabelWizardStep step, Func<UserControl> pageFactory);
 
-    bool Contains(NewLabelWizardStep step);
-
     void Clear();
 }
