@@ -52,11 +52,6 @@ public sealed class PrinterProfileStore
 
         var saved = profile.Clone();
         saved.Normalize();
-        if (saved.PrinterName.Length == 0)
-        {
-            throw new ArgumentException("A printer name is required.", nameof(profile));
-        }
-
         saved.UpdatedUtc = DateTimeOffset.UtcNow;
         var profiles = Load();
         profiles.RemoveAll(existing => IsFor(existing, saved.PrinterName));
