@@ -1349,13 +1349,13 @@ public partial class ObjectPropertiesPanel : UserControl
 
         var binding = CreateBindingForSource(textObject.DataBinding, sourceKind, textObject.Text);
         // When leaving Static for a field or an expression with no format chosen, the format
-        // becomes Automatic. The preview is then resolved again, because CreateBindingForSource
+        // becomes General. The preview is then resolved again, because CreateBindingForSource
         // computed it before the format changed. The barcode handler has no such step.
         if ((sourceKind == ValueSourceKind.Field || sourceKind == ValueSourceKind.Expression) &&
             textObject.DataBinding.SourceKind == ValueSourceKind.Static &&
             binding.FormatKind == DataValueFormatKind.General)
         {
-            binding.FormatKind = DataValueFormatKind.Automatic;
+            binding.FormatKind = DataValueFormatKind.General;
             binding.PreviewValue = ResolveBindingPreview(binding, textObject.Text);
         }
 
@@ -1503,7 +1503,7 @@ public partial class ObjectPropertiesPanel : UserControl
     }
 
     /// <summary>
-    /// Follows the same flow as the text value source but without the Automatic-format default. The
+    /// Follows the same flow as the text value source but without the General-format default. The
     /// barcode's current Data becomes the static and fallback value.
     /// </summary>
     private void BarcodeValueSourceComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
