@@ -17,7 +17,7 @@ public static class RecentColorStore
         "TalviRen",
         "recent-colors.json");
 
-    private static IReadOnlyList<string> GetRecentColors()
+    public static IReadOnlyList<string> GetRecentColors()
     {
         try
         {
