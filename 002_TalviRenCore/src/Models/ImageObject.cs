@@ -118,7 +118,7 @@ public sealed class ImageObject : LabelObject
         get => _dpiX;
         set
         {
-            if (AreEqual(_dpiX, value))
+            if (AreNearlyEqual(_dpiX, value))
             {
                 return;
             }
@@ -134,7 +134,7 @@ public sealed class ImageObject : LabelObject
         get => _dpiY;
         set
         {
-            if (AreEqual(_dpiY, value))
+            if (AreNearlyEqual(_dpiY, value))
             {
                 return;
             }
@@ -184,7 +184,7 @@ public sealed class ImageObject : LabelObject
                 0.0d,
                 1.0d);
 
-            if (AreEqual(_opacity, clamped))
+            if (AreNearlyEqual(_opacity, clamped))
             {
                 return;
             }
@@ -242,13 +242,5 @@ public sealed class ImageObject : LabelObject
             : DefaultDpi;
 
         return pixels / effectiveDpi * MillimetersPerInch;
-    }
-
-    /// <summary>
-    /// Differences under 0.0001 count as no change, as in the other label objects.
-    /// </summary>
-    private static bool AreEqual(double first, double second)
-    {
-        return Math.Abs(first - second) < 0.0001;
     }
 }

@@ -94,7 +94,7 @@ public abstract class LabelObject : INotifyPropertyChanged
         get => _x;
         set
         {
-            if (AreEqual(_x, value))
+            if (AreNearlyEqual(_x, value))
             {
                 return;
             }
@@ -109,7 +109,7 @@ public abstract class LabelObject : INotifyPropertyChanged
         get => _y;
         set
         {
-            if (AreEqual(_y, value))
+            if (AreNearlyEqual(_y, value))
             {
                 return;
             }
@@ -124,7 +124,7 @@ public abstract class LabelObject : INotifyPropertyChanged
         get => _width;
         set
         {
-            if (AreEqual(_width, value))
+            if (AreNearlyEqual(_width, value))
             {
                 return;
             }
@@ -139,7 +139,7 @@ public abstract class LabelObject : INotifyPropertyChanged
         get => _height;
         set
         {
-            if (AreEqual(_height, value))
+            if (AreNearlyEqual(_height, value))
             {
                 return;
             }
@@ -157,7 +157,7 @@ public abstract class LabelObject : INotifyPropertyChanged
         get => _rotation;
         set
         {
-            if (AreEqual(_rotation, value))
+            if (AreNearlyEqual(_rotation, value))
             {
                 return;
             }
@@ -224,9 +224,9 @@ public abstract class LabelObject : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// Differences under 0.0001 count as no change, as in the derived objects.
+    /// Differences under 0.0001 count as no change, as BarcodeObject does; the derived objects share it.
     /// </summary>
-    private static bool AreEqual(double first, double second)
+    private protected static bool AreNearlyEqual(double first, double second)
     {
         return Math.Abs(first - second) < 0.0001;
     }

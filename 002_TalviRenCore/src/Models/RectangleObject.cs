@@ -73,7 +73,7 @@ public sealed class RectangleObject : LabelObject
                 0.0d,
                 50.0d);
 
-            if (AreEqual(_strokeThickness, clamped))
+            if (AreNearlyEqual(_strokeThickness, clamped))
             {
                 return;
             }
@@ -91,7 +91,7 @@ public sealed class RectangleObject : LabelObject
             // A negative radius becomes 0.
             var clamped = Math.Max(0.0d, value);
 
-            if (AreEqual(_cornerRadius, clamped))
+            if (AreNearlyEqual(_cornerRadius, clamped))
             {
                 return;
             }
@@ -132,7 +132,7 @@ public sealed class RectangleObject : LabelObject
             // A negative radius becomes 0.
             var clamped = Math.Max(0.0d, value);
 
-            if (AreEqual(_cornerRadiusTopRight, clamped))
+            if (AreNearlyEqual(_cornerRadiusTopRight, clamped))
             {
                 return;
             }
@@ -150,7 +150,7 @@ public sealed class RectangleObject : LabelObject
             // A negative radius becomes 0.
             var clamped = Math.Max(0.0d, value);
 
-            if (AreEqual(_cornerRadiusBottomRight, clamped))
+            if (AreNearlyEqual(_cornerRadiusBottomRight, clamped))
             {
                 return;
             }
@@ -168,7 +168,7 @@ public sealed class RectangleObject : LabelObject
             // A negative radius becomes 0.
             var clamped = Math.Max(0.0d, value);
 
-            if (AreEqual(_cornerRadiusBottomLeft, clamped))
+            if (AreNearlyEqual(_cornerRadiusBottomLeft, clamped))
             {
                 return;
             }
@@ -216,13 +216,5 @@ public sealed class RectangleObject : LabelObject
             Math.Clamp(radii.TopRight, 0.0d, limit),
             Math.Clamp(radii.BottomRight, 0.0d, limit),
             Math.Clamp(radii.BottomLeft, 0.0d, limit));
-    }
-
-    /// <summary>
-    /// Differences under 0.0001 count as no change, as in the other label objects.
-    /// </summary>
-    private static bool AreEqual(double first, double second)
-    {
-        return Math.Abs(first - second) < 0.0001;
     }
 }

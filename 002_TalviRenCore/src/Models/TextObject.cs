@@ -113,7 +113,7 @@ public sealed class TextObject : LabelObject
         get => _fontSize;
         set
         {
-            if (AreEqual(_fontSize, value))
+            if (AreNearlyEqual(_fontSize, value))
             {
                 return;
             }
@@ -127,7 +127,7 @@ public sealed class TextObject : LabelObject
         get => _minimumFontSize;
         set
         {
-            if (AreEqual(_minimumFontSize, value))
+            if (AreNearlyEqual(_minimumFontSize, value))
             {
                 return;
             }
@@ -141,7 +141,7 @@ public sealed class TextObject : LabelObject
         get => _horizontalScale;
         set
         {
-            if (AreEqual(_horizontalScale, value))
+            if (AreNearlyEqual(_horizontalScale, value))
             {
                 return;
             }
@@ -280,13 +280,5 @@ public sealed class TextObject : LabelObject
         return DataBinding.SourceKind == ValueSourceKind.Static
             ? Text ?? string.Empty
             : DataBinding.ResolveValue(recordContext);
-    }
-
-    /// <summary>
-    /// Differences under 0.0001 count as no change, as in the other label objects.
-    /// </summary>
-    private static bool AreEqual(double first, double second)
-    {
-        return Math.Abs(first - second) < 0.0001;
     }
 }
