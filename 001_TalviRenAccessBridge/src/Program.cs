@@ -1,12 +1,14 @@
 /*
  * Starts the helper process: one XML-serialized AccessBridgeRequest is read from standard input
  * (UTF-8), executed by AccessBridgeService, and the XML-serialized AccessBridgeResponse is written
- * to standard output (UTF-8). Any exception becomes Success=false with its message and exit code 1.
+ * to standard output (UTF-8), with CR written as a character reference so values such as a Long Text
+ * line break (CR LF) arrive unchanged. Any exception becomes Success=false with its message and exit code 1.
  * The database password comes only from TALVIREN_ACCESS_PASSWORD, which the service reads.
  */
 using System;
 using System.IO;
 using System.Text;
+using System.Xml;
 using System.Xml.Serialization;
 
 namespace TalviRen.AccessBridge {
@@ -22,8 +24,9 @@ namespace TalviRen.AccessBridge {
             } catch (Exception exception) {
                 response = new AccessBridgeResponse { Success = false, ErrorMessage = exception.Message };
             }
-            using (var output = new StreamWriter(Console.OpenStandardOutput(), new UTF8Encoding(false))) {
-                new XmlSerializer(typeof(AccessBridgeResponse)).Serialize(output, response);
+            using (var output = new StreamWriter(Console.OpenStandardOutput(), new UTF8Encoding(false)))
+            using (var writer = XmlWriter.Create(output, new XmlWriterSettings { NewLineHandling = NewLineHandling.Entitize })) {
+                new XmlSerializer(typeof(AccessBridgeResponse)).Serialize(writer, response);
             }
             return response.Success ? 0 : 1;
         }

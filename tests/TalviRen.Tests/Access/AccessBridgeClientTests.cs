@@ -27,7 +27,7 @@ public sealed class AccessBridgeClientTests
     }
 
     [Fact]
-    public void SaveEdits_sends_the_regional_grid_text_as_a_canonical_edit()
+    public void SaveEdits_sends_the_regional_grid_text_and_line_breaks_as_a_canonical_edit()
     {
         using var database = new AccessTestDatabase();
         var client = new AccessBridgeClient(AccessTestDatabase.BridgePath);
@@ -38,15 +38,21 @@ public sealed class AccessBridgeClientTests
         {
             RowIndex = 1,
             KeyValues = [new AccessKeyValue("Id", row.KeyValues["Id"], DataFieldType.Integer, "Int32")],
-            Cells = [new AccessCellEdit("Price", "9,75", row.OriginalValues["Price"], DataFieldType.Decimal, "Decimal", true)]
+            Cells =
+            [
+                new AccessCellEdit("Price", "9,75", row.OriginalValues["Price"], DataFieldType.Decimal, "Decimal", true),
+                new AccessCellEdit("Note", "Keep dry\r\nFragile", row.OriginalValues["Note"], DataFieldType.Text, "String", true)
+            ]
         };
 
         var result = client.SaveEdits(database.FilePath, "Items", [edit], loaded.SourceLastWriteUtc, regional);
 
+        var saved = client.ReadData(database.FilePath, "Items", 100).Records[1].Fields;
         Assert.Equal("7,25", loaded.Table.Rows[1]["Price"]);
-        Assert.Equal((1, 1), (result.UpdatedRowCount, result.UpdatedCellCount));
+        Assert.Equal("Handle with care\r\nKeep dry", row.OriginalValues["Note"]);
+        Assert.Equal((1, 2), (result.UpdatedRowCount, result.UpdatedCellCount));
         Assert.Equal(File.GetLastWriteTimeUtc(database.FilePath), result.SourceLastWriteUtc.UtcDateTime);
-        Assert.Equal("9.75", client.ReadData(database.FilePath, "Items", 100).Records[1].Fields["Price"]);
+        Assert.Equal(("9.75", "Keep dry\r\nFragile"), (saved["Price"], saved["Note"]));
     }
 
     [Fact]

@@ -24,7 +24,7 @@ internal sealed class AccessTestDatabase : IDisposable
             CREATE TABLE Log (Line LONG, Message TEXT(50));
             CREATE VIEW CheapItems AS SELECT Sku, Price FROM Items WHERE Price < 5;
             INSERT INTO Items VALUES (1, 'A-1', 2.5, 1, '2024-01-02 10:00:00', NULL);
-            INSERT INTO Items VALUES (2, 'B-2', 7.25, 0, '2024-03-04 00:00:00', 'fragile');
+            INSERT INTO Items VALUES (2, 'B-2', 7.25, 0, '2024-03-04 00:00:00', 'Handle with care' || char(13, 10) || 'Keep dry');
             INSERT INTO Items VALUES (3, 'C-3', 4, 1, '2024-05-06 12:30:00', NULL);
             INSERT INTO Log VALUES (1, 'created');
             """;

@@ -2,7 +2,8 @@
  * Client for the Access compatibility bridge (001_TalviRenAccessBridge), used when no 64-bit ACE
  * provider is registered for the App. Each call starts the bridge executable that ships beside the
  * App, passes the session password for the file in TALVIREN_ACCESS_PASSWORD, writes one XML request
- * to its standard input and reads the XML response from its standard output (both UTF-8). The
+ * to its standard input and reads the XML response from its standard output (both UTF-8, CR written
+ * as a character reference so a CR LF in a value crosses the bridge unchanged). The
  * response is mapped into the same types the direct OLE DB path returns; Success=false becomes an
  * InvalidOperationException carrying the bridge's message.
  */
@@ -10,6 +11,7 @@ using System.Data;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using System.Xml;
 using System.Xml.Serialization;
 using TalviRen.AccessBridge;
 using TalviRen.Core.Data;
@@ -267,8 +269,9 @@ internal sealed class AccessBridgeClient
         using Process process = Process.Start(startInfo)
             ?? throw new InvalidOperationException("The Access compatibility bridge could not be started.");
         using (StreamWriter input = new(process.StandardInput.BaseStream, new UTF8Encoding(false)))
+        using (XmlWriter writer = XmlWriter.Create(input, new XmlWriterSettings { NewLineHandling = NewLineHandling.Entitize }))
         {
-            RequestSerializer.Serialize(input, request);
+            RequestSerializer.Serialize(writer, request);
         }
 
         // The whole response is read before waiting, so a large result cannot block the bridge on
