@@ -263,9 +263,12 @@ public sealed class LicenseService : ILicenseService
     {
         LicenseServerClient? serverClient = null;
         var certificateVerifier = new LicenseCertificateVerifier(new EmbeddedTrustedPublicKeyProvider());
-        if (!string.IsNullOrWhiteSpace("https://label.licensing.example"))
+        // TALVIREN_LICENSE_SERVER_URL, when set, replaces the server address (for example the
+        // stand-in in stubs/LicenseServer at http://127.0.0.1:<port>).
+        var serverAddress = Environment.GetEnvironmentVariable("TALVIREN_LICENSE_SERVER_URL") ?? "https://label.licensing.example";
+        if (!string.IsNullOrWhiteSpace(serverAddress))
         {
-            serverClient = new LicenseServerClient(new HttpClient(), "https://label.licensing.example");
+            serverClient = new LicenseServerClient(new HttpClient(), serverAddress);
         }
 
         return new LicenseService(
