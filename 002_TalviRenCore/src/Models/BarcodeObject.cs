@@ -894,10 +894,10 @@ public sealed class BarcodeObject : LabelObject
                         recordContext));
 
             // An ASCII group separator (0x1D) marks where a flagged value ends, so a reader does
-            // not take the next AI as part of it. It is never added after the last entry in the
-            // list. For example, a flagged AI 10 with value AB12 followed by AI 21 with value 7
+            // not take the next AI as part of it. It is never added after the last encoded entry in
+            // the list. For example, a flagged AI 10 with value AB12 followed by AI 21 with value 7
             // gives 10AB12, then the separator, then 217.
-            if (index < _gs1ElementBindings.Count - 1 &&
+            if (_gs1ElementBindings.Skip(index + 1).Any(next => !string.IsNullOrWhiteSpace(next.Ai)) &&
                 element.RequiresSeparatorWhenFollowed)
             {
                 builder.Append('\u001D');
