@@ -527,6 +527,7 @@ public sealed class PaperPageViewModel : INotifyPropertyChanged
         }
 
         int requestVersion = Interlocked.Increment(ref _paperCatalogRequestVersion);
+        _loadedCatalogPrinterName = null;
         IsLoadingPaperCatalog = true;
         ResetPresetShellForDriverLoad();
 
