@@ -149,6 +149,7 @@ public sealed class PrinterPageViewModel : INotifyPropertyChanged
                 // Any capability load still running sees a changed number and discards its result
                 // instead of filling options for a printer no longer selected.
                 Interlocked.Increment(ref _capabilityRequestVersion);
+                IsLoadingPrinterCapabilities = false;
                 OnPropertyChanged(nameof(SelectedPrinterName));
             }
             else if (_printerListLoaded)
