@@ -1177,7 +1177,7 @@ internal sealed class BarcodeVisual : FrameworkElement
         // the text is taller than the box.
         drawingContext.DrawText(
             text,
-            new Point(bounds.Left + (bounds.Width / 2d), bounds.Top + Math.Max(4d, (bounds.Height - text.Height) / 2d)));
+            new Point(bounds.Left + 4d, bounds.Top + Math.Max(4d, (bounds.Height - text.Height) / 2d)));
     }
 
     /// <summary>
