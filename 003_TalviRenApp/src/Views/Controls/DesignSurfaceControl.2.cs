@@ -457,15 +457,15 @@ public partial class DesignSurfaceControl : UserControl
         // is 0, so decreasing is disabled by the ">= 1" test.
         var smaller = GetAdjacentPrinterModuleDots(sizing, -1);
         var larger = GetAdjacentPrinterModuleDots(sizing, 1);
-        // Both buttons also need a valid report and an unlocked barcode. The same rules apply in
+        // Both buttons need an unlocked barcode, and decreasing also needs a valid report. Growing
+        // from an invalid report is allowed. The same fit rules apply in
         // ResizePrimaryBarcodeToAdjacentPrinterSize, so an enabled button leads to a resize that
         // can succeed.
         var canDecrease = report.IsValid &&
                           !barcode.IsLocked &&
                           smaller >= 1 &&
                           CanFitBarcodePrinterSize(barcode, sizing, smaller);
-        var canIncrease = report.IsValid &&
-                          !barcode.IsLocked &&
+        var canIncrease = !barcode.IsLocked &&
                           larger >= 1 &&
                           CanFitBarcodePrinterSize(barcode, sizing, larger);
         return new BarcodePrinterSizingViewState(report.ToDisplayText(), report.Quality, canDecrease, canIncrease);
