@@ -107,7 +107,7 @@ public partial class DesignSurfaceControl
             var rightShift = Math.Clamp(
                 preferredOffset,
                 -selectionMinX,
-                templateWidth - selectionMaxRight);
+                Math.Max(-selectionMinX, templateWidth - selectionMaxRight));
 
             // A visible clone must be created even when the template is already
             // full and the copy has nowhere to move to the right. In that case
@@ -117,7 +117,7 @@ public partial class DesignSurfaceControl
                 rightShift = Math.Clamp(
                     -preferredOffset,
                     -selectionMinX,
-                    templateWidth - selectionMaxRight);
+                    Math.Max(-selectionMinX, templateWidth - selectionMaxRight));
             }
 
             xOffset = rightShift;
@@ -137,14 +137,14 @@ public partial class DesignSurfaceControl
             var downShift = Math.Clamp(
                 preferredOffset,
                 -selectionMinY,
-                templateHeight - selectionMaxBottom);
+                Math.Max(-selectionMinY, templateHeight - selectionMaxBottom));
 
             if (AreEqual(downShift, 0d) && preferredOffset > 0)
             {
                 downShift = Math.Clamp(
                     -preferredOffset,
                     -selectionMinY,
-                    templateHeight - selectionMaxBottom);
+                    Math.Max(-selectionMinY, templateHeight - selectionMaxBottom));
             }
 
             yOffset = downShift;
