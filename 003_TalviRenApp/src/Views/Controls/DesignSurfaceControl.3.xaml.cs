@@ -185,13 +185,13 @@ public partial class DesignSurfaceControl : UserControl
 
     private static double NormalizeRightAngle(double angle)
     {
-        double normalized = angle % MaximumWorkspaceMargin;
+        double normalized = angle % 360;
         // The remainder operator keeps the sign of the dividend, so a negative angle is shifted up
         // into the non-negative range.
-        if (normalized < 0) normalized += MaximumWorkspaceMargin;
+        if (normalized < 0) normalized += 360;
         // Snaps to the nearest multiple of 90, so small drift such as 89.9999 becomes 90.
         double rounded = Math.Round(normalized / 90) * 90;
-        return rounded >= MaximumWorkspaceMargin ? rounded - MaximumWorkspaceMargin : rounded;
+        return rounded >= 360 ? rounded - 360 : rounded;
     }
     private static string CreateRotationSkippedText(int skippedLockedCount, int skippedSizeCount)
     {
