@@ -841,9 +841,9 @@ public partial class DesignSurfaceControl : UserControl
 
     private void DesignSurfaceControl_PreviewKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
     {
-        // During inline editing every key is left to the TextBox, including Space, Delete and
-        // arrows.
-        if (_isInlineTextEditing)
+        // During inline editing, or while the zoom combo box has focus, every key is left to the
+        // TextBox, including Space, Delete and arrows.
+        if (_isInlineTextEditing || ZoomComboBox.IsKeyboardFocusWithin)
         {
             return;
         }
