@@ -380,8 +380,8 @@ public partial class DesignSurfaceControl : UserControl
         var top = movableBoundsByObject.Values.Min(bounds => bounds.Y);
         var right = movableBoundsByObject.Values.Max(bounds => bounds.X + bounds.Width);
         var bottom = movableBoundsByObject.Values.Max(bounds => bounds.Y + bounds.Height);
-        var clampedDeltaX = Math.Clamp(deltaX, -left, Document.Layout.TemplateWidth - right);
-        var clampedDeltaY = Math.Clamp(deltaY, -top, Document.Layout.TemplateHeight - bottom);
+        var clampedDeltaX = Math.Clamp(deltaX, Math.Min(-left, Document.Layout.TemplateWidth - right), Math.Max(-left, Document.Layout.TemplateWidth - right));
+        var clampedDeltaY = Math.Clamp(deltaY, Math.Min(-top, Document.Layout.TemplateHeight - bottom), Math.Max(-top, Document.Layout.TemplateHeight - bottom));
         // When clamping leaves no movement, nothing changes and no history entry is recorded.
         if (AreEqual(clampedDeltaX, 0) && AreEqual(clampedDeltaY, 0))
         {
