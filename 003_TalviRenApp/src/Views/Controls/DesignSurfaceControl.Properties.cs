@@ -467,6 +467,12 @@ namespace TalviRen.App.Views.Controls
 
             var before = CaptureHistorySnapshot();
             SetRectangleCornerRadius(rectangleObject, corner, clampedValue);
+            if (canRepairSynchronizedCorners)
+            {
+                rectangleObject.CornerRadiusTopRight = clampedValue;
+                rectangleObject.CornerRadiusBottomRight = clampedValue;
+                rectangleObject.CornerRadiusBottomLeft = clampedValue;
+            }
             // UpdateDesignItem runs between the snapshot and the commit, so whatever it changes
             // falls within this history entry.
             UpdateDesignItem(rectangleObject, refreshObjectVisual: true);
@@ -732,7 +738,7 @@ namespace TalviRen.App.Views.Controls
         /// </summary>
         public bool ResizePrimaryImageToOriginalSize()
         {
-            if (Document is null || PrimaryObject is not ImageObject imageObject || !imageObject.HasImageData)
+            if (Document is null || PrimaryObject is not ImageObject imageObject || imageObject.IsLocked || !imageObject.HasImageData)
             {
                 return false;
             }
