@@ -735,7 +735,7 @@ public partial class MainWindow : Window
             context = session.CurrentRecord;
         }
 
-        if (document is not null)
+        if (document?.VariableData is not null)
         {
             CounterDefinition counter = document.VariableData.Counter;
 
