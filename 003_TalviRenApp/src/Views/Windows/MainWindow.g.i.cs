@@ -627,6 +627,8 @@ namespace TalviRen.App.Views.Windows {
 
         private void SaveDocumentToPath(TalviRen.Core.Documents.LabelDocument document, string filePath)
         {
+            var previousName = document.Name;
+
             try
             {
                 document.Name = System.IO.Path.GetFileName(filePath);
@@ -642,6 +644,8 @@ namespace TalviRen.App.Views.Windows {
             }
             catch (System.Exception ex)
             {
+                document.Name = previousName;
+
                 System.Windows.MessageBox.Show(
                     this,
                     TalviRen.App.Services.Localization.UiLanguageService.Format("Main_SaveFailed", ex.Message),
