@@ -520,7 +520,7 @@ public partial class PrintPreviewWindow : Window
 
             // For example, with record 17 previewed and 5 records ticked, the status adds a note
             // formatted with 17 and 5.
-            if (previewContext is not null && _previewRecordSelection is not null)
+            if (previewContext is not null && _previewRecordSelection is not null && DataRecordsRadioButton.IsChecked == true)
             {
                 var selectedRecordCount = _printJobRecords.Count(record => record.IsSelected);
                 statusText += " " + UiLanguageService.Format("PrintPreview_PreviewingRecord", _previewRecordSelection.RecordNumber, selectedRecordCount);
@@ -1678,7 +1678,7 @@ public partial class PrintPreviewWindow : Window
 
     /// <summary>
     /// Only IsSelected changes matter, and bulk changes are muted by the guard. The preview is
-    /// redrawn only when the preview record changed or none remains.
+    /// redrawn when the preview record changed, none remains, or data-record mode is active.
     /// </summary>
     private void PrintJobRecordSelection_PropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
@@ -1691,7 +1691,7 @@ public partial class PrintPreviewWindow : Window
         UpdatePrintJobPlan();
         EnsurePreviewRecordForCurrentMode();
         UpdatePreviewRecordUi();
-        if (!ReferenceEquals(selectionBeforePlanUpdate, _previewRecordSelection) || _previewRecordSelection is null)
+        if (!ReferenceEquals(selectionBeforePlanUpdate, _previewRecordSelection) || _previewRecordSelection is null || DataRecordsRadioButton.IsChecked == true)
         {
             RefreshPreviewForCurrentRecord();
         }
