@@ -309,6 +309,11 @@ public static class Gs1ElementValidator
             return null;
         }
 
+        if (year < 1)
+        {
+            return "contains an invalid year";
+        }
+
         return day >= 1 && day <= DateTime.DaysInMonth(year, month)
             ? null
             : "contains an invalid day";
