@@ -907,7 +907,7 @@ public sealed partial class BtwDocumentProbe
 
             return results;
         }
-        catch (Exception exception) when (exception is XmlException or InvalidOperationException)
+        catch (Exception exception) when (exception is XmlException or InvalidOperationException or ArgumentException)
         {
             // Malformed XML in a setup block that was found fails the whole probe instead of
             // returning partial results.
