@@ -341,10 +341,10 @@ public partial class DesignSurfaceControl
         var startMinY = _moveInteractionStartBounds.Values.Min(bounds => bounds.Y);
         var startMaxX = _moveInteractionStartBounds.Values.Max(bounds => bounds.X + bounds.Width);
         var startMaxY = _moveInteractionStartBounds.Values.Max(bounds => bounds.Y + bounds.Height);
-        var minimumDeltaX = -startMinX;
-        var maximumDeltaX = Document.Layout.TemplateWidth - startMaxX;
-        var minimumDeltaY = -startMinY;
-        var maximumDeltaY = Document.Layout.TemplateHeight - startMaxY;
+        var minimumDeltaX = Math.Min(-startMinX, Document.Layout.TemplateWidth - startMaxX);
+        var maximumDeltaX = Math.Max(-startMinX, Document.Layout.TemplateWidth - startMaxX);
+        var minimumDeltaY = Math.Min(-startMinY, Document.Layout.TemplateHeight - startMaxY);
+        var maximumDeltaY = Math.Max(-startMinY, Document.Layout.TemplateHeight - startMaxY);
         var clampedDeltaX = Math.Clamp(requestedDeltaX, minimumDeltaX, maximumDeltaX);
         var clampedDeltaY = Math.Clamp(requestedDeltaY, minimumDeltaY, maximumDeltaY);
         double? verticalGuide = null;
