@@ -290,7 +290,7 @@ namespace TalviRen.App.Views.Controls
                 X2 = visualWidth,
                 Y2 = visualHeight / 2,
                 Stroke = CreateBrush(lineObject.StrokeColor, Brushes.Black),
-                StrokeThickness = Math.Max(MinimumZoomFactor, lineObject.StrokeThickness * _effectiveScale),
+                StrokeThickness = Math.Max(0.1, lineObject.StrokeThickness * _effectiveScale),
                 StrokeStartLineCap = PenLineCap.Flat,
                 StrokeEndLineCap = PenLineCap.Flat,
                 StrokeDashArray = CreateLineDashArray(lineObject.LineStyle),
@@ -442,7 +442,7 @@ namespace TalviRen.App.Views.Controls
                 // The text block is widened by the inverse of the scale, so after the
                 // ScaleTransform it fills the available width. For example, a visualWidth of 102
                 // at scale 0.5 gives (102 − 2) / 0.5 = 200, which is scaled back to 100.
-                textBlock.Width = Math.Max(MinimumZoomFactor, Math.Max(MinimumZoomFactor, visualWidth - 2) / horizontalScale);
+                textBlock.Width = Math.Max(0.1, Math.Max(0.1, visualWidth - 2) / horizontalScale);
                 // Because the block now has a fixed width, block alignment in the host is set to
                 // follow the text alignment as well.
                 textBlock.HorizontalAlignment = textObject.HorizontalAlignment switch
@@ -574,9 +574,9 @@ namespace TalviRen.App.Views.Controls
             const double millimetersPerInch = 25.4;
             const double dipsPerMillimeter = DipsPerInch / millimetersPerInch;
             // 2 DIPs are taken off for the 1 DIP margin on each side used when rendering.
-            // MinimumZoomFactor keeps the available size positive for tiny boxes.
-            double availableWidthDips = Math.Max(MinimumZoomFactor, contentWidthMillimeters * dipsPerMillimeter - 2);
-            double availableHeightDips = Math.Max(MinimumZoomFactor, contentHeightMillimeters * dipsPerMillimeter - 2);
+            // The 0.1 floor keeps the available size positive for tiny boxes.
+            double availableWidthDips = Math.Max(0.1, contentWidthMillimeters * dipsPerMillimeter - 2);
+            double availableHeightDips = Math.Max(0.1, contentHeightMillimeters * dipsPerMillimeter - 2);
 
             TextBlock textBlock = new()
             {

@@ -116,7 +116,7 @@ public partial class DesignSurfaceControl : UserControl
 
     /// <summary>
     /// Non-finite input such as NaN or infinity falls back to a scale of 1. Any other value is
-    /// clamped between MinimumZoomFactor and 4.0.
+    /// clamped between 0.1 and 4.0.
     /// </summary>
     private static double NormalizeTextHorizontalScale(double value)
     {
@@ -125,7 +125,7 @@ public partial class DesignSurfaceControl : UserControl
             return 1;
         }
 
-        return Math.Clamp(value, MinimumZoomFactor, 4.0);
+        return Math.Clamp(value, 0.1, 4.0);
     }
 
     private double ConvertPointsToScaledDips(double fontSizePoints)
@@ -920,9 +920,9 @@ public partial class DesignSurfaceControl : UserControl
             return;
         }
 
-        // Holding Shift nudges by 1.0. Otherwise the step is MinimumZoomFactor. Keys other than
+        // Holding Shift nudges by 1.0. Otherwise the step is 0.1. Keys other than
         // the four arrows return unhandled.
-        double step = (System.Windows.Input.Keyboard.Modifiers & ModifierKeys.Shift) == ModifierKeys.Shift ? 1.0 : MinimumZoomFactor;
+        double step = (System.Windows.Input.Keyboard.Modifiers & ModifierKeys.Shift) == ModifierKeys.Shift ? 1.0 : 0.1;
         double deltaX = 0;
         double deltaY = 0;
         switch (e.Key)
