@@ -574,7 +574,7 @@ public partial class DesignSurfaceControl : UserControl
             return Math.Max(0, intrinsicHeight);
         }
 
-        var textHeight = Math.Min(intrinsicHeight * 0.42, Math.Max(0.1, barcodeObject.HumanReadableFontSize * 0.35277777777777775 * 1.35));
+        var textHeight = Math.Min(intrinsicHeight * 0.42, Math.Max(0.1, barcodeObject.HumanReadableFontSize * MillimetersPerInch / PointsPerInch * 1.35));
         return Math.Max(0, intrinsicHeight - textHeight - Math.Max(0, barcodeObject.HumanReadableGapMm));
     }
 

@@ -93,10 +93,9 @@ public partial class DesignSurfaceControl
         var selectionWidth = selectionMaxRight - selectionMinX;
         var selectionHeight = selectionMaxBottom - selectionMinY;
 
-        const double preferredClonePixelOffset = 2;
         // The offset grows with offsetSequence so repeated pastes fan out; a sequence of 0 or less
         // still moves by one step.
-        var preferredOffset = preferredClonePixelOffset * Math.Max(1, offsetSequence);
+        var preferredOffset = ClipboardPasteOffsetMillimeters * Math.Max(1, offsetSequence);
 
         double xOffset;
         if (selectionWidth <= templateWidth + 0.0001)
@@ -498,7 +497,7 @@ public partial class DesignSurfaceControl
         // both the ruler edges and the application chrome whilst zoomed in.
         var workspaceMargin = Math.Max(
             MinimumWorkspaceMargin,
-            Math.Min(MaximumWorkspaceMargin, 25 * _effectiveScale));
+            Math.Min(MaximumWorkspaceMargin, WorkspaceMarginMillimeters * _effectiveScale));
         var viewportWidth = WorkspaceScrollViewer.ViewportWidth;
         var viewportHeight = WorkspaceScrollViewer.ViewportHeight;
 
@@ -591,9 +590,9 @@ public partial class DesignSurfaceControl
             var x = _templateLeft + (mm * _effectiveScale) - offset;
             var isMajor = IsMultipleOf(mm, majorInterval);
             var isMedium = !isMajor && IsMultipleOf(mm, mediumInterval);
-            // Major ticks use MajorTickLength, ticks at half the major interval use 8, and all
-            // others 5.
-            var tickHeight = isMajor ? MajorTickLength : isMedium ? 8 : 5;
+            // Major ticks use MajorTickLength, ticks at half the major interval use
+            // MediumTickLength, and all others MinorTickLength.
+            var tickHeight = isMajor ? MajorTickLength : isMedium ? MediumTickLength : MinorTickLength;
             var tick = new Line
             {
                 X1 = SnapToDevicePixel(x),
@@ -649,7 +648,7 @@ public partial class DesignSurfaceControl
             var y = _templateTop + (mm * _effectiveScale) - offset;
             var isMajor = IsMultipleOf(mm, majorInterval);
             var isMedium = !isMajor && IsMultipleOf(mm, mediumInterval);
-            var tickWidth = isMajor ? MajorTickLength : isMedium ? 8 : 5;
+            var tickWidth = isMajor ? MajorTickLength : isMedium ? MediumTickLength : MinorTickLength;
             var tick = new Line
             {
                 X1 = width - tickWidth,

@@ -352,7 +352,7 @@ public partial class DesignSurfaceControl : UserControl
         // Zoom is limited to the range from MinimumZoomFactor to 8. Example: with a base scale of
         // 2 and a zoom of 1.5, the effective scale is 3, so a template 100 wide is drawn 300
         // pixels wide.
-        _zoomFactor = Math.Clamp(_zoomFactor, MinimumZoomFactor, 8);
+        _zoomFactor = Math.Clamp(_zoomFactor, MinimumZoomFactor, MaximumZoomFactor);
         _effectiveScale = _baseScale * _zoomFactor;
         _templateWidth = templateWidth * _effectiveScale;
         _templateHeight = templateHeight * _effectiveScale;

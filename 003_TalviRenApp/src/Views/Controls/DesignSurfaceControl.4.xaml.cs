@@ -442,7 +442,7 @@ namespace TalviRen.App.Views.Controls
                 // The text block is widened by the inverse of the scale, so after the
                 // ScaleTransform it fills the available width. For example, a visualWidth of 102
                 // at scale 0.5 gives (102 − 2) / 0.5 = 200, which is scaled back to 100.
-                textBlock.Width = Math.Max(0.1, Math.Max(0.1, visualWidth - 2) / horizontalScale);
+                textBlock.Width = Math.Max(0.1, Math.Max(0.1, visualWidth - TextVisualPaddingDips) / horizontalScale);
                 // Because the block now has a fixed width, block alignment in the host is set to
                 // follow the text alignment as well.
                 textBlock.HorizontalAlignment = textObject.HorizontalAlignment switch
@@ -504,13 +504,13 @@ namespace TalviRen.App.Views.Controls
             (double contentWidth, double contentHeight) = GetTextContentSizeMillimeters(textObject);
             // The stored size is clamped to between 1 and 500 points. The minimum is later clamped
             // to between 1 and this value.
-            double maximumFontSize = Math.Clamp(textObject.FontSize, 1, 500);
+            double maximumFontSize = Math.Clamp(textObject.FontSize, MinimumTextFontSize, MaximumTextFontSize);
             double effectiveFontSize = maximumFontSize;
             TextMeasurement measurement = MeasureText(textObject, text, maximumFontSize, contentWidth, contentHeight);
 
             if (textObject.FitMode == TextFitMode.ShrinkToFit && !measurement.Fits)
             {
-                double minimumFontSize = Math.Clamp(textObject.MinimumFontSize, 1, maximumFontSize);
+                double minimumFontSize = Math.Clamp(textObject.MinimumFontSize, MinimumTextFontSize, maximumFontSize);
                 TextMeasurement minimumMeasurement = MeasureText(textObject, text, minimumFontSize, contentWidth, contentHeight);
 
                 // If even the minimum size is too big, the text is rendered at the minimum and
@@ -571,12 +571,11 @@ namespace TalviRen.App.Views.Controls
             double contentWidthMillimeters,
             double contentHeightMillimeters)
         {
-            const double millimetersPerInch = 25.4;
-            const double dipsPerMillimeter = DipsPerInch / millimetersPerInch;
+            const double dipsPerMillimeter = DipsPerInch / MillimetersPerInch;
             // 2 DIPs are taken off for the 1 DIP margin on each side used when rendering.
             // The 0.1 floor keeps the available size positive for tiny boxes.
-            double availableWidthDips = Math.Max(0.1, contentWidthMillimeters * dipsPerMillimeter - 2);
-            double availableHeightDips = Math.Max(0.1, contentHeightMillimeters * dipsPerMillimeter - 2);
+            double availableWidthDips = Math.Max(0.1, contentWidthMillimeters * dipsPerMillimeter - TextVisualPaddingDips);
+            double availableHeightDips = Math.Max(0.1, contentHeightMillimeters * dipsPerMillimeter - TextVisualPaddingDips);
 
             TextBlock textBlock = new()
             {
@@ -612,8 +611,8 @@ namespace TalviRen.App.Views.Controls
             // the object's box.
             return new TextMeasurement(
                 fitsWidth && fitsHeight,
-                (desiredSize.Width * horizontalScale + 2) / dipsPerMillimeter,
-                (desiredSize.Height + 2) / dipsPerMillimeter);
+                (desiredSize.Width * horizontalScale + TextVisualPaddingDips) / dipsPerMillimeter,
+                (desiredSize.Height + TextVisualPaddingDips) / dipsPerMillimeter);
         }
 
         /// <summary>

@@ -663,7 +663,7 @@ public partial class DesignSurfaceControl : UserControl
             // Movement under 4 DIPs on both axes is treated as a plain click, and no rectangle is
             // shown yet. Once exceeded, dragging stays on even if the pointer comes back near the
             // start.
-            if (Math.Abs(delta.X) < 4.0 && Math.Abs(delta.Y) < 4.0)
+            if (Math.Abs(delta.X) < MarqueeDragThreshold && Math.Abs(delta.Y) < MarqueeDragThreshold)
             {
                 return;
             }
@@ -1037,7 +1037,7 @@ public partial class DesignSurfaceControl : UserControl
             ZIndex = GetNextZIndex(Document),
             Text = "Text",
             FontFamilyName = "Segoe UI",
-            FontSize = 12,
+            FontSize = DefaultTextFontSizePoints,
             IsBold = false,
             IsItalic = false,
             IsUnderline = false,
@@ -1046,7 +1046,7 @@ public partial class DesignSurfaceControl : UserControl
             Wrapping = TextWrappingMode.Wrap,
             TextColor = "#FF000000",
             FitMode = TextFitMode.Fixed,
-            MinimumFontSize = 6
+            MinimumFontSize = DefaultMinimumTextFitFontSize
         };
 
         // The new text uses FitMode None, so ApplyGrowHeightToFit leaves it alone until the fit

@@ -323,7 +323,7 @@ public partial class DesignSurfaceControl : UserControl
         _placementPreviewText.Visibility = isText || isBarcode || isImage || isLine ? Visibility.Visible : Visibility.Collapsed;
         // Barcode caption size follows the box height: 40 DIPs gives 9.6, and 100 DIPs gives 24,
         // capped to 14. Other captions use 12 pt scaled to the current zoom.
-        _placementPreviewText.FontSize = isBarcode ? Math.Max(8, Math.Min(14, height * 0.24)) : Math.Max(1, ConvertPointsToScaledDips(12));
+        _placementPreviewText.FontSize = isBarcode ? Math.Max(8, Math.Min(14, height * 0.24)) : Math.Max(1, ConvertPointsToScaledDips(DefaultTextFontSizePoints));
         _placementPreview.Width = width;
         _placementPreview.Height = height;
         Canvas.SetLeft(_placementPreview, left);
@@ -386,8 +386,8 @@ public partial class DesignSurfaceControl : UserControl
         var templateHeight = Document.Layout.TemplateHeight;
         // Width is half the label, kept between 5 and 30 mm and never wider than the label.
         // Example: a 100 x 20 mm label gives 30 x 8 mm.
-        var widthMm = Math.Min(templateWidth, Math.Min(30, Math.Max(5, templateWidth * 0.50)));
-        var heightMm = Math.Min(templateHeight, Math.Min(15, Math.Max(5, templateHeight * 0.40)));
+        var widthMm = Math.Min(templateWidth, Math.Min(DefaultRectangleMaximumWidth, Math.Max(DefaultRectangleMinimumSize, templateWidth * 0.50)));
+        var heightMm = Math.Min(templateHeight, Math.Min(DefaultRectangleMaximumHeight, Math.Max(DefaultRectangleMinimumSize, templateHeight * 0.40)));
         return (widthMm, heightMm);
     }
     private (double widthMm, double heightMm) GetDefaultEllipseSize()
@@ -400,8 +400,8 @@ public partial class DesignSurfaceControl : UserControl
         var templateWidth = Document.Layout.TemplateWidth;
         var templateHeight = Document.Layout.TemplateHeight;
         // Like the rectangle but narrower: 40% of the label width, kept between 5 and 25 mm.
-        var widthMm = Math.Min(templateWidth, Math.Min(25, Math.Max(5, templateWidth * 0.40)));
-        var heightMm = Math.Min(templateHeight, Math.Min(15, Math.Max(5, templateHeight * 0.40)));
+        var widthMm = Math.Min(templateWidth, Math.Min(DefaultEllipseMaximumWidth, Math.Max(DefaultEllipseMinimumSize, templateWidth * 0.40)));
+        var heightMm = Math.Min(templateHeight, Math.Min(DefaultEllipseMaximumHeight, Math.Max(DefaultEllipseMinimumSize, templateHeight * 0.40)));
         return (widthMm, heightMm);
     }
     private (double widthMm, double heightMm) GetDefaultImageSize(int pixelWidth, int pixelHeight)
@@ -415,8 +415,8 @@ public partial class DesignSurfaceControl : UserControl
         var templateHeight = Document.Layout.TemplateHeight;
         // Each limit is a share of the label, at least 6 mm where the label allows it, and never
         // more than the label itself.
-        var maximumWidth = Math.Min(templateWidth, Math.Max(Math.Min(6, templateWidth), Math.Min(DefaultImageMaximumWidth, templateWidth * 0.60)));
-        var maximumHeight = Math.Min(templateHeight, Math.Max(Math.Min(6, templateHeight), Math.Min(25, templateHeight * 0.55)));
+        var maximumWidth = Math.Min(templateWidth, Math.Max(Math.Min(DefaultImageMinimumSize, templateWidth), Math.Min(DefaultImageMaximumWidth, templateWidth * 0.60)));
+        var maximumHeight = Math.Min(templateHeight, Math.Max(Math.Min(DefaultImageMinimumSize, templateHeight), Math.Min(DefaultImageMaximumHeight, templateHeight * 0.55)));
         // A missing or zero pixel size falls back to 4:3, which avoids dividing by zero.
         var sourceRatio = pixelWidth > 0 && pixelHeight > 0 ? (double)pixelWidth / pixelHeight : 4.0 / 3.0;
         var widthMm = maximumWidth;
@@ -430,15 +430,15 @@ public partial class DesignSurfaceControl : UserControl
 
         // The 6 mm minimums apply only when the label is at least 6 mm in that direction. Raising
         // one side keeps the ratio by recomputing the other.
-        if (widthMm < 6 && templateWidth >= 6)
+        if (widthMm < DefaultImageMinimumSize && templateWidth >= DefaultImageMinimumSize)
         {
-            widthMm = 6;
+            widthMm = DefaultImageMinimumSize;
             heightMm = widthMm / sourceRatio;
         }
 
-        if (heightMm < 6 && templateHeight >= 6)
+        if (heightMm < DefaultImageMinimumSize && templateHeight >= DefaultImageMinimumSize)
         {
-            heightMm = 6;
+            heightMm = DefaultImageMinimumSize;
             widthMm = heightMm * sourceRatio;
         }
 
@@ -447,8 +447,8 @@ public partial class DesignSurfaceControl : UserControl
         // height raised to 6 and width 8, fitScale 1, result 8 x 6.
         var fitScale = Math.Min(1, Math.Min(templateWidth / Math.Max(0.0001, widthMm), templateHeight / Math.Max(0.0001, heightMm)));
         return (
-            Math.Max(Math.Min(6, templateWidth), widthMm * fitScale),
-            Math.Max(Math.Min(6, templateHeight), heightMm * fitScale)
+            Math.Max(Math.Min(DefaultImageMinimumSize, templateWidth), widthMm * fitScale),
+            Math.Max(Math.Min(DefaultImageMinimumSize, templateHeight), heightMm * fitScale)
         );
     }
     private (double widthMm, double heightMm) GetDefaultTextSize()
@@ -462,8 +462,8 @@ public partial class DesignSurfaceControl : UserControl
         var templateHeight = Document.Layout.TemplateHeight;
         // Text boxes take 60% of the label width, kept between 10 and 40 mm, and 30% of its
         // height, kept between 6 and 12 mm. Example: a 50 x 30 mm label gives 30 x 9 mm.
-        var widthMm = Math.Min(templateWidth, Math.Min(40, Math.Max(10, templateWidth * 0.6)));
-        var heightMm = Math.Min(templateHeight, Math.Min(12, Math.Max(6, templateHeight * 0.3)));
+        var widthMm = Math.Min(templateWidth, Math.Min(DefaultTextMaximumWidth, Math.Max(DefaultTextMinimumWidth, templateWidth * 0.6)));
+        var heightMm = Math.Min(templateHeight, Math.Min(DefaultTextMaximumHeight, Math.Max(DefaultTextMinimumHeight, templateHeight * 0.3)));
         return (widthMm, heightMm);
     }
     private (double widthMm, double heightMm) GetDefaultLineSize()
@@ -475,11 +475,11 @@ public partial class DesignSurfaceControl : UserControl
 
         // Width is 65% of the label, kept between 8 and 30 mm and capped at the label width.
         // Height is 2 mm, or less on a very short label.
-        var widthMm = Math.Min(Document.Layout.TemplateWidth, Math.Max(Math.Min(8, Document.Layout.TemplateWidth), Math.Min(30, Document.Layout.TemplateWidth * 0.65)));
-        var heightMm = Math.Min(Document.Layout.TemplateHeight, 2);
+        var widthMm = Math.Min(Document.Layout.TemplateWidth, Math.Max(Math.Min(DefaultLineMinimumWidth, Document.Layout.TemplateWidth), Math.Min(DefaultLineMaximumWidth, Document.Layout.TemplateWidth * 0.65)));
+        var heightMm = Math.Min(Document.Layout.TemplateHeight, DefaultLineHeight);
         // The 1 mm minimum height is capped by the label height too. Example: a label 0.5 mm tall
         // gives a line box 0.5 mm tall.
-        return (widthMm, Math.Max(Math.Min(1, Document.Layout.TemplateHeight), heightMm));
+        return (widthMm, Math.Max(Math.Min(MinimumObjectSize, Document.Layout.TemplateHeight), heightMm));
     }
     private (double widthMm, double heightMm) GetDefaultBarcodeSize(BarcodeSymbology symbology)
     {
@@ -491,8 +491,8 @@ public partial class DesignSurfaceControl : UserControl
         var capabilities = BarcodeCatalog.Get(symbology);
         var templateWidth = Document.Layout.TemplateWidth;
         var templateHeight = Document.Layout.TemplateHeight;
-        var widthMm = Math.Min(templateWidth, Math.Max(Math.Min(15, templateWidth), Math.Min(capabilities.DefaultWidthMm, templateWidth * 0.65)));
-        var heightMm = Math.Min(templateHeight, Math.Max(Math.Min(8, templateHeight), Math.Min(capabilities.DefaultHeightMm, templateHeight * 0.45)));
+        var widthMm = Math.Min(templateWidth, Math.Max(Math.Min(DefaultBarcodeMinimumWidth, templateWidth), Math.Min(capabilities.DefaultWidthMm, templateWidth * 0.65)));
+        var heightMm = Math.Min(templateHeight, Math.Max(Math.Min(DefaultBarcodeMinimumHeight, templateHeight), Math.Min(capabilities.DefaultHeightMm, templateHeight * 0.45)));
 
         // For symbologies that need square modules the smaller side is used for both, so 30 x 20
         // mm becomes 20 x 20 mm.

@@ -179,7 +179,7 @@ public partial class DesignSurfaceControl
             return false;
         }
 
-        var normalizedZoomFactor = Math.Clamp(zoomFactor, MinimumZoomFactor, 8.0d);
+        var normalizedZoomFactor = Math.Clamp(zoomFactor, MinimumZoomFactor, MaximumZoomFactor);
         // When nothing would change, the zoom controls are still refreshed, which rewrites the
         // combo box text to the current percentage.
         if (AreEqual(_zoomFactor, normalizedZoomFactor) && !centerTemplate && anchor is null)
@@ -336,7 +336,7 @@ public partial class DesignSurfaceControl
             // Each button is disabled within 0.0001 of its limit, so repeated steps can't stall
             // just short of the bound.
             ZoomOutButton.IsEnabled = Document is not null && _zoomFactor > MinimumZoomFactor + 0.0001d;
-            ZoomInButton.IsEnabled = Document is not null && _zoomFactor < 8.0d - 0.0001d;
+            ZoomInButton.IsEnabled = Document is not null && _zoomFactor < MaximumZoomFactor - 0.0001d;
         }
         finally
         {
@@ -359,7 +359,7 @@ public partial class DesignSurfaceControl
         }
 
         var state = GetViewState(document);
-        state.ZoomFactor = Math.Clamp(_zoomFactor, MinimumZoomFactor, 8.0d);
+        state.ZoomFactor = Math.Clamp(_zoomFactor, MinimumZoomFactor, MaximumZoomFactor);
         state.HorizontalOffset = WorkspaceScrollViewer.HorizontalOffset;
         state.VerticalOffset = WorkspaceScrollViewer.VerticalOffset;
         // Offsets count only if the viewport was laid out, so values from an unmeasured viewer are
@@ -385,7 +385,7 @@ public partial class DesignSurfaceControl
         }
 
         var state = GetViewState(document);
-        _zoomFactor = Math.Clamp(state.ZoomFactor, MinimumZoomFactor, 8.0d);
+        _zoomFactor = Math.Clamp(state.ZoomFactor, MinimumZoomFactor, MaximumZoomFactor);
 
         if (state.HasOffsets)
         {
@@ -402,19 +402,19 @@ public partial class DesignSurfaceControl
 
     /// <summary>
     /// Result is in pixels per millimetre; the preferred value 96 / 25.4 * 4 ≈ 15.12 is four times
-    /// real size at 96 DPI. It is capped so the template fits within MaximumTemplateWidth and 500
-    /// px tall, so a 100 mm tall template gets at most 5 px/mm. It is raised to the minimum size
+    /// real size at 96 DPI. It is capped so the template fits within MaximumTemplateWidth and
+    /// MaximumTemplateHeight (500 px), so a 100 mm tall template gets at most 5 px/mm. It is raised to the minimum size
     /// only when that doesn't break the cap, and never drops below 0.01.
     /// </summary>
     private static double CalculateBaseScale(
         double widthMillimeters,
         double heightMillimeters)
     {
-        const double preferredScale = 96d / 25.4d * 4d;
+        const double preferredScale = DipsPerInch / MillimetersPerInch * 4d;
 
         var maximumScale = Math.Min(
             MaximumTemplateWidth / widthMillimeters,
-            500d / heightMillimeters);
+            MaximumTemplateHeight / heightMillimeters);
 
         var scale = Math.Min(preferredScale, maximumScale);
 

@@ -244,7 +244,7 @@ public partial class DesignSurfaceControl
         if ((modifiers & ModifierKeys.Shift) == ModifierKeys.Shift)
         {
             if (_moveAxisLockDirection == 0
-                && Math.Max(Math.Abs(totalDelta.X), Math.Abs(totalDelta.Y)) >= 3.0)
+                && Math.Max(Math.Abs(totalDelta.X), Math.Abs(totalDelta.Y)) >= MoveAxisLockThresholdDips)
             {
                 _moveAxisLockDirection = Math.Abs(totalDelta.X) >= Math.Abs(totalDelta.Y) ? 1 : 2;
             }
@@ -361,7 +361,7 @@ public partial class DesignSurfaceControl
             var currentTop = startMinY + clampedDeltaY;
             var currentBottom = startMaxY + clampedDeltaY;
             var currentCenterY = (currentTop + currentBottom) / 2.0;
-            var snapTolerance = Math.Clamp(6.0 / Math.Max(0.000001, _effectiveScale), 0.15, 1.5);
+            var snapTolerance = Math.Clamp(SmartSnapScreenToleranceDips / Math.Max(0.000001, _effectiveScale), 0.15, 1.5);
 
             if (allowHorizontalSnap)
             {
@@ -610,11 +610,11 @@ public partial class DesignSurfaceControl
         var maximumLeftPixels = Math.Max(4.0, _templateWidth - hudWidth - 4.0);
         var maximumTopPixels = Math.Max(4.0, _templateHeight - hudHeight - 4.0);
         var hudLeftPixels = Math.Clamp(
-            objectRightPixels + 8.0,
+            objectRightPixels + InteractionHudOffsetDips,
             4.0,
             maximumLeftPixels);
         var hudTopPixels = Math.Clamp(
-            objectBottomPixels + 8.0,
+            objectBottomPixels + InteractionHudOffsetDips,
             4.0,
             maximumTopPixels);
 
