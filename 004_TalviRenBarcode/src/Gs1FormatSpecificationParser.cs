@@ -1,6 +1,6 @@
 /*
  * Splits a field's format description on spaces and turns each token into a component definition
- * with a character set, a length range, a mandatory flag and trailing options. Parse calls
+ * with a character set, a length range, an optional flag and trailing options. Parse calls
  * ParseComponent once per token, and any malformed token throws, which aborts the whole parse.
  */
 using System.Collections.ObjectModel;
@@ -24,10 +24,10 @@ internal static class Gs1FormatSpecificationParser {
     }
 
     private static Gs1DataComponentDefinition ParseComponent(string sourceToken) {
-        // Only a bracketed token is mandatory, and its brackets are stripped while text after ']'
+        // A bracketed token is optional, and its brackets are stripped while text after ']'
         // is kept, so "[N6],opt" becomes "N6,opt".
-        var isMandatory = sourceToken.StartsWith("[", StringComparison.Ordinal) && sourceToken.Contains(']');
-        var innerToken = isMandatory
+        var isOptional = sourceToken.StartsWith("[", StringComparison.Ordinal) && sourceToken.Contains(']');
+        var innerToken = isOptional
             ? sourceToken[1..sourceToken.IndexOf(']')] + sourceToken[(sourceToken.IndexOf(']') + 1)..]
             : sourceToken;
 
@@ -60,6 +60,6 @@ internal static class Gs1FormatSpecificationParser {
 
         // Options stay as raw strings in their original order.
         var options = tokenParts.Skip(1).ToArray();
-        return new Gs1DataComponentDefinition(characterSet, minLength, maxLength, isMandatory, Array.AsReadOnly(options), sourceToken);
+        return new Gs1DataComponentDefinition(characterSet, minLength, maxLength, isOptional, Array.AsReadOnly(options), sourceToken);
     }
 }
