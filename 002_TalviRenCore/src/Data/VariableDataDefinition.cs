@@ -194,7 +194,7 @@ public sealed class VariableDataRecordContext
         }
 
         var fieldName = normalized;
-        string? token_format = null;
+        string? tokenFormat = null;
         // Only the first colon splits the token, and only when the text before it names an
         // existing field. For example, Date:HH:mm gives field Date with format HH:mm, while a
         // field actually named a:b is still found whole when no field a exists.
@@ -208,7 +208,7 @@ public sealed class VariableDataRecordContext
             if (_fields.ContainsKey(candidateFieldName))
             {
                 fieldName = candidateFieldName;
-                token_format = normalized[(separatorIndex + 1) ..].Trim();
+                tokenFormat = normalized[(separatorIndex + 1) ..].Trim();
             }
         }
 
@@ -216,8 +216,8 @@ public sealed class VariableDataRecordContext
         // colon; without one, the caller's defaults apply.
         return TryGetFormattedFieldValue(
             fieldName,
-            token_format is null ? defaultFormatKind : DataValueFormatKind.Custom,
-            token_format ?? defaultCustomFormat,
+            tokenFormat is null ? defaultFormatKind : DataValueFormatKind.Custom,
+            tokenFormat ?? defaultCustomFormat,
             out value);
     }
 
