@@ -130,7 +130,7 @@ public sealed class PrinterPageViewModel : INotifyPropertyChanged
 
     public bool IsBusy => IsLoadingPrinters || IsLoadingPrinterCapabilities;
 
-    /// <summary>True when labels should only be generated in .xlbl format without xprinter-compatible GW bitmap output.</summary>
+    /// <summary>True when labels should only be generated in .slabel format without xprinter-compatible GW bitmap output.</summary>
     public bool DesignOnly
     {
         get => _configuration.DesignOnly;
