@@ -43,21 +43,24 @@ public sealed class AccessDataServicesTests
         Assert.Equal("4", snapshot.Records[1].Fields["Price"]);
     }
 
-    [Fact]
-    public void SaveEdits_writes_a_regional_edit_that_a_later_read_returns()
+    [Theory]
+    [InlineData("9,75", "9.75")]
+    [InlineData("9.75", "9.75")]
+    [InlineData("1.009,75", "1009.75")]
+    public void SaveEdits_writes_a_regional_edit_that_a_later_read_returns(string price, string stored)
     {
         using var database = new AccessTestDatabase();
         var editor = new AccessDataEditorService();
         var regional = RegionalFormatSettings.CreateVietnamese();
         var loaded = editor.ReadEditableData(database.FilePath, "Items", regional);
 
-        var result = editor.SaveEdits(database.FilePath, "Items", [PriceEdit(loaded, "9,75")], loaded.SourceLastWriteUtc, regional);
+        var result = editor.SaveEdits(database.FilePath, "Items", [PriceEdit(loaded, price)], loaded.SourceLastWriteUtc, regional);
 
         Assert.True(loaded.IsEditable, loaded.EditabilityMessage);
         Assert.Equal("7,25", loaded.Table.Rows[1]["Price"]);
         Assert.True(loaded.Fields.Single(field => field.Name == "Id").IsReadOnly);
         Assert.Equal((1, 1), (result.UpdatedRowCount, result.UpdatedCellCount));
-        Assert.Equal("9.75", new AccessDataSourceService().ReadData(database.FilePath, "Items").Records[1].Fields["Price"]);
+        Assert.Equal(stored, new AccessDataSourceService().ReadData(database.FilePath, "Items").Records[1].Fields["Price"]);
     }
 
     [Fact]

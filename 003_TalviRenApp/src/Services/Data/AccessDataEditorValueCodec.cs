@@ -310,20 +310,34 @@ internal static class AccessDataEditorValueCodec
     /// Tries the regional culture, then the current culture when it differs, then the invariant
     /// culture, and the first that accepts the text wins. Number allows a sign, group separators
     /// and a decimal point, and AllowExponent adds forms like 1e3. Example: "1,234.5" under an
-    /// English culture parses to 1234.5 on the first attempt.
+    /// English culture parses to 1234.5 on the first attempt, while "12.5" under a culture that
+    /// groups with dots falls through to the invariant attempt as 12.5 (see GetNumberStyles).
     /// </summary>
     private static bool TryParseDecimal(string value, CultureInfo regionalCulture, out decimal parsed)
     {
-        if (decimal.TryParse(value, NumberStyles.Number | NumberStyles.AllowExponent, regionalCulture, out parsed))
+        if (decimal.TryParse(value, GetNumberStyles(value, regionalCulture), regionalCulture, out parsed))
             return true;
 
         if (!Equals(regionalCulture, CultureInfo.CurrentCulture) &&
-            decimal.TryParse(value, NumberStyles.Number | NumberStyles.AllowExponent, CultureInfo.CurrentCulture, out parsed))
+            decimal.TryParse(value, GetNumberStyles(value, CultureInfo.CurrentCulture), CultureInfo.CurrentCulture, out parsed))
         {
             return true;
         }
 
-        return decimal.TryParse(value, NumberStyles.Number | NumberStyles.AllowExponent, CultureInfo.InvariantCulture, out parsed);
+        return decimal.TryParse(value, GetNumberStyles(value, CultureInfo.InvariantCulture), CultureInfo.InvariantCulture, out parsed);
+    }
+
+    /// <summary>
+    /// A group separator counts only before a whole group of three digits, as RegionalFormatSettings
+    /// groups; otherwise group separators are not allowed, so "12.5" is not read as 125.
+    /// </summary>
+    private static NumberStyles GetNumberStyles(string value, CultureInfo culture)
+    {
+        var styles = NumberStyles.Number | NumberStyles.AllowExponent;
+        return value.Trim().Split(culture.NumberFormat.NumberGroupSeparator).Skip(1)
+            .All(group => group.TakeWhile(char.IsAsciiDigit).Count() == 3)
+            ? styles
+            : styles & ~NumberStyles.AllowThousands;
     }
 
     /// <summary>
